@@ -1,0 +1,17 @@
+using SolraBex.Utility;
+using CloudDriveCore.Util;
+namespace SolraBex
+{
+	/// <summary>
+	/// Near and over quota are tracked separately for limited and unlimited-photos plans. None
+	/// means no banner.
+	/// </summary>
+	public enum BannerStates {
+		None,
+		LimitedNearQuota,
+		LimitedOverQuota,
+		UnlimitedPhotosNearQuota,
+		UnlimitedPhotosOverQuota,
+		iPhoto,
+	}
+}

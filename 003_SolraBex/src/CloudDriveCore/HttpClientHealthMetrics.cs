@@ -1,0 +1,7 @@
+namespace CloudDriveCore
+{
+    public enum HttpClientHealthMetrics
+    {
+        Retries
+    }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Net.Http;
+
+using Autofac;
+
+using Amazon.Auth.Map;
+using Amazon.Auth.Map.Mac;
+using Amazon.Auth.Map.Services;
+using Amazon.Auth.Map.Services.Panda;
+
+namespace CloudDriveCore {
+	/// <summary>
+	/// Process-wide holder of the sign-in container and one lifetime scope opened at construction.
+	/// </summary>
+	public class MapContainer {
+		static private MapContainer _instance = null;
+
+		static private object _object = new object ();
+
+		private MapContainer() {
+			var builder = new ContainerBuilder ();
+
+			builder.RegisterModule<MacModule>();
+			Container = builder.Build();
+
+			Scope = Container.BeginLifetimeScope();
+		}
+
+		public ILifetimeScope Scope { get; private set; }
+		public IContainer Container { get; private set; }
+		static public MapContainer Instance { 
+			get {
+				// The lock ensures concurrent first callers build only one container.
+				lock (_object) {
+					if (_instance == null) {
+						_instance = new MapContainer ();
+					}
+				}
+
+				return _instance; 
+			}
+		}
+	}
+
+	/// <summary>
+	/// Registers the sign-in services, all as single instances.
+	/// </summary>
+	public class MacModule : Module {
+
+		public MacModule() {}
+
+		static private Func<IComponentContext, HttpClient> GetHttpClient = (c) => {
+			var httpClient = new HttpClient(new AmazonAuthLoggingHttpClientHandler());
+			return httpClient;
+		};
+
+		protected override void Load(ContainerBuilder builder)
+		{
+			var service = "com.amazon.clouddrive";
+			var description = "SolraBex Login";
+
+			// These static keychain settings are set before the token provider is registered so
+			// every instance shares them.
+			KeychainTokenProvider.AccessGroup = service;
+			KeychainTokenProvider.Account = service;
+			KeychainTokenProvider.Service = service;
+			KeychainTokenProvider.Description = description;
+
+			builder.RegisterType<AuthPortalUrl>().As<IAuthPortalUrl>().SingleInstance();
+			builder.RegisterType<ClientIdProvider>().As<IClientIdProvider>().SingleInstance();
+			builder.RegisterType<DomainProvider>().As<IDomainProvider>().SingleInstance();
+			builder.RegisterType<Amazon.Auth.Map.Environment>().As<IEnvironment>().SingleInstance();
+			builder.RegisterType<FraudMetadata>().As<IFraudMetadata>().SingleInstance();
+			builder.RegisterType<NetworkDetector>().As<INetworkDetector>().SingleInstance();
+			builder.RegisterType<AuthService>().As<IAuthService>().SingleInstance();
+
+			builder.RegisterType<PandaService>().As<IPandaService>().SingleInstance();
+
+			builder.RegisterType<CustomLocalization>().As<ILocalization>().SingleInstance();
+			// Registered after DomainProvider, so this one wins when a single IDomainProvider is
+			// resolved.
+			builder.RegisterType<CustomDomainProvider>().As<IDomainProvider>().SingleInstance();
+			builder.RegisterType<KeychainTokenProvider>().As<ITokenProvider>().SingleInstance();
+			builder.RegisterType<NetworkChangeEventSource>().As<INetworkChangeEventSource>().SingleInstance();
+			builder.RegisterType<AccessTokenRefresher>().As<IAccessTokenRefresher>().SingleInstance();
+			builder.RegisterType<AmazonAuthLogger>().As<ILogger>().SingleInstance();
+
+			// One shared HttpClient, so every request passes through the logging handler.
+			builder.Register(GetHttpClient).SingleInstance();
+
+			builder.RegisterType<CloudDriveAuthPortalWindowFactory>().As<IAuthPortalWindow>().SingleInstance();
+			builder.RegisterType<AppInfo>().As<IAppInfo>().SingleInstance();
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace SolraBex.Services.Backoff
+{
+    public enum BackoffDelayMetricCounters
+    {
+        Delay
+    }
+}

@@ -1,0 +1,279 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using SolraBex.Services.Authentication;
+using SolraBex.UXModels.Transfer;
+using Newtonsoft.Json;
+using Logging;
+using Common;
+using PCLStorage;
+using System.Threading;
+using SolraBex.Helpers;
+using Platform.Diagnostics;
+using Platform.ReactiveExtensions.Extensions;
+using SolraBex.Diagnostics.Metrics;
+
+namespace SolraBex.Services.CDS
+{
+	public partial class CDSService
+	{
+
+		#region CDS Service Implementations
+
+
+		/// <summary>
+		/// Fetches the signed-in account's usage from the metadata endpoint. If endpoint discovery
+		/// fails, its status is passed back and no request is made.
+		/// </summary>
+		public async Task<CDSResponse<CDSGetUsageResponse>> GetUsage (CancellationToken? cancellationTokenNullable)
+		{
+
+			var CDSGetEndpointResponse = await EndpointResponse();
+
+			switch (CDSGetEndpointResponse.Status)
+			{
+			case RequestStatus.Success:
+
+				var content = CDSGetEndpointResponse.Content;
+
+				var baseUri = content.metadataUrl;
+
+				var relativeUri = CDSConfiguration.CDSRelativeUriUsage.Value;
+
+				var method = HttpMethod.Get;
+
+				var request = new CDSGetUsageRequestParameters ();
+
+				var appId = CDSAuthentication.AppId;
+
+				var message = BuildRequest (baseUri, relativeUri, method, request, appId, null, null);
+
+				ServiceMetric.SetMetricName(message, ServiceCallName.GetUsage);
+
+				// The client is chosen by the discovered base URI, so requests go to whatever host
+				// the endpoint lookup returned.
+				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
+
+				return await PerformStandardOperation<CDSGetUsageResponse> (httpClient, message, _cancellationTokenGlobal, cancellationTokenNullable);
+
+			default:
+
+				return new CDSResponse<CDSGetUsageResponse> (CDSGetEndpointResponse.Status);
+
+			}
+
+		}
+		
+		
+		public async Task<bool> TestConnection (CancellationToken? cancellationTokenNullable)
+		{
+
+			// Runs the network check on the thread pool. A token that is already cancelled stops
+			// it from starting, but not once it is running.
+			return await Task.Run<bool>(IsNetworkOnlineAsync, cancellationTokenNullable ?? CancellationToken.None);
+
+		}
+
+		/// <summary>
+		/// Lists the direct children of node id. The call goes through the retry handler, so the
+		/// result is the response from the last attempt.
+		/// </summary>
+		public async Task<CDSResponse<CDSStandardListResponse>> ListChildren(string id, CancellationToken? cancellationTokenNullable)
+		{
+
+
+			Require.IsNotNull (id, () => id);
+
+			var CDSGetEndpointResponse = await EndpointResponse ();
+
+			// Starts out holding the endpoint status, so a failed lookup returns that status with
+			// no content.
+			var returnValue = new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+
+			switch (CDSGetEndpointResponse.Status)
+			{
+			case RequestStatus.Success:
+
+				var content = CDSGetEndpointResponse.Content;
+
+				var baseUri = content.metadataUrl;
+
+				// id is put into the path as is, without escaping. An id containing '/' or '?'
+				// would change the path.
+				var relativeUriString = "nodes/{id}/children".Replace("{id}", id);
+
+				var relativeUri = new Uri (relativeUriString, UriKind.Relative);
+
+				var method = HttpMethod.Get;
+
+				var request = new CDSListChildrenRequestParameters ();
+
+				var appId = CDSAuthentication.AppId;
+
+				// The message is rebuilt on each attempt because an HttpRequestMessage cannot be
+				// sent twice. returnValue is overwritten each time, so the caller sees the final
+				// attempt. The retry loop itself gets CancellationToken.None, so only the
+				// per-request tokens can stop a request in progress.
+				await _retryHandler.SendWithRetryAsync(
+					async () =>
+					{
+
+						var message = BuildRequest(baseUri, relativeUri, method, request, appId, null, null);
+						ServiceMetric.SetMetricName(message, ServiceCallName.ListChildren);
+
+						var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
+
+						returnValue = await PerformListOperation(httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, false );
+						// The retry handler decides whether to try again from the mapped status
+						// code, not from the CDSResponse.
+						return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
+
+					}, CancellationToken.None);
+
+				break;
+
+			default:
+
+				break;
+
+			}
+
+			return returnValue;
+
+
+		}
+			
+		/// <summary>
+		/// Lists nodes that match filtersIn, limitIn at a time. shortCircuit is passed through to
+		/// PerformListOperation, while the other list calls always pass false.
+		/// </summary>
+		public async Task<CDSResponse<CDSStandardListResponse>>  ListNodes (long limitIn, string filtersIn, CancellationToken? cancellationTokenNullable, bool shortCircuit)
+		{
+
+			var CDSGetEndpointResponse = await EndpointResponse ();
+
+			switch (CDSGetEndpointResponse.Status)
+			{
+			case RequestStatus.Success:
+
+				var content = CDSGetEndpointResponse.Content;
+
+				var baseUri = content.metadataUrl;
+
+				var relativeUri = CDSConfiguration.CDSRelativeUriNodes.Value;
+
+				var method = HttpMethod.Get;
+
+				var request = new CDSListNodesRequestParameters ();
+				request.filters = filtersIn;
+				request.limit = limitIn;
+
+				var appId = CDSAuthentication.AppId;
+
+				var message = BuildRequest (baseUri, relativeUri, method, request, appId, null, null);
+
+				ServiceMetric.SetMetricName(message, ServiceCallName.ListNodes);
+
+				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
+
+				return await PerformListOperation (httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, shortCircuit );
+
+			default:
+
+				return new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+
+			}
+
+		}
+
+		public async Task<CDSResponse<CDSListPropertiesResponse>> ListProperties (string id, string owner, CancellationToken? cancellationTokenNullable)
+		{
+
+			Require.IsNotNull (id, () => id);
+			Require.IsNotNull (owner, () => owner);
+
+			var CDSGetEndpointResponse = await EndpointResponse();
+
+			switch (CDSGetEndpointResponse.Status)
+			{
+			case RequestStatus.Success:
+
+				var content = CDSGetEndpointResponse.Content;
+
+				var baseUri = content.metadataUrl;
+
+				// Replacements run in order, so an id that itself contains "{owner}" would also be
+				// replaced by owner.
+				var relativeUriString = "nodes/{id}/properties/{owner}".Replace ("{id}", id);
+				relativeUriString = relativeUriString.Replace("{owner}", owner);
+
+				var relativeUri = new Uri(relativeUriString, UriKind.Relative);
+
+				var method = HttpMethod.Get;
+
+				var request = new CDSListPropertiesRequestParameters();
+
+				var appId = CDSAuthentication.AppId;
+
+				var message = BuildRequest(baseUri, relativeUri, method, request, appId, null, null);
+
+				ServiceMetric.SetMetricName(message, ServiceCallName.ListProperties);
+
+				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
+
+				return await PerformStandardOperation<CDSListPropertiesResponse>(httpClient, message, _cancellationTokenGlobal, cancellationTokenNullable);
+
+			default:
+
+				return new CDSResponse<CDSListPropertiesResponse> (CDSGetEndpointResponse.Status);
+
+			}
+
+		}
+
+		/// <summary>
+		/// Lists the trash through the shared list path, without short-circuiting.
+		/// </summary>
+		public async Task<CDSResponse<CDSStandardListResponse>> ListTrash (CancellationToken? cancellationTokenNullable)
+		{
+
+			var CDSGetEndpointResponse = await EndpointResponse ();
+
+			switch (CDSGetEndpointResponse.Status)
+			{
+			case RequestStatus.Success:
+
+				var content = CDSGetEndpointResponse.Content;
+
+				var baseUri = content.metadataUrl;
+
+				var relativeUri = CDSConfiguration.CDSRelativeUriTrash.Value;
+
+				var method = HttpMethod.Get;
+
+				var request = new CDSListTrashRequestParameters ();
+
+				var appId = CDSAuthentication.AppId;
+
+				var message = BuildRequest (baseUri, relativeUri, method, request, appId, null, null);
+
+				ServiceMetric.SetMetricName(message, ServiceCallName.ListTrash);
+
+				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
+
+				return await PerformListOperation (httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, false);
+
+			default:
+
+				return new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+
+			}
+
+		}
+
+		#endregion
+
+	}
+
+}

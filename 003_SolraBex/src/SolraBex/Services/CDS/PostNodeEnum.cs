@@ -1,0 +1,9 @@
+namespace SolraBex.Services.CDS
+{
+    public enum PostNodeEnum
+    {
+        None,
+        deduplication,
+        process
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolraBex.Services
+{
+    public enum HttpClientHealthMetrics
+    {
+        Retries
+    }
+}

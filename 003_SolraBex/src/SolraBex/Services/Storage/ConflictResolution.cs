@@ -1,0 +1,9 @@
+namespace SolraBex.Services.Storage
+{
+    public enum ConflictResolution
+    {
+        None,
+        Rename,
+        Overwrite
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolraBex.UXModels.Transfer
+{
+    public enum UploadRetriesHealthMetric
+    {
+        Retried,
+        MaxRetriesExceeded
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolraBex.UXModels.Transfer
+{
+    public enum UploadType
+    {
+        None,
+        Directory,
+        File
+    }
+}

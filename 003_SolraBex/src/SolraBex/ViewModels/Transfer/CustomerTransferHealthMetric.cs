@@ -1,0 +1,12 @@
+namespace SolraBex.ViewModels.Transfer
+{
+    public enum CustomerTransferHealthMetric
+    {
+        None,
+        Success,
+        Canceled,
+        FailedForCorrectableReason,
+        FailedForUncorrectableReason,
+        FailedForUnknownReason
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolraBex.ViewModels.Transfer
+{
+    /// <summary>
+    /// Has a single member, Frozen.
+    /// </summary>
+    public enum FrozenProgressCounters
+    {
+        Frozen
+    }
+}

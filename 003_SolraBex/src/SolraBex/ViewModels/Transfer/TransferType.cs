@@ -1,0 +1,9 @@
+namespace SolraBex.ViewModels.Transfer
+{
+    public enum TransferType
+    {
+        None,
+        Uploading,
+        Downloading
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolraBex.ViewModels.Transfer
+{
+    public enum UploadQueueHealthMetric
+    {
+        Paused,
+        Resumed
+    }
+}
