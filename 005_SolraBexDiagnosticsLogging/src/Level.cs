@@ -23,6 +23,26 @@ namespace SolraBex.Diagnostics.Logging
         /// <summary>
         /// Error indicates that a exceptional situation has occurred and a C# exception should be associated with the circumstance.
         /// </summary>
-        Error = 3
+        Error = 3,
+
+        /// <summary>
+        /// Trace is used for the finest grained output, such as single requests
+        /// </summary>
+        Trace = 4,
+
+        /// <summary>
+        /// Verbose is used for detailed output that is more than general information
+        /// </summary>
+        Verbose = 5,
+
+        /// <summary>
+        /// Fatal indicates an error after which the application cannot go on
+        /// </summary>
+        Fatal = 6,
+
+        /// <summary>
+        /// HealthMetric is used for events that report the health of the service
+        /// </summary>
+        HealthMetric = 7
     }
 }

@@ -55,4 +55,11 @@ namespace SolraBex.Diagnostics.Logging.Metrics
             _converters = new JsonConverter[]{new StringEnumConverter() };
         }
     }
+
+    /// <summary>
+    /// Marks every business metric, whatever its key type, so a log stream can be filtered on it.
+    /// </summary>
+    public interface BusinessMetric
+    {
+    }
 }

@@ -79,4 +79,11 @@ namespace SolraBex.Diagnostics.Logging.Metrics
             return builder.ToString();
         }
     }
+
+    /// <summary>
+    /// Marks every health metric, whatever its key type, so a log stream can be filtered on it.
+    /// </summary>
+    public interface HealthMetric
+    {
+    }
 }
