@@ -1,0 +1,9 @@
+// Stand-in for Cocoa/CoreGraphics: a color value.
+namespace MonoMac.CoreGraphics
+{
+    public class CGColor
+    {
+        public CGColor(float red, float green, float blue, float alpha) { Components = new[] { red, green, blue, alpha }; }
+        public float[] Components { get; private set; }
+    }
+}

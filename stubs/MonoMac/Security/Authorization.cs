@@ -1,0 +1,41 @@
+// Stand-in for Cocoa's Security framework (authorization): a privileged tool runs as the current user.
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+
+namespace MonoMac.Security
+{
+    [Flags]
+    public enum AuthorizationFlags { Defaults = 0 }
+
+    public class Authorization : IDisposable
+    {
+        // errAuthorizationToolExecuteFailure: the tool could not be started.
+        const int ToolExecuteFailure = -60031;
+
+        public static Authorization Create(AuthorizationFlags flags) => new Authorization();
+
+        /// <summary>
+        /// Runs the tool with the arguments as given, waits for it and returns its exit status.
+        /// </summary>
+        public int ExecuteWithPrivileges(string pathToTool, AuthorizationFlags flags, string[] args)
+        {
+            var start = new ProcessStartInfo(pathToTool) { UseShellExecute = false };
+            foreach (var arg in args) start.ArgumentList.Add(arg);
+            try
+            {
+                using (var process = Process.Start(start))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            }
+            catch (Win32Exception)
+            {
+                return ToolExecuteFailure;
+            }
+        }
+
+        public void Dispose() { }
+    }
+}
