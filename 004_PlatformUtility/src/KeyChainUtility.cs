@@ -3,7 +3,7 @@ using System.IO;
 using MonoMac.Foundation;
 using MonoMac.Security;
 using Platform.Diagnostics;
-using Environment = Platform.Utility.Environment;
+using Environment = Platform.Environment;
 
 namespace Platform.Utility
 {
@@ -11,7 +11,7 @@ namespace Platform.Utility
     {
         /// This memeber exists to allow us to adapt to the situation in which the refresh token
         /// KeyChain value becomes un-readable from the KeyChain.
-        public static string RefreshTokenFilePath = Path.Combine(Environment.AppDataDirectory, "keychainName.txt");
+        public static string RefreshTokenFilePath = Path.Combine(Environment.AppDataPath, "keychainName.txt");
         public static string RefreshTokenKeyPreferred = "com.amazon.account.refreshtoken";
         private static string _refreshTokenKey;
 

@@ -359,6 +359,7 @@ namespace MonoMac.AppKit
         public NSTextViewChangeTextRange ShouldChangeTextInRange { get; set; }
         public NSLayoutManager LayoutManager => _layoutManager ?? (_layoutManager = new NSLayoutManager(_storage));
         public NSTextContainer TextContainer => _textContainer ?? (_textContainer = new NSTextContainer());
+        public SizeF TextContainerInset { get; set; }
 
         // Typed-in text: only into an editable view, and only when the change is allowed.
         public void InsertText(NSObject insertString)

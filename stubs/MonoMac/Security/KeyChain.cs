@@ -61,15 +61,6 @@ namespace MonoMac.Security
             ValueData = item.Value == null ? null : NSData.FromArray(item.Value)
         };
 
-        static void CopyAttributes(SecRecord from, Item to)
-        {
-            to.Label = from.Label ?? to.Label;
-            to.Account = from.Account ?? to.Account;
-            to.Service = from.Service ?? to.Service;
-            to.Comment = from.Comment ?? to.Comment;
-            if (from.ValueData != null) to.Value = from.ValueData.ToArray();
-        }
-
         /// <summary>
         /// A generic password is one per account and service: a second one is DuplicateItem.
         /// </summary>
@@ -79,9 +70,11 @@ namespace MonoMac.Security
             {
                 var items = Load();
                 if (items.Any(i => i.Kind == record.Kind && i.Account == record.Account && i.Service == record.Service)) return SecStatusCode.DuplicateItem;
-                var item = new Item { Kind = record.Kind };
-                CopyAttributes(record, item);
-                items.Add(item);
+                items.Add(new Item
+                {
+                    Kind = record.Kind, Label = record.Label, Account = record.Account, Service = record.Service, Comment = record.Comment,
+                    Value = record.ValueData == null ? null : record.ValueData.ToArray()
+                });
                 Save(items);
                 return SecStatusCode.Success;
             }
@@ -94,28 +87,6 @@ namespace MonoMac.Security
                 var item = Load().FirstOrDefault(i => Matches(i, query));
                 result = item == null ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
                 return item == null ? null : ToRecord(item);
-            }
-        }
-
-        public static NSData QueryAsData(SecRecord query, out SecStatusCode result)
-        {
-            var record = QueryAsRecord(query, out result);
-            return record == null ? null : record.ValueData;
-        }
-
-        /// <summary>
-        /// Sets the attributes (and value) that the second record has on every item the query matches.
-        /// </summary>
-        public static SecStatusCode Update(SecRecord query, SecRecord attributesToUpdate)
-        {
-            lock (Gate)
-            {
-                var items = Load();
-                var matched = items.Where(i => Matches(i, query)).ToList();
-                if (matched.Count == 0) return SecStatusCode.ItemNotFound;
-                matched.ForEach(i => CopyAttributes(attributesToUpdate, i));
-                Save(items);
-                return SecStatusCode.Success;
             }
         }
 

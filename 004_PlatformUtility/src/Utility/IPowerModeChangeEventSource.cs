@@ -1,0 +1,10 @@
+using System;
+
+namespace Platform.Utility
+{
+    public interface IPowerModeChangeEventSource
+    {
+        event EventHandler Suspending;
+        event EventHandler Resuming;
+    }
+}
