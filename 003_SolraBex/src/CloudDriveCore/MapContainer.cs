@@ -8,6 +8,11 @@ using Amazon.Auth.Map.Mac;
 using Amazon.Auth.Map.Services;
 using Amazon.Auth.Map.Services.Panda;
 
+using SolraBex.Services;
+using SolraBex.Services.Authentication;
+using SolraBex.Services.Authentication.Panda;
+using SolraBex.Services.Backoff;
+
 namespace CloudDriveCore {
 	/// <summary>
 	/// Process-wide holder of the sign-in container and one lifetime scope opened at construction.
@@ -72,9 +77,13 @@ namespace CloudDriveCore {
 			builder.RegisterType<Amazon.Auth.Map.Environment>().As<IEnvironment>().SingleInstance();
 			builder.RegisterType<FraudMetadata>().As<IFraudMetadata>().SingleInstance();
 			builder.RegisterType<NetworkDetector>().As<INetworkDetector>().SingleInstance();
-			builder.RegisterType<AuthService>().As<IAuthService>().SingleInstance();
+			// The project's own sign-in session stands for the library's, so the login window, the
+			// CDS requests and the website cookies share one session.
+			builder.RegisterType<PandaAuthenticationService>().As<IAuthService>().As<AuthenticationService>().SingleInstance();
 
-			builder.RegisterType<PandaService>().As<IPandaService>().SingleInstance();
+			builder.RegisterType<HttpPandaService>().As<IPandaService>().As<PandaService>().SingleInstance();
+			builder.RegisterType<HttpClientProvider>().As<ClientProvider>().SingleInstance();
+			builder.RegisterType<PandaRetryHandler>().As<RetryHandler>().SingleInstance();
 
 			builder.RegisterType<CustomLocalization>().As<ILocalization>().SingleInstance();
 			// Registered after DomainProvider, so this one wins when a single IDomainProvider is
@@ -83,7 +92,7 @@ namespace CloudDriveCore {
 			builder.RegisterType<KeychainTokenProvider>().As<ITokenProvider>().SingleInstance();
 			builder.RegisterType<NetworkChangeEventSource>().As<INetworkChangeEventSource>().SingleInstance();
 			builder.RegisterType<AccessTokenRefresher>().As<IAccessTokenRefresher>().SingleInstance();
-			builder.RegisterType<AmazonAuthLogger>().As<ILogger>().SingleInstance();
+			builder.RegisterType<RalneNorLogger>().As<ILogger>().SingleInstance();
 
 			// One shared HttpClient, so every request passes through the logging handler.
 			builder.Register(GetHttpClient).SingleInstance();

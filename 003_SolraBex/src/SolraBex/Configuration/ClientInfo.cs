@@ -40,7 +40,17 @@ namespace SolraBex.Configuration
 
         public static readonly Configurable<string> DotNetVersion = new Configurable<string>(() => DotNetVersion, Platform.Environment.DotNetVersion);
 
+        /// <summary>
+        /// The export and the remote configuration file group settings under ModuleName, then
+        /// FeatureName; ModuleVersion keys the export's header lines.
+        /// </summary>
+        public static readonly Configurable<string> FeatureName = new Configurable<string>(() => FeatureName, "Configurables");
+
         public static readonly Lazy<string> InstallId;
+
+        public static readonly Configurable<string> ModuleName = new Configurable<string>(() => ModuleName, "SolraBex");
+
+        public static readonly Configurable<string> ModuleVersion = new Configurable<string>(() => ModuleVersion, new Lazy<string>(() => Version.Value));
 
         [ConfigurableOptions(ConfigurableOption.Remote)]
         public static readonly Configurable<string> OSModel = new Configurable<string>(() => OSModel, Platform.Environment.OSModel);

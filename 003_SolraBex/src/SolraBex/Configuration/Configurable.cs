@@ -36,7 +36,9 @@ namespace SolraBex.Configuration
 
             _dataStoreKey = new Lazy<string>(() => $"{ValueNameSpace.Name}{Platform.Environment.DataStoreKeySeparator}{ValueName}",
                                              LazyThreadSafetyMode.PublicationOnly);
-            Key           = _member.ToString();
+            // The namespace keeps apart settings of classes that share a name, such as the two
+            // NetworkDetectors.
+            Key           = _member.Member.DeclaringType.FullName + "." + _member.Member.Name;
             Usage         = usage;
 
             var attribs = _member.Member.GetCustomAttributes(typeof(ConfigurableOptionsAttribute), false).ToArray();
@@ -76,6 +78,8 @@ namespace SolraBex.Configuration
         }
 
         public string Key { get; private set; }
+
+        public object ObjectValue { get { return Value; } }
 
         public Lazy<T> LazyValue { get; private set; }
 

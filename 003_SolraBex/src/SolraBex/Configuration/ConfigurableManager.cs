@@ -46,7 +46,8 @@ namespace SolraBex.Configuration
 
             // The callback captures the scope as it is now, so a source left behind after that
             // scope is disposed fails the IsUpdateAllowed check.
-            source.UpdateConfiguration = () => UpdateConfigurables(_scope);
+            var scope = _scope;
+            source.UpdateConfiguration = () => UpdateConfigurables(scope);
             // Blocks until the source has finished loading, so the version bump below reflects its
             // values.
             source.InitTask.Wait();

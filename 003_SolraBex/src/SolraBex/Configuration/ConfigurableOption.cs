@@ -18,6 +18,7 @@ namespace SolraBex.Configuration
 		RemoteOnly		= 0x02, // only configurable from remote config file 
 		UserOnly		= 0x04, // only configurable from user preferences
 		ProtectedOnly	= 0x08, // store to a secured/local setting on user computer
+		Use64BitHttpHandler	= 0x10, // the app's HTTP connections use the 64-bit handler
 
 		/// <summary>
 		/// Every composite includes TestOnly, so the test harness can write any of these items.

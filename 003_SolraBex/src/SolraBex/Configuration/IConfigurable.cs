@@ -42,5 +42,10 @@ namespace SolraBex.Configuration
 		/// Gets the value as a JSON object
 		/// </summary>
 		JToken JsonValue { get; }
+
+		/// <summary>
+		/// Gets the value as an object
+		/// </summary>
+		object ObjectValue { get; }
     }
 }

@@ -68,9 +68,10 @@ namespace SolraBex.Configuration
                                                              { Utility.UserLink.LearnMoreiPhoto.ToString(), DesktopUrlFormat + "iphoto" },
 
                                                          },
+                                                         new[] {
                                                          "LinkFormats is the domain independent short Uris to CloudDrive.",
                                                          "{0} indicates where the user's domain will be inserted.",
                                                          "Generally this is updated as the app is updated."
-                                                         );
+                                                         });
     }
 }

@@ -49,17 +49,17 @@ namespace SolraBex.Models
 
 		public LoginModel(Builder builder)
 		{
-			_loginService = Require.IsNotNull(builder, () => builder.LoginService);
-            _accountService = Require.IsNotNull(builder, () => builder.AccountService);
+			_loginService = Require.IsNotNull(builder.LoginService, () => builder.LoginService);
+            _accountService = Require.IsNotNull(builder.AccountService, () => builder.AccountService);
 
 			_networkTokenSource = new CancellationTokenSource();
-            var appTokenSource = Require.IsNotNull(builder, () => builder.TokenSource);
+            var appTokenSource = Require.IsNotNull(builder.TokenSource, () => builder.TokenSource);
             // Requests use the combined token, so either app shutdown or a network drop cancels
             // them; only the network half is replaced when the network comes back.
             _combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(appTokenSource.Token, _networkTokenSource.Token);
 			_token = _combinedTokenSource.Token;
 
-			var detector = Require.IsNotNull(builder, () => builder.Detector);
+			var detector = Require.IsNotNull(builder.Detector, () => builder.Detector);
             _detector = detector;
 
             // When the network is down at start, the model waits 3000 ms before cancelling, so a
@@ -121,7 +121,10 @@ namespace SolraBex.Models
                     if (tokens.Length > 1)
                     {
                         UserInfo.Domain = tokens[0];
-                        ClientInfo.SerialNumber = new Configurable<string>(() => ClientInfo.SerialNumber, tokens[1]);
+                        // A second Configurable under the same key is refused while keys are
+                        // verified, so one is made only for a serial number that differs.
+                        if (ClientInfo.SerialNumber.Value != tokens[1])
+                            ClientInfo.SerialNumber = new Configurable<string>(() => ClientInfo.SerialNumber, tokens[1]);
                     }
                     else
                     {
@@ -259,6 +262,19 @@ namespace SolraBex.Models
 
         #endregion
 
+        #region LogoutAsync API
+
+        public async Task LogoutAsync()
+        {
+            // The device is deregistered while the access token is still held; the saved session
+            // is removed whatever the service answers.
+            await _loginService.LogoutAsync(_token);
+            BusinessMetrics.Fire(BusinessMetricEventName.Logout, string.Empty);
+            ForcedSignOut();
+        }
+
+        #endregion
+
         #region Dispose API
 
         protected bool Disposed { get; private set; }
@@ -358,7 +374,7 @@ namespace SolraBex.Models
 
                 ObjectDisposedException = new LogEventTemplate.Builder
                 {
-                    Level = Level.Warning,
+                    Level = Level.Warn,
                     Name = "ObjectDisposedException"
                 }.Build();
             }

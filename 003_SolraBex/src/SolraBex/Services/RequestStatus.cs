@@ -14,6 +14,7 @@ namespace SolraBex.Services
         ObjectConflict,
         Throttle,
         Unauthorized,
-        Unknown
+        Unknown,
+        RateLimited
     }
 }

@@ -36,9 +36,11 @@ namespace SolraBex.Utility
                 {"pt-BR", "store-br.example"},
                 {"zh-CN", "store-cn.example"}
             },
+            new[] {
             "LanguageToDomainMap is used with links before the user has logged in.",
             "After login, UserInfo.Domain is used based on server response.",
             "Generally this is updated as the app is updated for international expansion."
+            }
         );
 
         /// <summary>
@@ -63,9 +65,11 @@ namespace SolraBex.Utility
                 {"PT", "store-br.example"}, // For now at least, we view PT (Portugal) as BR.
                 {"US", "store-us.example"}
             },
+            new[] {
             "LocationToDomainMap is used with links before the user has logged in.",
             "After login, UserInfo.Domain is used based on server response.",
             "Generally this is updated as the app is updated for international expansion."
+            }
         );
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace SolraBex.Utility
 {
     public static class StreamExtensions
     {
-        private static readonly NetworkChangeEventSource NetworkChanges = new NetworkChangeEventSource();
+        private static readonly Platform.Utility.NetworkChangeEventListener NetworkChanges = new Platform.Utility.NetworkChangeEventListener();
 
         public static Stream NetworkCancellableStream(this Stream src)
         {
@@ -21,8 +21,8 @@ namespace SolraBex.Utility
             return Observable.Create<long>(async (obs, ct) =>
             {
                 // The stream starts reporting from src.Position, so progress for a resumed copy
-                // counts bytes already read.
-                using (var wrs = new WriteReportingStream(dest.NetworkCancellableStream(), obs, src.Position))
+                // counts bytes already read; a network stream has no position and starts at 0.
+                using (var wrs = new WriteReportingStream(dest.NetworkCancellableStream(), obs, src.CanSeek ? src.Position : 0))
                 {
                     try
                     {

@@ -9,6 +9,7 @@ using SolraBex.Utility;
 using Platform.Diagnostics;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 
 namespace SolraBex.ViewModels
 {
@@ -61,7 +62,7 @@ namespace SolraBex.ViewModels
 					// Stop is reached only when LoginAsync returns, so a thrown exception leaves
 					// the Login metric unstopped.
 					BusinessMetrics.Stop(BusinessMetricEventName.Login, metricId,
-						result == LoginResult.Success ? BusinessMetricStatus.Success : BusinessMetricStatus.Failure, result.ToString());
+						result == LoginResult.Success ? BusinessMetricStatus.Complete : BusinessMetricStatus.Error, result.ToString());
 					return result;
 				}),
 				SignInCommand.ThrownExceptions.Select(_ => LoginResult.NetworkFailure));

@@ -12,7 +12,7 @@ namespace SolraBex.Configuration.Items
         {
             public static readonly LogEventTemplate HeadRequestException = new LogEventTemplate.Builder()
                                                                                {
-                                                                                   Level = Level.Warning,
+                                                                                   Level = Level.Warn,
                                                                                    Name = "HeadRequestException",
                                                                                    Message = "Relative Uri = {0}"
                                                                                }.Build();
@@ -46,7 +46,7 @@ namespace SolraBex.Configuration.Items
                 logArgs = new string[] {KillSwitchRelativeUri.Value};
                using (var request = new HttpRequestMessage(HttpMethod.Head, KillSwitchRelativeUri.Value))
                {
-                   using (var response = await transport.RequestAsync(KillSwitchBaseUri.Value, request))
+                   using (var response = await transport.GetHttpClient(KillSwitchBaseUri).SendAsync(request))
                    {
                        return response.StatusCode == System.Net.HttpStatusCode.OK;
                    }
@@ -54,7 +54,7 @@ namespace SolraBex.Configuration.Items
             }
             catch (Exception ex)
             {
-                _log.LogException(LogEvents.HeadRequestException.Build(logArgs), ex);
+                _log.Event(LogEvents.HeadRequestException, ex, logArgs);
             }
             return false;
         }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.IO;
 using SolraBex.Configuration;
+using Items = SolraBex.Configuration.Items;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Logging.Backends;
 using SolraBex.Services;
@@ -71,13 +72,12 @@ namespace SolraBex.Diagnostics.Metrics
         }
 
         /// <summary>
-        /// The empty key here is replaced by UploadRequestMessage, which resets RequestUri from the
-        /// name before sending.
+        /// The log file's name goes in the key, as UploadRequestMessage does for its name.
         /// </summary>
         protected async override Task<HttpRequestMessage> CreateRequestAsync(IFile logFile)
         {
             //Build the http request
-            var request = new HttpRequestMessage(HttpMethod.Post, GetUri(""));
+            var request = new HttpRequestMessage(HttpMethod.Post, GetUri(logFile.Name));
 
             // The opened stream is handed to StreamContent, so it stays open until the content is
             // disposed.

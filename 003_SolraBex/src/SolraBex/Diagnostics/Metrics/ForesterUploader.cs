@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.IO;
 using SolraBex.Configuration;
+using Items = SolraBex.Configuration.Items;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Logging.Backends;
 using SolraBex.Services;
@@ -29,7 +30,7 @@ namespace SolraBex.Diagnostics.Metrics
             // fix up metric files that were generated with a bad customerId.
             public static LogEventTemplate RewriteFailed = new LogEventTemplate.Builder()
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = "RewriteFailed",
             }.Build();
         }

@@ -188,7 +188,7 @@ namespace SolraBex.Diagnostics.Metrics
 
             public static LogEventTemplate RequestCreationFailed = new LogEventTemplate.Builder
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name  = @"RequestCreationFailed"
             }.Build();
 
@@ -212,7 +212,7 @@ namespace SolraBex.Diagnostics.Metrics
 
             public static LogEventTemplate UploadFailed = new LogEventTemplate.Builder
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name  = @"UploadFailed",
                 Message = "StatusCode={0}"
             }.Build();

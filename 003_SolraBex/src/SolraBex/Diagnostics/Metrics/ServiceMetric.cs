@@ -30,7 +30,7 @@ namespace SolraBex.Diagnostics.Metrics
                 var metric =
                     new MetricTemplate.Builder
                         {
-                            Level = Level.Warning,
+                            Level = Level.Warn,
                             Name = metricName.ToString()
                         }.Build();
 
@@ -43,7 +43,7 @@ namespace SolraBex.Diagnostics.Metrics
             var evt =
                 new LogEventTemplate.Builder
                     {
-                        Level = Level.Warning,
+                        Level = Level.Warn,
                         Name = @"NetworkFailure",
                         Message = "RequestUri={0}, MetricName={1}"
                     }.Build();
@@ -64,7 +64,7 @@ namespace SolraBex.Diagnostics.Metrics
 
             if (!response.IsSuccessStatusCode)
             {
-                level = Level.Warning;
+                level = Level.Warn;
 
                 switch (statusCode)
                 {

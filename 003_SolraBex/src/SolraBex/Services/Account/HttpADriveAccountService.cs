@@ -8,7 +8,6 @@ using System.Net.Http;
 
 using Platform.Diagnostics;
 
-using SolraBex.Interface.Services.Account;
 using SolraBex.Services.ErrorHandling;
 using SolraBex.Services.Authentication;
 using SolraBex.Services.Backoff;

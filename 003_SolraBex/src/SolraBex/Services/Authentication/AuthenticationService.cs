@@ -7,8 +7,6 @@ using SolraBex.Diagnostics.Logging;
 using SolraBex.Services.Authentication.Panda;
 using SolraBex.Services.Authentication.Panda.Types;
 using SolraBex.Services.Authentication.Responses;
-using Common.Types;
-using Platform.Types;
 using SolraBex.Configuration;
 
 namespace SolraBex.Services.Authentication

@@ -7,13 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Services.Authentication;
-using SolraBex.Services.Retry;
-using SolraBex.Threading;
 using SolraBex.Utility;
 using Platform;
 using Platform.Diagnostics;
-using Platform.Threading;
-using Common.MimeType;
 
 namespace SolraBex.Services.CDS
 {
@@ -99,8 +95,8 @@ namespace SolraBex.Services.CDS
                 {
                     value = valueIn
                 };
-                string jsonBody = JsonUtility.GetJsonString(bodyOut);
-                byte[] jsonBodyContent = JsonUtility.GetJsonData(jsonBody);
+                string jsonBody = JsonUtil.GetJsonString(bodyOut);
+                byte[] jsonBodyContent = JsonUtil.GetJsonData(jsonBody);
 
                 HttpRequestMessage requestMessage = BuildRequest(baseMetadataUri, relativeMetadataUri, httpMethod, request, appId, jsonBodyContent);
                 ServiceMetric.SetMetricName(requestMessage, ServiceCallName.AddProperty);
@@ -140,8 +136,8 @@ namespace SolraBex.Services.CDS
                 {
                     nodeIds = nodeIdsIn
                 };
-                string jsonBody = JsonUtility.GetJsonString(bodyOut);
-                byte[] jsonBodyContent = JsonUtility.GetJsonData(jsonBody);
+                string jsonBody = JsonUtil.GetJsonString(bodyOut);
+                byte[] jsonBodyContent = JsonUtil.GetJsonData(jsonBody);
 
                 HttpRequestMessage requestMessage = BuildRequest(baseMetadataUri, relativeMetadataUri, httpMethod, request, appId, jsonBodyContent);
                 ServiceMetric.SetMetricName(requestMessage, ServiceCallName.BulkPurge);
@@ -193,8 +189,9 @@ namespace SolraBex.Services.CDS
 
                     HttpClient client =
                         _httpClientProvider.GetAuthenticatedHttpClient(baseMetadataUri);
-                    return await ExecuteRequest(client, requestMessage, HttpCompletionOption.ResponseContentRead,
-                        CancellationToken.None);
+                    returnValue = await PerformStandardOperation<CDSGetAccountInfoResponse>(client, requestMessage,
+                        _cancellationTokenGlobal, cancellationTokenNullable);
+                    return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
                 };
 
                 await _retryHandler.SendWithRetryAsync(buildAndSendRequest, CancellationToken.None);

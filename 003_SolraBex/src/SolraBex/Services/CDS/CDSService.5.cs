@@ -7,10 +7,8 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 
-using SolraBex.Models.CDS;
 using SolraBex.Services;
 using SolraBex.Services.Authentication;
-using SolraBex.Services.Cache;
 using SolraBex.Utility;
 using SolraBex.UXModels.Transfer;
 using PCLStorage;

@@ -5,13 +5,9 @@ using System.Threading.Tasks;
 using SolraBex.Services.Authentication;
 using SolraBex.UXModels.Transfer;
 using Newtonsoft.Json;
-using Logging;
-using Common;
 using PCLStorage;
 using System.Threading;
-using SolraBex.Helpers;
 using Platform.Diagnostics;
-using Platform.ReactiveExtensions.Extensions;
 using SolraBex.Diagnostics.Metrics;
 
 namespace SolraBex.Services.CDS
@@ -21,59 +17,6 @@ namespace SolraBex.Services.CDS
 
 		#region CDS Service Implementations
 
-
-		/// <summary>
-		/// Fetches the signed-in account's usage from the metadata endpoint. If endpoint discovery
-		/// fails, its status is passed back and no request is made.
-		/// </summary>
-		public async Task<CDSResponse<CDSGetUsageResponse>> GetUsage (CancellationToken? cancellationTokenNullable)
-		{
-
-			var CDSGetEndpointResponse = await EndpointResponse();
-
-			switch (CDSGetEndpointResponse.Status)
-			{
-			case RequestStatus.Success:
-
-				var content = CDSGetEndpointResponse.Content;
-
-				var baseUri = content.metadataUrl;
-
-				var relativeUri = CDSConfiguration.CDSRelativeUriUsage.Value;
-
-				var method = HttpMethod.Get;
-
-				var request = new CDSGetUsageRequestParameters ();
-
-				var appId = CDSAuthentication.AppId;
-
-				var message = BuildRequest (baseUri, relativeUri, method, request, appId, null, null);
-
-				ServiceMetric.SetMetricName(message, ServiceCallName.GetUsage);
-
-				// The client is chosen by the discovered base URI, so requests go to whatever host
-				// the endpoint lookup returned.
-				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
-
-				return await PerformStandardOperation<CDSGetUsageResponse> (httpClient, message, _cancellationTokenGlobal, cancellationTokenNullable);
-
-			default:
-
-				return new CDSResponse<CDSGetUsageResponse> (CDSGetEndpointResponse.Status);
-
-			}
-
-		}
-		
-		
-		public async Task<bool> TestConnection (CancellationToken? cancellationTokenNullable)
-		{
-
-			// Runs the network check on the thread pool. A token that is already cancelled stops
-			// it from starting, but not once it is running.
-			return await Task.Run<bool>(IsNetworkOnlineAsync, cancellationTokenNullable ?? CancellationToken.None);
-
-		}
 
 		/// <summary>
 		/// Lists the direct children of node id. The call goes through the retry handler, so the
@@ -124,7 +67,7 @@ namespace SolraBex.Services.CDS
 
 						var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
-						returnValue = await PerformListOperation(httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, false );
+						returnValue = await PerformListOperation(httpClient, message, request, false, _cancellationTokenGlobal, cancellationTokenNullable);
 						// The retry handler decides whether to try again from the mapped status
 						// code, not from the CDSResponse.
 						return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
@@ -177,7 +120,7 @@ namespace SolraBex.Services.CDS
 
 				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
 
-				return await PerformListOperation (httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, shortCircuit );
+				return await PerformListOperation (httpClient, message, request, shortCircuit, _cancellationTokenGlobal, cancellationTokenNullable);
 
 			default:
 
@@ -262,7 +205,7 @@ namespace SolraBex.Services.CDS
 
 				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient (baseUri);
 
-				return await PerformListOperation (httpClient, message, request, _cancellationTokenGlobal, cancellationTokenNullable, false);
+				return await PerformListOperation (httpClient, message, request, false, _cancellationTokenGlobal, cancellationTokenNullable);
 
 			default:
 

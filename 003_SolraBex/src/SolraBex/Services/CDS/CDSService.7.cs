@@ -6,7 +6,6 @@ using SolraBex.Services.Authentication;
 using Platform.Diagnostics;
 using System.Linq.Expressions; 
 using System.Net.Http;
-using SolraBex.Services.Network;
 using SolraBex.Services.Storage.CDS;
 using SolraBex.Diagnostics;
 using SolraBex.Diagnostics.Metrics;
@@ -118,115 +117,6 @@ namespace SolraBex.Services.CDS
       }
 
       return returnValue;
-    }
-
-    public async Task<CDSResponse<CDSUploadResponse>> Upload(string id, UploadItem uploadItem, CancellationToken? cancellationTokenNullable = null)
-    {
-      // The source comes from the upload item and the optional token, and is disposed only after
-      // the upload has finished, because the whole awaited upload runs inside this using block.
-      using (var cancellationTokenSource = GetCancellationTokenSource<CDSUploadResponse>(uploadItem, cancellationTokenNullable))
-      {
-        var returnValue = new CDSResponse<CDSUploadResponse>();
-        var endpointResponse = await EndpointResponse();
-
-        if (endpointResponse.Status == RequestStatus.Success)
-        {
-          var metadata = endpointResponse.Content;
-          // Uploads go to the content URL, not the metadata URL used by the other calls.
-          var baseUri = metadata.contentUrl;
-          var relativePath = "";
-          // The empty relative path sends the PUT to the content base address itself.
-          var relativeUri = new Uri(relativePath, UriKind.Relative);
-          var httpMethod = HttpMethod.Put;
-          var request = new CDSPutNodeRequestParameters();
-
-          //Build the request that lives inside the multipart form data metadata part
-          request.kind = "FILE";
-          request.name = Path.GetFileName(uploadItem.TargetPath);
-          // The new file is created under the node of its target folder.
-          request.parents.Add(uploadItem.TargetNodeHost.Node.id);
-
-          var appId = CDSAuthentication.AppId;
-          var cancellationToken = cancellationTokenSource.Token;
-
-          // The result is written into returnValue as a side effect. The returned message is
-          // always null, so callers read the outcome from returnValue, not from this task.
-          async Task<HttpResponseMessage> buildRequestFunction()
-          {
-            var message = BuildRequest(baseUri, relativeUri, httpMethod, request, appId, true);
-
-            //Get the filestream
-            var inputStream = new FileStream(
-              path: uploadItem.FullPath,
-              mode: FileMode.Open,
-              access: FileAccess.Read,
-              share: FileShare.None,
-              bufferSize: UploadBufferSize,
-              useAsync: true
-            );
-
-            //Create Http Streamable Content
-            var streamContent = new StreamContent(
-              content: inputStream,
-              bufferSize: UploadBufferSize
-            );
-
-            //Create a Multipart Form Content Part
-            var form = new MultipartFormDataContent {
-              { streamContent, "content", uploadItem.TargetPath }
-            };
-            message.Content = form;
-
-            ServiceMetric.SetMetricName(message, ServiceCallName.UploadFile);
-            ServiceMetric.SetMetricDirection(message, MetricDirection.Upload);
-            ServiceMetric.SetMetricFileName(message, uploadItem.FullPath);
-
-            // The extra flag asks the provider for a client meant for uploads, separate from the
-            // one used for metadata calls.
-            var client = _httpClientProvider.GetAuthenticatedHttpClient(baseUri, true);
-            // Only the upload's own token is passed here. The global token is not passed
-            // separately, so cancellation reaches this call only through the source built above.
-            var response = await PerformStandardOperation<CDSPutNodeResponse>(client, message, null, cancellationToken);
-
-            // The status is set on returnValue only after the request has finished, whether it
-            // succeeded or failed.
-            var requestStatus = default(RequestStatus);
-
-            if (response.Status == RequestStatus.Success)
-            {
-              returnValue.Content = new CDSUploadResponse { Node = new CDSNode(uploadItem.TargetPath, response.Content) };
-              requestStatus = RequestStatus.Success;
-            }
-            else
-            {
-              requestStatus = response.Status;
-            }
-
-            returnValue.Status = requestStatus;
-
-            return null;
-          }
-
-          try
-          {
-            // The running task is stored on the upload item before it is awaited, so it can be
-            // reached while the upload is still in progress.
-            uploadItem.Task = buildRequestFunction();
-            await uploadItem.Task;
-          }
-          catch (Exception exception)
-          {
-            returnValue.Exception = exception;
-            returnValue.Status = RequestStatus.Fail;
-          }
-        }
-        else
-        {
-          returnValue.Status = endpointResponse.Status;
-        }
-
-        return returnValue;
-      }
     }
 
     /// <summary>

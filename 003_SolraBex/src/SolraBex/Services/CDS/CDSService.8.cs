@@ -8,12 +8,7 @@ using System.Web;
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Metrics;
-using SolraBex.Exceptions;
-using SolraBex.Extensions;
-using SolraBex.HttpClient;
 using SolraBex.Services.Authentication;
-using SolraBex.Services.Nodes;
-using SolraBex.Transfer;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
 using SolraBex.Utility;
@@ -22,7 +17,6 @@ using Newtonsoft.Json;
 
 using Platform.Diagnostics;
 using System.Threading.Tasks;
-using SolraBex.Types;
 using System.Threading;
 
 namespace SolraBex.Services.CDS
@@ -55,8 +49,8 @@ namespace SolraBex.Services.CDS
 				var request = new CDSSetupAccountRequestParameters();
 				var appId = CDSAuthentication.AppId;
 				var body = new CDSSetupAccountRequestBody() { termsOfUse = termsOfUseIn };
-				var jsonString = JsonUtility.GetJsonString(body);
-				var jsonData = JsonUtility.GetJsonData(jsonString);
+				var jsonString = JsonUtil.GetJsonString(body);
+				var jsonData = JsonUtil.GetJsonData(jsonString);
 
 				// The request message is rebuilt inside the delegate on each attempt, because an
 				// HttpRequestMessage cannot be sent twice. returnValue keeps the response from the
@@ -139,8 +133,8 @@ namespace SolraBex.Services.CDS
 				var httpMethod = new HttpMethod(PatchOperation);
 				var request = new CDSUpdateNodeParameters();
 				var appId = CDSAuthentication.AppId;
-				var jsonString = JsonUtility.GetJsonString(metadata);
-				var jsonData = JsonUtility.GetJsonData(jsonString);
+				var jsonString = JsonUtil.GetJsonString(metadata);
+				var jsonData = JsonUtil.GetJsonData(jsonString);
 				var httpRequestMessage = BuildRequest<CDSUpdateNodeParameters>(baseUri, relativeUri, httpMethod, request, appId, jsonData);
 
 				// Set the metric name and circumvent Service.Instrumentation
@@ -163,7 +157,7 @@ namespace SolraBex.Services.CDS
 		/// </note>
 		/// </summary>
 		/// <returns></returns>
-		public async Task<string> ValidateCustomerDomain(CancellationToken? cancellationTokenNullable = null)
+		public async Task<string> ValidateAccount(CancellationToken? cancellationTokenNullable = null)
 		{
 			var shouldNotifyAccountValidation = false;
 			string customerDomainString = null;

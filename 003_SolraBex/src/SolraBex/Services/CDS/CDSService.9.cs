@@ -9,15 +9,10 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using SolraBex.Models;
-using SolraBex.Models.OAuth;
-using SolraBex.Models.Retrier;
 using SolraBex.Utility;
-using Logging;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
-using SQLite.Net;
-using Common;
+using SQLite;
 // ReSharper disable CyclomaticComplexity
 // ReSharper disable StyleCop.SA1009
 // ReSharper disable ExcessiveIndentation

@@ -74,6 +74,9 @@ namespace SolraBex.Services.CDS
         public static readonly Configurable<Uri> CDSRelativeUriTrash = new Configurable<Uri>(() => CDSRelativeUriTrash, new Uri("trash", UriKind.Relative));
         [ConfigurableOptions(ConfigurableOption.Remote)]
         public static readonly Configurable<Uri> CDSRelativeUriUsage = new Configurable<Uri>(() => CDSRelativeUriUsage, new Uri("account/usage", UriKind.Relative));
+
+        // A page of changes that takes longer is cancelled
+        public static readonly TimeSpan Timeout = TimeSpan.Parse("0:05:00");
     }
     /// <summary>
     /// generic response wrapper holding status and content
@@ -393,6 +396,52 @@ namespace SolraBex.Services.CDS
         public long bytes { get; set; }
         public long count { get; set; }
     }
+    //Add child request and response (the child node)
+    public class CDSAddChildRequestParameters : CDSStandardRequestParameters
+    {
+    }
+    public class CDSAddChildResponse : CDSDataItem
+    {
+    }
+
+    //Add property request, body and response (the key and value set)
+    public class CDSAddPropertyRequestParameters : CDSStandardRequestParameters
+    {
+    }
+    public class CDSAddPropertyRequestBody
+    {
+        public string value { get; set; }
+    }
+    public class CDSAddPropertyResponse : CDSGetPropertyResponse
+    {
+    }
+
+    //Bulk purge request (recurse travels in the query, the ids in the body) and response
+    public class CDSBulkPurgeRequestParameters : CDSStandardRequestParameters
+    {
+        public bool recurse { get; set; }
+    }
+    public class CDSBulkPurgeRequestBody
+    {
+        public List<string> nodeIds { get; set; }
+    }
+    public class CDSBulkPurgeResponse : CDSStandardResponse
+    {
+    }
+
+    //Campaign (splash) response
+    public class CDSCampaignResponse : CDSStandardResponse
+    {
+        public string url { get; set; }
+    }
+
+    //A benefit held or available, with its end
+    public class CDSBenefitItem
+    {
+        public string benefit { get; set; }
+        public DateTime expiration { get; set; }
+    }
+
     public class CDSVideoItem : CDSStandardImage
     {
         public int audioBitrate { get; set; }

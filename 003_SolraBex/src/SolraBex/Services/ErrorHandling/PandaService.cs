@@ -1,5 +1,4 @@
 using SolraBex.Diagnostics.Logging;
-using SolraBex.Models;
 using SolraBex.Utility;
 using System.Net;
 

@@ -8,10 +8,8 @@ using Amazon.Auth.Map;
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Services.Storage.CDS;
-using SolraBex.Services.Storage.CDS.Node;
 using SolraBex.UXModels.Transfer.Items;
 using SolraBex.Utility;
-using Platform.IO;
 using Platform.Diagnostics;
 
 namespace SolraBex.UXModels.Transfer

@@ -1,6 +1,6 @@
 using SolraBex.ViewModels.Transfer;
 using SolraBex.UXModels.Transfer.Items;
-using SQLite.Net.Attributes;
+using SQLite;
 
 namespace SolraBex.UXModels.Transfer
 {

@@ -19,7 +19,7 @@ namespace SolraBex.UXModels.Transfer
             }
             // NoError is checked after the retryable states, so its order against them does not
             // matter.
-            if (transferErrorState == TransferErrorState.NoError)
+            if (transferErrorState == TransferErrorState.None)
             {
                 return TransferErrorType.NoErrorType;
             }

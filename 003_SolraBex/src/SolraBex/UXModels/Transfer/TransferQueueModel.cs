@@ -68,7 +68,7 @@ namespace SolraBex.UXModels.Transfer
                 TransferQueueModelError = new LogEventTemplate.Builder
                 {
                     Name = "TransferQueueModelError",
-                    Level = Level.Warnings
+                    Level = Level.Warn
                 }.Build();
             }
         }

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using SolraBex.Diagnostics.Logging;
-using SolraBex.Services.Nodes;
 using SolraBex.UXModels.Transfer.Items;
 using SolraBex.Utility;
 using Platform.Diagnostics;
@@ -227,14 +226,14 @@ namespace SolraBex.UXModels.Transfer
             {
                 FileAccessError = new LogEventTemplate.Builder
                 {
-                    Level = Level.Errors,
+                    Level = Level.Error,
                     Name = "FileAccessError",
                     Message = "Method={0}, File='{1}'"
                 }.Build();
 
                 GeneralException = new LogEventTemplate.Builder
                 {
-                    Level = Level.Errors,
+                    Level = Level.Error,
                     Name = "GeneralException",
                     Message = "Method={0}"
                 }.Build();

@@ -8,10 +8,8 @@ using SolraBex.Services.Storage.CDS;
 using SolraBex.UXModels.Transfer;
 using SolraBex.UXModels.Transfer.Items;
 using Platform;
-using Platform.View;
 using Platform.Utility;
 using ReactiveUI;
-using XamMac.IO;
 using System.IO;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Utility;
@@ -53,7 +51,7 @@ namespace SolraBex.ViewModels.Transfer
 			CDSStorageService storageService,
 			IObservable<Unit> halt,
 			INetworkDetector detector,
-			INetworkChangeEventSource networkChangeSource,
+			Amazon.Auth.Map.INetworkChangeEventSource networkChangeSource,
 			IPowerModeChangeEventSource powerModeChangeSource,
 			AccountViewModel acctViewModel,
 			Func<bool> fnLowDiskSpaceContinueAnyway)
@@ -222,7 +220,7 @@ namespace SolraBex.ViewModels.Transfer
 		{
 			get
 			{
-				return BusinessMetricEventName.NetworkDisconnectedDuringDownload;
+				return BusinessMetricEventName.ComputerSuspendingDuringDownload;
 			}
 		}
 
@@ -230,7 +228,7 @@ namespace SolraBex.ViewModels.Transfer
 		{
 			get
 			{
-				return BusinessMetricEventName.ComputerSuspendingDuringDownload;
+				return BusinessMetricEventName.NetworkDisconnectedDuringDownload;
 			}
 		}
 	}

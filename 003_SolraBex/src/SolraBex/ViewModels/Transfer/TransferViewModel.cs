@@ -8,7 +8,6 @@ using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
-using SolraBex.Services.Storage.Apis.Node.FolderCreation;
 using SolraBex.Services.Storage.CDS;
 using SolraBex.UXModels.Transfer;
 using SolraBex.UXModels.Transfer.Items;
@@ -21,13 +20,10 @@ using MonoMac.Foundation;
 using Platform.Diagnostics;
 using Platform.Utility;
 using ReactiveUI;
-using SQLite.Net;
+using SQLite;
 using System.IO;
-using Platform.References;
 using System.Reactive.Threading.Tasks;
-using Platform.Collections;
 using System.Reactive.Concurrency;
-using SolraBex.UserInterface.Components.Utility;
 using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 
 namespace SolraBex.ViewModels.Transfer
@@ -46,7 +42,7 @@ namespace SolraBex.ViewModels.Transfer
                 ReactiveUiThrownException = new LogEventTemplate.Builder
                 {
                     Name = "ReactiveCommandThrownException",
-                    Level = Level.Warning,
+                    Level = Level.Warn,
                     Message = "Element = {0}"
                 }.Build();
 
@@ -78,7 +74,7 @@ namespace SolraBex.ViewModels.Transfer
         /// Static like the error subject. The static OnTransferItemChangedState publishes to it,
         /// and each instance keeps only events whose TransferType matches its own.
         /// </summary>
-        private static Subject<StateChangedInfo> _stateChangeEvents = new Subject<StateChangedInfo>();
+        private static ISubject<StateChangedInfo> _stateChangeEvents = Subject.Synchronize(new Subject<StateChangedInfo>());
 
         private readonly ObservableAsPropertyHelper<long> _progressBytesHelper;
         private readonly ObservableAsPropertyHelper<int> _progressPercentageHelper;
@@ -355,7 +351,7 @@ namespace SolraBex.ViewModels.Transfer
         /// <summary>
         /// Gets a flag that identifies whether the transfer is complete for any reason (cancelled, complete, etc)
         /// </summary>
-        public bool IsInCompletedState => State == TransferState.Uninitialized ||
+        public bool IsInCompletedState => State == TransferState.Idle ||
                                           State == TransferState.Completed ||
                                           State == TransferState.Cancelled ||
                                           State == TransferState.Errored;
@@ -505,7 +501,7 @@ namespace SolraBex.ViewModels.Transfer
 
             // The check uses the item's own ErrorState, not the state argument, so an item that
             // has already returned to NoError is not reported.
-            if (item.ErrorState == TransferErrorState.NoError)
+            if (item.ErrorState == TransferErrorState.None)
             {
                 return;
             }
@@ -710,21 +706,21 @@ namespace SolraBex.ViewModels.Transfer
 
             try
             {
-                // No stored errors means Success. Any unknown or network error makes the run a
-                // Fail. Any other errors make it a PartialSuccess.
+                // No stored errors means Success. Any unknown or network error makes the run
+                // FailedForUnknownReason. Any other errors make it FailedForCorrectableReason.
                 errorStatus = GetErrorCount() == 0
                                     ? CustomerTransferHealthMetric.Success
                                     : GetErrors().Any(x => x.ErrorState == TransferErrorState.UnknownError || x.ErrorState == TransferErrorState.NetworkError)
-                                        ? CustomerTransferHealthMetric.Fail
-                                        : CustomerTransferHealthMetric.PartialSuccess;
+                                        ? CustomerTransferHealthMetric.FailedForUnknownReason
+                                        : CustomerTransferHealthMetric.FailedForCorrectableReason;
             }
             catch
             {
                 // Reached if the error store cannot be read. The count is retried and any errors
-                // are reported as FatalError.
+                // are reported as FailedForUncorrectableReason.
                 errorStatus = GetErrorCount() == 0
                                     ? CustomerTransferHealthMetric.Success
-                                    : CustomerTransferHealthMetric.FatalError;
+                                    : CustomerTransferHealthMetric.FailedForUncorrectableReason;
             }
             
 
@@ -766,7 +762,7 @@ namespace SolraBex.ViewModels.Transfer
             // "FileErrorState" appended. The state is the key and the count is 1.
             var template = new MetricTemplate.Builder
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = errorInfo.Type.GetType().Name + "FileErrorState"
             }.Build();
 
@@ -798,6 +794,21 @@ namespace SolraBex.ViewModels.Transfer
         /// </summary>
         private void OnFrozenProgressTimerTick(object sender, EventArgs e)
         {
+            if (!IsProgressFrozen)
+            {
+                var template = new MetricTemplate.Builder
+                {
+                    Level = Level.Info,
+                    Name = TransferType + "FrozenProgress"
+                }.Build();
+
+                _log.HealthMetric(template
+                    , new Dictionary<FrozenProgressCounters, object>
+                    {
+                        {FrozenProgressCounters.Frozen, 1}
+                    });
+            }
+
             IsProgressFrozen = true;
         }
 
@@ -957,7 +968,7 @@ namespace SolraBex.ViewModels.Transfer
 
                 // The error store is a file named errors.db in the app data folder. The folder is
                 // created first, because opening the connection needs it to exist.
-                _db = new SQLiteConnection(new SQLite.Net.Platform.Generic.SQLitePlatformGeneric(), Path.Combine(Platform.Environment.AppDataPath, "errors.db"), true);
+                _db = new SQLiteConnection(Path.Combine(Platform.Environment.AppDataPath, "errors.db"), true);
                 // A write blocked by another connection waits up to one minute for the lock before
                 // it fails.
                 _db.BusyTimeout = TimeSpan.FromMinutes(1.0);

@@ -32,7 +32,6 @@ namespace SolraBex.ViewModels.Transfer
     using System.Threading;
     using System.Threading.Tasks;
     using CloudDriveCore;
-    using CloudDriveCore.Database;
 
     public partial class UploadViewModel : TransferViewModel
     {
@@ -140,7 +139,7 @@ namespace SolraBex.ViewModels.Transfer
             CDSStorageService storageService,
             IObservable<Unit> halt,
             INetworkDetector detector,
-            INetworkChangeEventSource networkChangeSource,
+            Amazon.Auth.Map.INetworkChangeEventSource networkChangeSource,
             IPowerModeChangeEventSource powerModeChangeSource,
             AccountViewModel acctViewModel)
             : base(uploadQueue, storageService, halt, detector, acctViewModel, networkChangeSource, powerModeChangeSource)
@@ -534,12 +533,12 @@ namespace SolraBex.ViewModels.Transfer
 
         protected override BusinessMetricEventName ComputerSuspendingMetricEvent
         {
-            get { return BusinessMetricEventName.NetworkDisconnectedDuringUpload; }
+            get { return BusinessMetricEventName.ComputerSuspendingDuringUpload; }
         }
 
         protected override BusinessMetricEventName NetworkDisconnectedMetricEvent
         {
-            get { return BusinessMetricEventName.ComputerSuspendingDuringUpload; }
+            get { return BusinessMetricEventName.NetworkDisconnectedDuringUpload; }
         }
 
         private static class LogEvents

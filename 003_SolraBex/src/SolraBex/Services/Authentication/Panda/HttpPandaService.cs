@@ -17,15 +17,20 @@ using SolraBex.Diagnostics.Metrics;
 using SolraBex.Services.Authentication.Panda.Types;
 using SolraBex.Services.Backoff;
 using SolraBex.Services.ErrorHandling;
+using static SolraBex.Services.ErrorHandling.PandaService;
 using SolraBex.Utility;
 
 using Newtonsoft.Json;
+
+using Amazon.Auth.Map;
+using Amazon.Auth.Map.Services;
+using Amazon.Auth.Map.Services.Panda;
 
 using Platform.Diagnostics;
 
 namespace SolraBex.Services.Authentication.Panda
 {
-	public class HttpPandaService : PandaService
+	public class HttpPandaService : PandaService, IPandaService
     {
         private readonly RetryHandler _retryHandler;
         private readonly ClientProvider _transport;
@@ -52,7 +57,7 @@ namespace SolraBex.Services.Authentication.Panda
             // alone.
             if (response.Content != null)
                 content = await response.Content.ReadAsStringAsync();
-            PandaError(_log, RuntimeUtility.MethodName(nameof(DeregisterDeviceAsync)),
+            _log.PandaError(RuntimeUtility.MethodName(nameof(DeregisterDeviceAsync)),
                 response.StatusCode, content);
             return MapStatusCodeToResponse<ServiceResponse>(response.StatusCode);
         }
@@ -101,7 +106,7 @@ namespace SolraBex.Services.Authentication.Panda
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
             }
             // The content is empty unless a successful body was read and could not be parsed.
-            PandaError(_log, RuntimeUtility.MethodName(nameof(GetAccessTokenAsync)), response.StatusCode, content);
+            _log.PandaError(RuntimeUtility.MethodName(nameof(GetAccessTokenAsync)), response.StatusCode, content);
             return MapStatusCodeToResponse<AccessTokenResponse>(response.StatusCode);
         }
 
@@ -124,9 +129,22 @@ namespace SolraBex.Services.Authentication.Panda
                     return cookieResponse.response.success.tokens.website_cookies;
                 }
             }
-            PandaError(_log, RuntimeUtility.MethodName(nameof(GetWebSiteCookiesAsync)), response.StatusCode, content);
+            _log.PandaError(RuntimeUtility.MethodName(nameof(GetWebSiteCookiesAsync)), response.StatusCode, content);
             // Failure is reported as null, not as a result code, so callers must check for null.
             return null;
+        }
+
+        /// <summary>
+        /// The cookies for the signed-in country, in the sign-in library's form; null when the
+        /// service failed.
+        /// </summary>
+        public async Task<WebsiteCookiesResponse> GetWebsiteCookiesAsync(IAccessToken accessToken)
+        {
+            var cookies = await GetWebSiteCookiesAsync(new AccessToken(accessToken.Token, accessToken.Expiration), UserInfo.AuthCountry, CancellationToken.None);
+            if (cookies == null)
+                return null;
+            var tokens = new WebsiteCookiesResponse.TokensContainer {website_cookies = Array.ConvertAll(cookies, c => new Cookie(c.Name, c.Value, c.Path, c.Domain))};
+            return new WebsiteCookiesResponse {response = new WebsiteCookiesResponse.ResponseContainer {success = new WebsiteCookiesResponse.SuccessContainer {tokens = tokens}}};
         }
 
         public async Task<RegisterResponse> RegisterDeviceAsync(LoginCredentials credentials, CancellationToken cancellationToken)
@@ -155,15 +173,15 @@ namespace SolraBex.Services.Authentication.Panda
                             var pandaResponse = JsonUtil.DeserializeObject<PandaRegisterResponse>(content);
                             if (pandaResponse != null)
                             {
-                                // The bearer field is itself a JSON string holding the token and
-                                // its lifetime in seconds, so it is parsed a second time.
-                                var refreshToken =
-                                    JsonUtil.DeserializeObject<RefreshToken>(pandaResponse.response.success.tokens.bearer);
+                                // The bearer field holds both tokens and the access token's
+                                // lifetime in seconds.
+                                var bearer = pandaResponse.response.success.tokens.bearer;
+                                var customerInfo = pandaResponse.response.success.extensions.customer_info;
                                 // The lifetime is turned into an absolute UTC time when the reply
                                 // arrives; for example, 3600 seconds gives now plus one hour.
-                                var expiration = DateTimeOffset.UtcNow.AddSeconds(refreshToken.ExpiresIn);
-                                refreshToken = new RefreshToken(refreshToken.Token, expiration);
-                                return new RegisterResponse(refreshToken, pandaResponse.CountryOfResidence);
+                                var expiration = DateTimeOffset.UtcNow.AddSeconds(bearer.expires_in);
+                                var accessToken = new AccessToken(bearer.access_token, expiration);
+                                return new RegisterResponse(new RefreshToken(bearer.refresh_token), accessToken, customerInfo.name, customerInfo.country_of_residence);
                             }
                         }
                     }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using SolraBex.Configuration.Items;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Logging.Metrics;
-using SolraBex.Exceptions;
 using SolraBex.Services.Authentication.Panda.Types;
 using SolraBex.Services.Authentication.Responses;
 using SolraBex.Utility;
@@ -15,6 +14,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
+using Amazon.Auth.Map;
 using Items = SolraBex.Configuration.Items.PandaConfiguration;
 
 namespace SolraBex.Services.Authentication.Panda
@@ -24,7 +24,7 @@ namespace SolraBex.Services.Authentication.Panda
     /// this class turns each outcome into a log event, a health counter and, on loss of
     /// authorization, the Deauthorized event.
     /// </summary>
-    public class PandaAuthenticationService : AuthenticationService
+    public class PandaAuthenticationService : AuthenticationService, IAuthService
     {
         private static class LogEvents
         {
@@ -56,40 +56,40 @@ namespace SolraBex.Services.Authentication.Panda
 
             public static readonly LogEventTemplate ExceptionDuringUpdateAccessToken = new LogEventTemplate.Builder
             {
-                Level   = Level.Warning,
+                Level   = Level.Warn,
                 Name    = "ExceptionDuringUpdateAccessToken",
             }.Build();
 
             public static readonly LogEventTemplate LoginAsync     = new LogEventTemplate.Builder
             {
-                Level   = Level.Information,
+                Level   = Level.Info,
                 Name    = "LoginAsync",
                 Message = "status={0}"
             }.Build();
 
             public static readonly LogEventTemplate LogoutAsync    = new LogEventTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Name  = "LogoutAsync"
             }.Build();
 
             public static readonly LogEventTemplate SetAccessToken = new LogEventTemplate.Builder
             {
-                Level   = Level.Information,
+                Level   = Level.Info,
                 Name    = "SetAccessToken",
                 Message = "nullToken={0}"
             }.Build();
 
             public static readonly LogEventTemplate TryLoginAsync  = new LogEventTemplate.Builder
             {
-                Level   = Level.Information,
+                Level   = Level.Info,
                 Name    = "TryLoginAsync",
                 Message = "status={0}"
             }.Build();
 
             public static readonly LogEventTemplate UpdateAccessTokenAsync = new LogEventTemplate.Builder
             {
-                Level   = Level.Information,
+                Level   = Level.Info,
                 Name    = "UpdateAccessTokenAsync",
                 Message = "status={0}"
             }.Build();
@@ -108,7 +108,7 @@ namespace SolraBex.Services.Authentication.Panda
                     case PandaHealthMetric.TimeOut:
                         var metricTemplate = new MetricTemplate.Builder
                         {
-                            Level = Level.Warning,
+                            Level = Level.Warn,
                             Name  = "PandaHealth"
                         }.Build();
                         // Each call reports a count of 1 for a single counter, keyed by the metric
@@ -150,6 +150,27 @@ namespace SolraBex.Services.Authentication.Panda
             await _service.DeregisterDeviceAsync( accessToken, cancellationToken );
 
             _log.Event( LogEvents.Deauthorized );
+        }
+
+        /// <summary>
+        /// Waits, as SignRequestAsync does, while no token is held; a caller still waiting when
+        /// the session ends gets null.
+        /// </summary>
+        public async Task<IAccessToken> GetAccessTokenAsync()
+        {
+            var result = await _tokenHandler.GetAccessTokenAsync( CancellationToken.None );
+            return result.Item1;
+        }
+
+        /// <summary>
+        /// Renewal waits for the service, so it runs on the thread pool. A refused renewal raises
+        /// Deauthorized and answers null.
+        /// </summary>
+        public Task<IAccessToken> RenewAccessTokenAsync()
+        {
+            return Task.Run<IAccessToken>( () => _tokenHandler.RenewAccessTokenOrDeauthorizeInternal()
+                                                     ? _tokenHandler.TryGetAccessToken()
+                                                     : null );
         }
 
         public async Task<WebSiteCookieResponse[]> GetWebSiteCookiesAsync( string country,

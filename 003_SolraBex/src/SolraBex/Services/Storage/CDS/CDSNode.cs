@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using SolraBex.Services.CDS;
-using SQLite.Net.Attributes;
+using SQLite;
 using Platform.Diagnostics;
 using System.Threading;
 

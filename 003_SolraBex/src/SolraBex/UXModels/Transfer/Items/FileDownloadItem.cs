@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Environment = Platform.Environment;
+using Platform.Diagnostics;
 using Platform.Utility.Streams;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Services;
@@ -22,6 +23,22 @@ namespace SolraBex.UXModels.Transfer.Items
 {
     public class FileDownloadItem : TransferItem
     {
+        #region Constructors
+
+        /// <summary>
+        /// The node's path below the drive's root is the file's path below destinationPath,
+        /// shortened when it passes the file system's limit.
+        /// </summary>
+        public FileDownloadItem(CDSNode node, string destinationPath, string path, CDSStorageService service, CancellationToken? transferCancellationTokenNullable)
+            : base(new QueueFile(path, node.Size), string.Empty, destinationPath, path, transferCancellationTokenNullable)
+        {
+            _node = node;
+            _service = Require.IsNotNull(service, () => service);
+            TruncatePath();
+        }
+
+        #endregion
+
         #region Public properties
 
         public string TemporaryFileDownloadPath
@@ -150,7 +167,7 @@ namespace SolraBex.UXModels.Transfer.Items
             stream.Subscribe(bytesTransfered => Interlocked.Exchange(ref _transferPosition, bytesTransfered), ex => _log.Event(LogEvents.TransferPositionPropertyException, ex));
             // Writes stop once ItemCancellationToken is cancelled, even though the file stream was
             // opened under the linked token.
-            return new CancellableStream(stream, ItemCancellationToken);
+            return _localStream = new CancellableStream(stream, ItemCancellationToken);
         }
 
         /// <summary>
@@ -215,6 +232,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {
                 // Ensure that we can marshal the TransferPosition from the worker
                 _observer = obs;
+                _reportedPosition = 0;
 
                 // If there was a previously canceled transfer, make sure the resources are cleaned up.
                 if (_transfer != null)
@@ -256,7 +274,9 @@ namespace SolraBex.UXModels.Transfer.Items
                         TransferItemFrozenProgressTimer.Reset();
                         // Each progress value resets the frozen timer. Only a real stall lets it
                         // elapse and interrupt the transfer.
-                        obs.OnNext(total);
+                        // The copy tells how far it has come; the queue sums what each item
+                        // reports, so only the bytes new since the last value are passed on.
+                        obs.OnNext(total - Interlocked.Exchange(ref _reportedPosition, total));
                     },
                     ex =>
                     {
@@ -390,11 +410,14 @@ namespace SolraBex.UXModels.Transfer.Items
                     },
                     async () =>
                     {
+                        // The copy completes before its streams are closed; the temporary file
+                        // is closed here so that it can be hashed and moved.
+                        _localStream.Dispose();
                         TransferItemFrozenProgressTimer.Stop();
                         TransferItemFrozenProgressTimer.IntervalElapsed -= FrozenProgressEvent;
                         NetworkDetector.AvailabilityChanged -= NetworkDisconnectionEvent;
                         _log.Event(LogEvents.DownloadCompleted, LocalPath);
-                        FileSystemUtility.ChangeFileDateTimes(LocalPath, _node.CreatedDate, _node.ModifiedDate);
+                        FileSystemUtility.ChangeFileDateTimes(TemporaryFileDownloadPath, _node.CreatedDate, _node.ModifiedDate);
 
                         // The temporary file is hashed after the copy finishes. Only a match with
                         // the remote MD5 moves it into place; anything else is marked
@@ -655,6 +678,10 @@ namespace SolraBex.UXModels.Transfer.Items
         // The last position reported by the local file stream.
         private long _transferPosition;
 
+        // The last position the copy reported, and the stream it writes the temporary file with.
+        private long _reportedPosition;
+        private Stream _localStream;
+
         // The md5 hash computed on the downloaded file.
         private byte[] _MD5;
 
@@ -693,28 +720,28 @@ namespace SolraBex.UXModels.Transfer.Items
                 {
                     Name = "CleanupFromTemporaryLocationFailed",
                     Message = "File: {1}, Temp: {0}",
-                    Level = Diagnostics.Logging.Level.ERROR
+                    Level = Diagnostics.Logging.Level.Error
                 }.Build();
 
                 DownloadCanceledDueToFrozenProgress = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadCanceledDueToFrozenProgress",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 DownloadCanceledDueToNetwork = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadCanceledDueToNetwork",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 DownloadCompleted = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadCompleted",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 // The second argument is the HRESULT, printed in hexadecimal.
@@ -722,54 +749,54 @@ namespace SolraBex.UXModels.Transfer.Items
                 {
                     Name = "DownloadFailed",
                     Message = "{0} HRESULT 0x{1:X}",
-                    Level = Diagnostics.Logging.Level.ERROR
+                    Level = Diagnostics.Logging.Level.Error
                 }.Build();
 
                 DownloadFileConflict = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadFileConflict",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 DownloadFileExists = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadFileExists",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 DownloadStarted = new LogEventTemplate.Builder()
                 {
                     Name = "DownloadStarted",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 FilePathRenamed = new LogEventTemplate.Builder()
                 {
                     Name = "FilePathRenamed",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.DEBUG
+                    Level = Diagnostics.Logging.Level.Debug
                 }.Build();
 
                 FolderCreateCompleted = new LogEventTemplate.Builder()
                 {
                     Name = "FolderCreateCompleted",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.INFO
+                    Level = Diagnostics.Logging.Level.Info
                 }.Build();
 
                 FolderCreateFailed = new LogEventTemplate.Builder()
                 {
                     Name = "FolderCreateFailed",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.ERROR
+                    Level = Diagnostics.Logging.Level.Error
                 }.Build();
 
                 MD5Failed = new LogEventTemplate.Builder()
                 {
-                    Level = Diagnostics.Logging.Level.ERROR,
+                    Level = Diagnostics.Logging.Level.Error,
                     Name = "MD5Failed",
                     Message = "Path: {0}"
                 }.Build();
@@ -778,12 +805,12 @@ namespace SolraBex.UXModels.Transfer.Items
                 {
                     Name = "MoveFromTemporaryLocationFailed",
                     Message = "File: {1}, Temp: {0}",
-                    Level = Diagnostics.Logging.Level.ERROR
+                    Level = Diagnostics.Logging.Level.Error
                 }.Build();
 
                 NetworkAddressChanged = new LogEventTemplate.Builder()
                 {
-                    Level = Diagnostics.Logging.Level.DEBUG,
+                    Level = Diagnostics.Logging.Level.Debug,
                     Name = "NetworkAddressChanged"
                 }.Build();
 
@@ -791,19 +818,19 @@ namespace SolraBex.UXModels.Transfer.Items
                 {
                     Name = "PathTooLong",
                     Message = "{0}",
-                    Level = Diagnostics.Logging.Level.ERROR
+                    Level = Diagnostics.Logging.Level.Error
                 }.Build();
 
                 PowerModeChanged = new LogEventTemplate.Builder()
                 {
-                    Level = Diagnostics.Logging.Level.DEBUG,
+                    Level = Diagnostics.Logging.Level.Debug,
                     Name = "PowerModeChanged"
                 }.Build();
 
                 TransferPositionPropertyException = new LogEventTemplate.Builder()
                 {
                     Name = "TransferPositionPropertyException",
-                    Level = Diagnostics.Logging.Level.WARN
+                    Level = Diagnostics.Logging.Level.Warn
                 }.Build();
             }
         }

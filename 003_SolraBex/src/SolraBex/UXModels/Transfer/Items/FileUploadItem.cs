@@ -6,6 +6,7 @@ using System.Net;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime;
+using System.Threading;
 using System.Threading.Tasks;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Services;
@@ -39,6 +40,16 @@ namespace SolraBex.UXModels.Transfer.Items
         private IDisposable _transfer;
 
         private long _transferPosition;
+
+        /// <summary>
+        /// The remote path is the queued completion path below the drive's root.
+        /// </summary>
+        public FileUploadItem(QueueFileUpload upload, CDSStorageService service, CancellationToken? transferCancellationTokenNullable)
+            : base(upload, string.Empty, upload.LocalParentDirectory, upload.CompletionPath, transferCancellationTokenNullable)
+        {
+            _service = Require.IsNotNull(service, () => service);
+            _modifiedName = upload.OverriddenFileName;
+        }
 
         /// <summary>
         /// Computed once and cached; the getter blocks on the async hash and throws
@@ -226,8 +237,13 @@ namespace SolraBex.UXModels.Transfer.Items
         /// </summary>
         private IDisposable TransferSubscription(IObserver<long> observer)
         {
-            Stopwatch transferStopwatch = null;
+            Stopwatch transferStopwatch = Stopwatch.StartNew();
             var uploadItem = new UploadItem(this);
+            _observer = observer;
+
+            // Both are detached again when the upload fails or the item is disposed.
+            NetworkDetector.AvailabilityChanged += NetworkDisconnectionEvent;
+            TransferItemFrozenProgressTimer.IntervalElapsed += FrozenProgressEvent;
 
             var uploadObservable = Observable.Using<CDSResponse<CDSUploadResponse>, Stream>(
                 async nopCancellationToken => await uploadItem.GetFileStreamAsync(ItemCancellationToken),
@@ -259,7 +275,7 @@ namespace SolraBex.UXModels.Transfer.Items
                                         observer.OnNext(bytesRead);
                                         _transferPosition += bytesRead;
                                     };
-                                    return await _service.UploadAsync(readStream, ItemCancellationToken);
+                                    return await _service.UploadAsync(readStream, uploadItem, ItemCancellationToken);
                                 }
                             });
                         return progressObservable;

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime;
-using SQLite.Net.Attributes;
+using SQLite;
 using Platform.Diagnostics;
 using Platform.Utility;
 

@@ -1,4 +1,5 @@
 using System;
+using Amazon.Auth.Map;
 
 namespace SolraBex.Services.Authentication.Panda.Types
 {
@@ -6,7 +7,7 @@ namespace SolraBex.Services.Authentication.Panda.Types
     /// Holds an absolute expiry rather than a relative expires_in, so later checks can compare
     /// against the current time.
     /// </summary>
-    public class AccessToken
+    public class AccessToken : IAccessToken
     {
         public AccessToken(string accessToken, DateTimeOffset absoluteExpiryTime)
         {
@@ -16,6 +17,9 @@ namespace SolraBex.Services.Authentication.Panda.Types
 
         public DateTimeOffset AbsoluteExpiryTime { get; private set; }
         public string Token { get; private set; }
+
+        public DateTimeOffset Expiration { get { return AbsoluteExpiryTime; } }
+        public bool IsExpired { get { return AbsoluteExpiryTime <= DateTimeOffset.UtcNow; } }
     }
 
     /// <summary>
