@@ -29,6 +29,7 @@ namespace SolraBex.Tests
             var template = new LogEventTemplate.Builder { Name = "Started", Message = "run {0}", Level = Level.Info }.Build();
             logger.Event(template, 7);
             logger.HealthMetric(UploadMetric, new Dictionary<TestCounter, object> { { TestCounter.Uploads, 3 } }, "x");
+            TestLog.Attach();
 
             Assert.Equal(2, seen.Count);
             Assert.Contains("run 7", seen[0].ToString());

@@ -1,0 +1,216 @@
+namespace SolraBex.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Net.Http;
+    using System.Net.Http.Headers;
+    using System.Reactive.Linq;
+    using System.Reactive.Threading.Tasks;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Amazon.Auth.Map;
+    using Amazon.Auth.Map.Services;
+    using Autofac;
+    using CloudDriveCore;
+    using MonoMac.Security;
+    using Newtonsoft.Json.Linq;
+    using Platform.Utility;
+    using SolraBex.Configuration;
+    using SolraBex.Configuration.Items;
+    using SolraBex.Configuration.Sources;
+    using SolraBex.Diagnostics.Logging.Metrics;
+    using SolraBex.Diagnostics.Metrics;
+    using SolraBex.Models;
+    using SolraBex.Services;
+    using SolraBex.Services.Authentication;
+    using SolraBex.Services.CDS;
+    using SolraBex.Services.Storage.CDS;
+    using SolraBex.Utility;
+    using SolraBex.ViewModels;
+    using Xunit;
+
+    /// <summary>
+    /// Sign-in, the restored session and sign-out, through the login view model and model with the
+    /// session of MapContainer's module, as the app joins them, against the stub server.
+    /// </summary>
+    public class SignInTests : IDisposable
+    {
+        private const string Email = "signin@example.com", Password = "secret";
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "solrabex-signin-" + Guid.NewGuid().ToString("N"));
+        private static readonly Lazy<string> Server = new Lazy<string>(() => SolraBex.Stubs.StubServer.Start(
+            new[] { "--port", "0", "--data", Path.Combine(Root, "server"), "--email", Email, "--password", Password, "--quota", "1000000" }).Urls.First() + "/");
+        private static readonly HttpClient Http = new HttpClient();
+
+        private readonly IDisposable _settings;
+
+        /// <summary>
+        /// Points the addresses at the stub server; the sign-in regions, being maps, come from the
+        /// remote configuration file as a run gets them. No session is stored.
+        /// </summary>
+        public SignInTests()
+        {
+            _settings = ConfigurableManager.Initialize();
+            var memory = new MemoryConfigurationSource();
+            ConfigurableManager.AddSource(memory);
+            memory.SetValue(S3Configuration.IsDownloadEnabled, false);
+            memory.SetValue(S3Configuration.LocalPath, Path.Combine(Root, "remote.json"));
+            memory.SetValue(CDSConfiguration.CDSExternalBaseUri, Server.Value + "drive/v1/");
+            memory.SetValue(SolraBex.Utility.NetworkDetector.NetworkCheckerRemoteAddress, Server.Value + "probe/");
+            memory.SetValue(CloudDriveCore.NetworkDetector.NetworkCheckerRemoteAddress, Server.Value + "probe/is_the_internet_accessible");
+            var auth = new Uri(Server.Value + "auth/");
+            var regions = new JObject
+            {
+                ["RegionMap"] = JObject.FromObject(PandaConfiguration.RegionMap.DefaultValue.Keys.ToDictionary(key => key, key => auth)),
+                ["RegionMapByCountry"] = JObject.FromObject(PandaConfiguration.RegionMapByCountry.DefaultValue.Keys.ToDictionary(key => key, key => auth))
+            };
+            var remote = new JObject();
+            remote.Assign(new[] { "SolraBex", "Configurables", "SolraBex.Core", "PandaConfiguration" }, regions);
+            File.WriteAllText(Path.Combine(Root, "remote.json"), remote.ToString());
+            ConfigurableManager.AddSource(new S3ConfigurationSource("Remote", new HttpClientProvider(null)));
+            KeyChainUtility.DeleteKey(KeyChainUtility.RefreshTokenKey);
+        }
+
+        public void Dispose()
+        {
+            _settings.Dispose();
+        }
+
+        private static SecRecord Record()
+        {
+            return KeyChainUtility.GetRecord(SecKind.GenericPassword, KeyChainUtility.RefreshTokenKey);
+        }
+
+        private static Task<HttpResponseMessage> Renew(string refreshToken)
+        {
+            return Http.PostAsync(Server.Value + "auth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["source_token"] = refreshToken, ["source_token_type"] = "refresh_token", ["requested_token_type"] = "access_token"
+            }));
+        }
+
+        private static async Task<LoginResult> SignIn(LoginViewModel viewModel)
+        {
+            // The last attempt's result may still be on its way out of the command, which is
+            // enabled again once it has ended.
+            await Task.Yield();
+            Assert.True(SpinWait.SpinUntil(() => viewModel.SignInCommand.CanExecute(null), Timeout));
+            var completed = viewModel.LoginRequestCompleted.FirstAsync().ToTask();
+            viewModel.SignInCommand.Execute(null);
+            return await completed.WaitAsync(Timeout);
+        }
+
+        [Fact]
+        public async Task SignInStoresTheSessionThatSignsCdsRequests()
+        {
+            using (var app = await Run.StartAsync())
+            {
+                var viewModel = new LoginViewModel(app.Model, new LinkCommandFactory(UserLinks.LinkFormats, url => { }, url => { }));
+                Assert.False(viewModel.SignInCommand.CanExecute(null));
+                viewModel.Email = Email;
+                Assert.False(viewModel.SignInCommand.CanExecute(null));
+                viewModel.Password = "wrong";
+                Assert.True(viewModel.SignInCommand.CanExecute(null));
+
+                Assert.Equal(LoginResult.BadCredentials, await SignIn(viewModel));
+                Assert.False(app.Model.IsLoggedIn);
+                Assert.Null(Record());
+
+                viewModel.Password = Password;
+                Assert.Equal(LoginResult.Success, await SignIn(viewModel));
+                Assert.True(app.Model.IsLoggedIn);
+                var record = Record();
+                Assert.Equal(Email, record.Account);
+                Assert.Equal(HttpStatusCode.OK, (await Renew(record.ValueData.ToString())).StatusCode);
+                Assert.Equal(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
+            }
+        }
+
+        [Fact]
+        public async Task ANewRunRestoresTheStoredSessionThatSignOutEnds()
+        {
+            using (var first = await Run.StartAsync())
+            {
+                Assert.Equal(LoginResult.Success, await first.Model.LoginAsync(new LoginCredentials(Email, Password)));
+            }
+
+            var restored = TestLog.Bus.OfType<BusinessMetric<string>>()
+                                  .FirstAsync(metric => BusinessMetricEventName.ExistingLogin.Equals(metric.Counters["EventName"])).ToTask();
+            using (var app = await Run.StartAsync())
+            {
+                Assert.True(app.Model.IsLoggedIn);
+                await restored.WaitAsync(Timeout);
+                Assert.Equal(Email, app.Model.Email);
+                Assert.NotNull(await app.Container.Resolve<IAuthService>().GetAccessTokenAsync());
+                Assert.Equal(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
+
+                var refreshToken = Record().ValueData.ToString();
+                await app.Model.LogoutAsync();
+                Assert.False(app.Model.IsLoggedIn);
+                Assert.Null(Record());
+                Assert.Equal(HttpStatusCode.BadRequest, (await Renew(refreshToken)).StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task ARefusedRenewalSignsOut()
+        {
+            using (var app = await Run.StartAsync())
+            {
+                Assert.Equal(LoginResult.Success, await app.Model.LoginAsync(new LoginCredentials(Email, Password)));
+
+                // The session ends on the server, so the renewal after the next 401 is refused.
+                var accessToken = await app.Container.Resolve<IAuthService>().GetAccessTokenAsync();
+                var deregister = new HttpRequestMessage(HttpMethod.Post, Server.Value + "auth/deregister");
+                deregister.Headers.Authorization = new AuthenticationHeaderValue("bearer", accessToken.Token);
+                Assert.Equal(HttpStatusCode.OK, (await Http.SendAsync(deregister)).StatusCode);
+
+                Assert.NotEqual(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
+                Assert.False(app.Model.IsLoggedIn);
+                Assert.Null(Record());
+            }
+        }
+
+        /// <summary>
+        /// What one start of the app holds: the container of MapContainer's module (a session of its
+        /// own), the storage service signed by it, and the login model over both.
+        /// </summary>
+        private sealed class Run : IDisposable
+        {
+            public IContainer Container { get; private set; }
+            public CDSStorageService Storage { get; private set; }
+            public LoginModel Model { get; private set; }
+            private SolraBex.Utility.NetworkDetector _loginDetector;
+
+            public static async Task<Run> StartAsync()
+            {
+                var builder = new ContainerBuilder();
+                builder.RegisterModule<MacModule>();
+                var run = new Run { Container = builder.Build(), _loginDetector = new SolraBex.Utility.NetworkDetector() };
+                var detector = run.Container.Resolve<INetworkDetector>();
+                Assert.True(await detector.CheckAvailabilityAsync());
+                await run._loginDetector.WaitForNetworkAsync(CancellationToken.None).WaitAsync(Timeout);
+                var provider = new PandaAuthenticatedHttpClientProvider(new HttpClientProvider(detector), run.Container.Resolve<IPandaService>(), run.Container.Resolve<IAuthService>());
+                run.Storage = new CDSStorageService(provider, CancellationToken.None, detector);
+                run.Model = new LoginModel.Builder
+                {
+                    LoginService = run.Container.Resolve<AuthenticationService>(),
+                    AccountService = run.Storage.Service,
+                    Detector = run._loginDetector,
+                    TokenSource = new CancellationTokenSource()
+                }.Build();
+                return run;
+            }
+
+            public void Dispose()
+            {
+                Model.Dispose();
+                _loginDetector.UnSubscribe();
+                Container.Dispose();
+            }
+        }
+    }
+}
