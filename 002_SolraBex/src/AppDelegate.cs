@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
+using ReactiveUI;
 
 namespace SolraBex
 {
@@ -64,7 +65,7 @@ namespace SolraBex
 							if (mainWindowController.MyUpdateDownloaderVM.IsUpdateInstalledSuccessfully) {
 								// The main app is relaunched only after a successful install,
 								// never after cancel, error or missing permissions.
-								System.Diagnostics.Process.Start (Common.AutoUpdateConfiguration.MainAppLocationLocal);
+								System.Diagnostics.Process.Start (Common.AutoUpdateConfiguration.MainAppLocationLocal.ValueAsPath);
 							}
 							HaltApp ();
 						});

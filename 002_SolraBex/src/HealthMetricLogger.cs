@@ -21,7 +21,7 @@ namespace SolraBex
 
             var metric = new MetricTemplate.Builder()
             {
-                Level = Diagnostics.Logging.Level.info,
+                Level = Diagnostics.Logging.Level.Info,
                 Name = "AutoUpdateDownloadStatus"
             }.Build();
             var networkDetector = MapContainer.Instance.Container.Resolve<Amazon.Auth.Map.INetworkDetector>();
@@ -44,7 +44,7 @@ namespace SolraBex
 
         public static async Task<bool> UploadHealthMetric(Dictionary<AutoUpgradeCounters, object> counters) {
             var metric = new MetricTemplate.Builder() {
-                Level = Diagnostics.Logging.Level.info,
+                Level = Diagnostics.Logging.Level.Info,
                 Name = "AutoUpdate"
             }.Build();
             var networkDetector = MapContainer.Instance.Container.Resolve<Amazon.Auth.Map.INetworkDetector>();

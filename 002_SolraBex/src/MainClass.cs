@@ -2,10 +2,15 @@ using System;
 using System.Reactive;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using Autofac;
+using CloudDriveCore;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
 using ReactiveUI;
+using SolraBex.Configuration;
+using SolraBex.Configuration.Sources;
 using SolraBex.Diagnostics.Logging;
+using SolraBex.Services;
 
 namespace SolraBex
 {
@@ -69,6 +74,12 @@ namespace SolraBex
 		{
 			//Hookup the Logging System       
 			LogManager.Attach (EventBus.EventStream.Observer);
+
+			// Settings come from the remote configuration file, so a run can point the update and
+			// metrics addresses elsewhere.
+			ConfigurableManager.Initialize ();
+			var networkDetector = MapContainer.Instance.Container.Resolve<Amazon.Auth.Map.INetworkDetector> ();
+			ConfigurableManager.AddSource (new S3ConfigurationSource ("S3ConfigurationSource", new HttpClientProvider (networkDetector)));
 		}
 		                                               
 		/// <summary>

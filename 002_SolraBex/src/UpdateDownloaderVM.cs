@@ -9,6 +9,7 @@ using SolraBex.MetricsConstants.AutoUpgradeMetrics;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Diagnostics.Logging.Metrics;
 using MonoMac.Security;
+using Authorization = MonoMac.Security.Authorization;
 namespace SolraBex
 {
     public class UpdateDownloaderVM : ReactiveObject
@@ -99,8 +100,8 @@ namespace SolraBex
 
         public bool StartDownloading()
         {
-            var s3ConfigModel = _updateDownloader.GetS3ConfigFromJson(Common.AutoUpdateConfiguration.JsonFilePathForCheckingStatusUpdate);
-            var url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath;
+            var s3ConfigModel = _updateDownloader.GetS3ConfigFromJson(Common.AutoUpdateConfiguration.JsonFilePathForCheckingStatusUpdate.ValueAsPath);
+            var url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath.Value;
             if(s3ConfigModel != null)
             {
                 url = s3ConfigModel.DownloadBaseUri + s3ConfigModel.DownloadRelativeUri;
@@ -139,17 +140,17 @@ namespace SolraBex
 
             if (String.IsNullOrWhiteSpace(url) || !Uri.IsWellFormedUriString(url, UriKind.Absolute))
             {
-                url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath;
+                url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath.Value;
             }
             var uri = new Uri(url);
 
-            _updateDownloader.DownloadFile(uri, Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped, _cancellationTokenSource.Token);
+            _updateDownloader.DownloadFile(uri, Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath, _cancellationTokenSource.Token);
             return true;
         }
 
         private bool ExecuteWithPrivileges(Authorization auth, string shellToUse, AuthorizationFlags flags, string command)
         {
-            var parameters = new string[] { Common.AutoUpdateConfiguration.ShellFirstParameter, command };
+            var parameters = new string[] { Common.AutoUpdateConfiguration.ShellFirstParameter.Value, command };
             var status = auth.ExecuteWithPrivileges(shellToUse, flags, parameters);
             if (status != Constants.ElevatedPermissionsAvailable)
             {
@@ -173,17 +174,17 @@ namespace SolraBex
 
             using (var auth = Authorization.Create(flags))
             {
-                string removeTempDir = "\"\"" + "rm -Rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath) + "\" ;" + "\"\"";
-                string unzip = "\"\"" + "unzip -o \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped) +
-                    "\" -d \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempUnzippedDirectory) + "\" ;" + "\"\"";
-                string removeOldApp ="\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.MainAppLocationLocal) + "\" ;\"\"";
-                string updateApp = "\"\"" + "mv -f \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath) + 
-                    "\" \"" + EscapeForShell(Common.AutoUpdateConfiguration.InstallLocation) + "\" ;" + "\"\"";
-                string removeZip = "\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped) + "\" ;" + "\"\"";
+                string removeTempDir = "\"\"" + "rm -Rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath.ValueAsPath) + "\" ;" + "\"\"";
+                string unzip = "\"\"" + "unzip -o \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath) +
+                    "\" -d \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempUnzippedDirectory.ValueAsPath) + "\" ;" + "\"\"";
+                string removeOldApp ="\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.MainAppLocationLocal.ValueAsPath) + "\" ;\"\"";
+                string updateApp = "\"\"" + "mv -f \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath.ValueAsPath) + 
+                    "\" \"" + EscapeForShell(Common.AutoUpdateConfiguration.InstallLocation.ValueAsPath) + "\" ;" + "\"\"";
+                string removeZip = "\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath) + "\" ;" + "\"\"";
 
                 string command = removeTempDir + unzip + removeOldApp + updateApp + removeZip;
 
-                var executionResponse = ExecuteWithPrivileges(auth, Common.AutoUpdateConfiguration.ShellToUse,flags, command);
+                var executionResponse = ExecuteWithPrivileges(auth, Common.AutoUpdateConfiguration.ShellToUse.Value,flags, command);
                 if (!executionResponse)
                 {
                     HealthMetricLogger.LogHealthMetric(counters, AutoUpgradeCounters.InstallationFailed);

@@ -44,6 +44,9 @@ namespace MonoMac.AppKit
 
         public static void Init() { }
 
+        // The class a main nib would create; a test that has several apps loaded names the one it starts.
+        public static Type AppDelegateType { get; set; }
+
         // Runs on the calling thread: makes the [Register("AppDelegate")] class (with the outlets a main nib would
         // fill), calls FinishedLaunching, then runs the main-thread queue until Terminate.
         public static void Main(string[] args)
@@ -54,7 +57,7 @@ namespace MonoMac.AppKit
             MainLoop.Enter();
             try
             {
-                app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(FindAppDelegate(), true);
+                app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(AppDelegateType ?? FindAppDelegate(), true);
                 Nib.Load(app.Delegate, null);
                 app.Delegate.FinishedLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app));
                 app._running = true;

@@ -16,7 +16,8 @@ namespace MonoMac.Security
         public static Authorization Create(AuthorizationFlags flags) => new Authorization();
 
         /// <summary>
-        /// Runs the tool with the arguments as given, waits for it and returns its exit status.
+        /// Runs the tool with the arguments as given and waits for it. Like the host's call, the answer
+        /// says whether the tool could be started (0), not how it ended.
         /// </summary>
         public int ExecuteWithPrivileges(string pathToTool, AuthorizationFlags flags, string[] args)
         {
@@ -27,7 +28,7 @@ namespace MonoMac.Security
                 using (var process = Process.Start(start))
                 {
                     process.WaitForExit();
-                    return process.ExitCode;
+                    return 0;
                 }
             }
             catch (Win32Exception)
