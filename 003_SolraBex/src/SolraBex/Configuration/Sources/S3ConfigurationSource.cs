@@ -49,6 +49,8 @@ namespace SolraBex.Configuration.Sources
         private readonly string[] _root;
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private volatile JObject _config = new JObject();
+        private Action _updateConfiguration;
+        private int _refreshing;
 
         public S3ConfigurationSource(string name, ClientProvider transport)
             : base(name, ConfigurableOption.Remote)
@@ -59,13 +61,24 @@ namespace SolraBex.Configuration.Sources
             _root = new[] { ClientInfo.ModuleName.Value, ClientInfo.FeatureName.Value };
 
             InitTask = Task.Run(() => Load());
-            Task.Run(() => RefreshLoopAsync(_stop.Token));
         }
 
         public override Action UpdateConfiguration
         {
-            get;
-            set;
+            get
+            {
+                return _updateConfiguration;
+            }
+            set
+            {
+                // Set when the source is added: the refreshes start then, so that they read their
+                // address and Interval from the sources added by then, this one included.
+                if (value != null && Interlocked.Exchange(ref _refreshing, 1) == 0)
+                {
+                    Task.Run(() => RefreshLoopAsync(_stop.Token));
+                }
+                _updateConfiguration = value;
+            }
         }
 
         public void Dispose()
@@ -103,8 +116,6 @@ namespace SolraBex.Configuration.Sources
 
         private async Task RefreshLoopAsync(CancellationToken token)
         {
-            // The first download waits an Interval too, so that it reads its address from the sources
-            // added by then, this one included.
             while (!token.IsCancellationRequested)
             {
                 await Task.Delay(S3Configuration.Interval.Value, token);
