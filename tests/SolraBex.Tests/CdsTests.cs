@@ -76,7 +76,7 @@ namespace SolraBex.Tests
             return WithSession(async session =>
             {
                 var cds = session.Storage.Service;
-                Assert.Equal("amazon.com", await cds.ValidateAccount());
+                Assert.Equal("amazon.com", await cds.ValidateCustomerDomain());
                 Assert.Equal("1.0.0", (await cds.GetAccountInfo()).Content.termsOfUse);
                 Assert.True(await cds.IsValidAccount());
 

@@ -51,7 +51,6 @@ namespace MonoMac.AppKit
     public enum NSImageName
     {
         Caution,
-        Info,
         MenuMixedStateTemplate,
     }
 

@@ -222,7 +222,7 @@ namespace SolraBex.Models
 
 					// An empty domain means the sign-in worked but no usable account exists, so
 					// nothing is stored and the result is CannotCreateAccount.
-					var domain = await _accountService.ValidateAccount(_token);
+					var domain = await _accountService.ValidateCustomerDomain(_token);
 
 					if (!string.IsNullOrEmpty(domain))
 					{
@@ -329,7 +329,7 @@ namespace SolraBex.Models
 					return;
 				}
 
-				var name = await _accountService.ValidateAccount(_token);
+				var name = await _accountService.ValidateCustomerDomain(_token);
 
 				if (!string.IsNullOrEmpty(name))
                 {

@@ -14,7 +14,6 @@ namespace SolraBex.Services
         ObjectConflict,
         Throttle,
         Unauthorized,
-        Unknown,
-        RateLimited
+        Unknown
     }
 }

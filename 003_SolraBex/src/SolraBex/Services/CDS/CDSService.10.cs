@@ -22,14 +22,6 @@ namespace SolraBex.Services.CDS
         }
 
         /// <summary>
-        /// Resolves the endpoint again when the cached response has been cleared.
-        /// </summary>
-        private Task<CDSResponse<CDSGetEndpointResponse>> EndpointResponseResolve()
-        {
-            return GetEndpointAsync();
-        }
-
-        /// <summary>
         /// Sends one request and reads its JSON body into T, whatever the status, so an error body
         /// (a 409's node id) reaches the caller too. The status is GetResponseMessage's mapping;
         /// either token cancels the request.

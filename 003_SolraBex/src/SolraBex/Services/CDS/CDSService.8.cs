@@ -157,7 +157,7 @@ namespace SolraBex.Services.CDS
 		/// </note>
 		/// </summary>
 		/// <returns></returns>
-		public async Task<string> ValidateAccount(CancellationToken? cancellationTokenNullable = null)
+		public async Task<string> ValidateCustomerDomain(CancellationToken? cancellationTokenNullable = null)
 		{
 			var shouldNotifyAccountValidation = false;
 			string customerDomainString = null;
@@ -166,9 +166,9 @@ namespace SolraBex.Services.CDS
 			{
 				// Refresh every time called
 				_endpointResponse = null;
-				// Clearing _endpointResponse first makes EndpointResponseResolve fetch a fresh
+				// Clearing _endpointResponse first makes EndpointResponse fetch a fresh
 				// endpoint instead of reusing the cached one.
-				var endpointResponse = await EndpointResponseResolve();
+				var endpointResponse = await EndpointResponse();
 
 				if (endpointResponse.Status == RequestStatus.Success)
 				{

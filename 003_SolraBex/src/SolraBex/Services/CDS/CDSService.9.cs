@@ -241,7 +241,7 @@ namespace SolraBex.Services.CDS
         /// </summary>
         public async Task<CDSResponse<CDSGetEndpointResponse>> GetEndpointAsyncCached()
         {
-            await EndpointResponseResolve();
+            await EndpointResponse();
 
             Require.IsNotNull(_endpointResponse, () => _endpointResponse, "EndpointResponse");
 

@@ -109,7 +109,7 @@ namespace SolraBex.Services.CDS {
 				
 				_log.Event (LogEvents.AccountValidation, "Is Valid CDS Response: " + connectorResponse.ToString());
 				// If the URL isn't successful, then the user isn't logged in properly/has the right permissions.
-				if (connectorResponse.Status == RequestStatus.Success || connectorResponse.Status == RequestStatus.RateLimited) {
+				if (connectorResponse.Status == RequestStatus.Success || connectorResponse.Status == RequestStatus.Throttle) {
 					_log.Event (LogEvents.AccountValidation, "Is Valid Account Response: Success!");
 					// TrySetResult is used because two calls can pass the IsCompleted check at the
 					// same time. The first one to finish decides the result and the second is

@@ -10,14 +10,14 @@ namespace SolraBex.UXModels.Transfer
         public static TransferErrorType GetTransferErrorType(this TransferErrorState transferErrorState)
         {
             // Network, IO and unknown failures count as retryable; every other state except
-            // NoError falls through to non-retryable, so a newly added state is treated as
+            // None falls through to non-retryable, so a newly added state is treated as
             // permanent by default.
             if (transferErrorState == TransferErrorState.NetworkError || transferErrorState == TransferErrorState.IOFailure ||
                 transferErrorState == TransferErrorState.UnknownError)
             {
                 return TransferErrorType.RetryableErrorType;
             }
-            // NoError is checked after the retryable states, so its order against them does not
+            // None is checked after the retryable states, so its order against them does not
             // matter.
             if (transferErrorState == TransferErrorState.None)
             {

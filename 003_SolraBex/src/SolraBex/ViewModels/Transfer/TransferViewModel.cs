@@ -500,7 +500,7 @@ namespace SolraBex.ViewModels.Transfer
             }
 
             // The check uses the item's own ErrorState, not the state argument, so an item that
-            // has already returned to NoError is not reported.
+            // has already returned to None is not reported.
             if (item.ErrorState == TransferErrorState.None)
             {
                 return;

@@ -11,7 +11,7 @@ using SolraBex.UXModels.Transfer;
 using SolraBex.UXModels.Transfer.Items;
 using Platform.Diagnostics;
 
-// The members that take the transfer models (UploadItem, TransferQueueModel); this file joins the build with them.
+// The members that take the transfer models (UploadItem, TransferQueueModel).
 namespace SolraBex.Services.Storage.CDS
 {
     public partial class CDSStorageService
