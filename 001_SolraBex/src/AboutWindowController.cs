@@ -1,4 +1,3 @@
-using CloudDriveCore.Json;
 using Common;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
@@ -8,8 +7,6 @@ using System.Linq;
 using SolraBex.Utility;
 using System.Reactive.Linq;
 using SolraBex.Configuration;
-using CloudDriveCore.Process;
-using CloudDriveCore.ClientApi.Manager;
 using Amazon.Auth.Map;
 
 namespace SolraBex
@@ -61,7 +58,7 @@ namespace SolraBex
 			this.Window.BackgroundColor = NSColor.White;
 
 			FixNSTextViewHyperLink(this.TermsOfUseTextView, I18N.Localized ("TermsAW", "Terms  ..."),
-				NSTextAlignment.Center, UserLink.Terms);
+				NSTextAlignment.Center, UserLink.TermsOfUse);
 			FixNSTextViewHyperLink(this.PrivacyNoticeTextView, I18N.Localized ("PrivacyNoticeAW", "Privacy Notice  ..."),
 				NSTextAlignment.Center, UserLink.PrivacyNotice);
 			FixNSTextViewHyperLink(this.ThirdPartyLicensesTextView, I18N.Localized ("ThirdPartyLicensesAW", "Third Party Licenses  ..."),

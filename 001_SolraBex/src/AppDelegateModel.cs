@@ -24,7 +24,7 @@ namespace SolraBex
 		private CancellationTokenSource cancellationTokenSource;
 		private INetworkDetector networkDetector;
 		private PowerModeChangeEventListener powerModeChangeEventListener;
-		private INetworkChangeEventSource networkChangeEventListener;
+		private Amazon.Auth.Map.INetworkChangeEventSource networkChangeEventListener;
 		private HttpClientProvider clientProvider;
 		private PandaRetryHandler retryHandler;
 		private IPandaService pandaService;
@@ -52,9 +52,12 @@ namespace SolraBex
 			}
 		}
 
-		public INetworkChangeEventSource NetworkChangeEventListener {
+		/// <summary>
+		/// The sign-in library's event source, which the transfer view models take.
+		/// </summary>
+		public Amazon.Auth.Map.INetworkChangeEventSource NetworkChangeEventListener {
 			get {
-				return networkChangeEventListener ?? (networkChangeEventListener = MapContainer.Instance.Container.Resolve<INetworkChangeEventSource> ());
+				return networkChangeEventListener ?? (networkChangeEventListener = MapContainer.Instance.Container.Resolve<Amazon.Auth.Map.INetworkChangeEventSource> ());
 			}
 		}
 

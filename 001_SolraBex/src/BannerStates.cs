@@ -1,5 +1,4 @@
 using SolraBex.Utility;
-using CloudDriveCore.Util;
 namespace SolraBex
 {
 	/// <summary>

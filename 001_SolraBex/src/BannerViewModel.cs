@@ -116,14 +116,14 @@ namespace SolraBex
 
             switch ( quotaState )
             {
-                case AccountQuotaStates.FarFromQuota:
-                case AccountQuotaStates.Unavailable:
+                case AccountQuotaStates.Fine:
+                case AccountQuotaStates.Unknown:
                     HandleFineQuotaState();
                     break;
-                case AccountQuotaStates.NearQuota:
+                case AccountQuotaStates.Near:
                     ShowNearQuotaBanner();
                     break;
-                case AccountQuotaStates.OverQuota:
+                case AccountQuotaStates.Over:
                     ShowOverQuotaBanner();
                     break;
             }
@@ -162,7 +162,7 @@ namespace SolraBex
                               BannerStates.LimitedNearQuota );
             }
 
-            BusinessMetrics.Fire( BusinessMetricEventName.NearQuotaBannerShown, string.Empty );
+            BusinessMetrics.Fire( BusinessMetricEventName.UserSawNearQuotaBanner, string.Empty );
         }
 
         private void ShowOverQuotaBanner()
@@ -185,7 +185,7 @@ namespace SolraBex
                               isCloseButtonVisible: false );
             }
 
-            BusinessMetrics.Fire( BusinessMetricEventName.OverQuotaBannerShown, string.Empty );
+            BusinessMetrics.Fire( BusinessMetricEventName.UserSawOverQuotaBanner, string.Empty );
         }
 
         public void ShowiPhotoBanner()
@@ -205,7 +205,7 @@ namespace SolraBex
         /// </summary>
         public void CloseImpl()
         {
-            BusinessMetrics.Fire( BusinessMetricEventName.WarningBannerClosed, string.Empty );
+            BusinessMetrics.Fire( BusinessMetricEventName.UserClosedNearQuotaBanner, string.Empty );
 
             // Last() throws if the history is empty.
             _bannerHistory.Remove( _bannerHistory.Last() );

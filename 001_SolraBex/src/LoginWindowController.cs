@@ -316,15 +316,15 @@ namespace SolraBex
                 case LoginResult.Success:
                     // On success the window is left as it is; nothing here closes it.
                     return; // Successful login, we can safely return.
-                case LoginResult.WrongCredentials:
+                case LoginResult.BadCredentials:
 	                errorMessage = I18N.Localized("CredentialErrorLW", "Invalid email or password. Try again. ...");
 	                break;
-                case LoginResult.AccountCreationError:
+                case LoginResult.CannotCreateAccount:
                     errorMessage = I18N.Localized("AccountCreateErrorLW", "Sorry, please try again ...");
                     break;
-                case LoginResult.ConnectionError:
+                case LoginResult.NetworkFailure:
                 // Any other error shows the same message as a connection error.
-                case LoginResult.OtherError:
+                case LoginResult.ServerFailure:
 	                errorMessage = I18N.Localized("ConnectionErrorLW", "Cannot connect to Cloud Drive. ...");
 	                break;
 	        }

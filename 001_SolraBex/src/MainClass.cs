@@ -60,7 +60,7 @@ namespace SolraBex
 			Exception currentException = (Exception) args.ExceptionObject;
 			// ExceptionObject is cast without a check, so a non-Exception throw makes this handler
 			// throw too.
-			WriteCrashFiles (currentException, "Unhandled Global Exception", CrashMetricCounters.UnhandledException);
+			WriteCrashFiles (currentException, "Unhandled Global Exception", CrashMetricCounters.UnhandledGlobalException);
 		}
 
 		static void OnGlobalUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs args) {
@@ -71,7 +71,7 @@ namespace SolraBex
 		}
 
 		static void OnRxAppUnhandledException(Exception e) {
-			WriteCrashFiles(e, "RxApp Exception", CrashMetricCounters.ReactiveUiException);
+			WriteCrashFiles(e, "RxApp Exception", CrashMetricCounters.RxAppException);
 		}
 
 		static void InitializeExceptionHandlers() {

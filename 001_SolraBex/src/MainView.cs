@@ -4,7 +4,6 @@ using MonoMac.AppKit;
 using System.Linq;
 using System.Reactive.Linq;
 using SolraBex.Services;
-using SolraBex.Services.Connectivity;
 using System.Reactive;
 using CloudDriveCore;
 using SolraBex.ViewModels.Transfer;

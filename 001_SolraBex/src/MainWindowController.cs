@@ -265,7 +265,7 @@ namespace SolraBex
             {
                 return _mainWindowViewModel != null &&
                     _mainWindowViewModel.MyDownloadViewModel != null &&
-                    _mainWindowViewModel.MyDownloadViewModel.State == ViewModels.Transfer.TransferState.InProgress;
+                    _mainWindowViewModel.MyDownloadViewModel.State == ViewModels.Transfer.TransferState.Running;
             }
         }
 
@@ -277,9 +277,9 @@ namespace SolraBex
                 // and for the error window until it is cancelled or completed.
                 return _mainWindowViewModel != null &&
                     _mainWindowViewModel.MyUploadViewModel != null &&
-                    (_mainWindowViewModel.MyUploadViewModel.State == ViewModels.Transfer.TransferState.InProgress //Actively transfering
+                    (_mainWindowViewModel.MyUploadViewModel.State == ViewModels.Transfer.TransferState.Running //Actively transfering
                     || _mainWindowViewModel.MyUploadViewModel.State == ViewModels.Transfer.TransferState.Paused //Paused by the user or by a lost connection
-                        || _mainWindowViewModel.MyUploadViewModel.State == ViewModels.Transfer.TransferState.Error);
+                        || _mainWindowViewModel.MyUploadViewModel.State == ViewModels.Transfer.TransferState.Errored);
             }
         }
 
@@ -316,7 +316,7 @@ namespace SolraBex
         [Action("DownloadEntireCloudDrive:")]
         private void DownloadEntireCloudDrive(NSObject sender)
         {
-            BusinessMetrics.Fire(Diagnostics.Metrics.BusinessMetricEventName.DownloadCloudDriveMainWindowButtonClicked, string.Empty);
+            BusinessMetrics.Fire(Diagnostics.Metrics.BusinessMetricEventName.ClickedDownload, string.Empty);
             this.OpenDownloadEntireCloudDriveDialog();
         }
 
@@ -381,7 +381,7 @@ namespace SolraBex
         [Action("ViewFilesInCloudDriveBtn:")]
         private void ViewFilesInCloudDriveBtn(NSObject sender)
         {
-            this._linkCommandFactory.GetCommand(UserLink.ViewFilesInCloudDrive).Execute(null);
+            this._linkCommandFactory.GetCommand(UserLink.CDWebFiles).Execute(null);
         }
 
         public bool NSOpenSavePanelValidate(NSSavePanel panel, NSUrl url, out NSError outError)
@@ -452,7 +452,7 @@ namespace SolraBex
             if (!this._isOverQuotaPopUpShown)
             {
                 this._isOverQuotaPopUpShown = true;
-                BusinessMetrics.Fire(BusinessMetricEventName.OverQuotaPopUp, "OverQuotaPopUp");
+                BusinessMetrics.Fire(BusinessMetricEventName.CustomerSawOverQuotaPopUp, "OverQuotaPopUp");
                 string message;
                 if (_mainWindowViewModel.MyUploadViewModel.IsUnlimitedPhotos)
                 {
@@ -469,7 +469,7 @@ namespace SolraBex
                 };
                 MessageBoxHelpers.OverQuotaUploadAlert(message, buttons, response =>
                 {
-                    if (response == OverQuotaDialogResponse.Second)
+                    if (response == OverQuotaDialogResponse.ManageStorage)
                     {
                         BusinessMetrics.Fire(BusinessMetricEventName.CustomerClickedManageStorageFromPopUp, "CustomerClickedManageStorageFromPopUp");
                     }
@@ -551,7 +551,7 @@ namespace SolraBex
                 // unlimited everything.
                 if (!((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedEverything &&
                     !((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedPhotos &&
-                    this._accountViewModel.QuotaState == AccountQuotaStates.OverQuota)
+                    this._accountViewModel.QuotaState == AccountQuotaStates.Over)
                 {
                     // Setting the flag to true fires the IsUploadOnOverQuotaErrorOccured
                     // subscription in RegisterUploadEvents, which shows the over-quota alert.
@@ -562,7 +562,7 @@ namespace SolraBex
                     return;
                 }
 
-                BusinessMetrics.Fire(Diagnostics.Metrics.BusinessMetricEventName.MainUiFileSelectionOpen, "Upload");
+                BusinessMetrics.Fire(Diagnostics.Metrics.BusinessMetricEventName.ButtonClicked, "Upload");
 
                 // Open Select file dialog
                 var panel = new NSOpenPanel();
@@ -631,9 +631,9 @@ namespace SolraBex
             this.DownloadEntireCloudDriveButton.AlphaValue = 0.3f;
             this.DownloadEntireCloudDriveButton.Enabled = false;
             var uploadViewModel = this._mainWindowViewModel.MyUploadViewModel;
-            // Dropped and picked paths both go through DropPathsCommand with InitiationMethod
-            // Picker.
-            uploadViewModel.InitiationMethod = UploadInitiationMethod.Picker;
+            // Dropped paths go through DropPathsCommand with InitiationMethod Dragged; picked
+            // paths go through SelectFolderAndUploadCommand.
+            uploadViewModel.InitiationMethod = UploadInitiationMethod.Dragged;
             uploadViewModel.DropPathsCommand.Execute(urls);
         }
 
@@ -700,7 +700,7 @@ namespace SolraBex
             if (uploadViewModel.ErrorCount > 0)
             {
                 var textSb = new StringBuilder(DisplayTextConverter.UploadIncompleteXofY(_mainWindowViewModel.MyUploadViewModel));
-                textSb.Append(Environment.NewLine);
+                textSb.Append(System.Environment.NewLine);
                 if (uploadViewModel.IsAccountOverQuotaErrorOccured)
                 {
                     textSb.Append(I18N.Localized("TransferErrorUploadMessageLinkAddStorageMW", "Add more storage ..."));
@@ -761,7 +761,7 @@ namespace SolraBex
             {
                 StringBuilder textSb = new StringBuilder();
                 textSb.Append(string.Format(I18N.Localized("DownloadCompletedNoticeWithErrors1MW", "{0} of {1} items were downloaded. ..."), downloadViewModel.SuccessfulTransfersAndSkippedTransfers, downloadViewModel.FileTotal, downloadViewModel.DestinationPath));
-                textSb.Append(Environment.NewLine);
+                textSb.Append(System.Environment.NewLine);
                 textSb.Append(string.Format(I18N.Localized("DownloadCompletedNoticeWithErrors2MW", "[View Errors][Callback] | [Open Downloads.]({2}) ..."), downloadViewModel.SuccessfulTransfersAndSkippedTransfers, downloadViewModel.FileTotal, downloadViewModel.DestinationPath));
                 ShowTransferResultMessage(textSb.ToString(), Constants.UploadDownloadErrorIconFilename, ShowDownloadErrorModal);
             }
@@ -927,7 +927,7 @@ namespace SolraBex
 
             PrimeMessagingTxt.AttributedStringValue = new NSAttributedString(I18N.Localized("PrimeMessageMW", "Free Unlimited for Prime Message ..."), this.standardMessagingTxtAttributes);
 
-            this.FixNSTextViewHyperLink(LearnMoreTextView, I18N.Localized("LearnMoreMW", "View Files in Cloud Drive  ..."), NSTextAlignment.Left, UserLink.PrimeLearnMore);
+            this.FixNSTextViewHyperLink(LearnMoreTextView, I18N.Localized("LearnMoreMW", "View Files in Cloud Drive  ..."), NSTextAlignment.Left, UserLink.LearnMorePrime);
             this.PrimeMessagingTxt.SizeToFit();
             var messageContainer = this.PrimeMessagingTxt.Superview;
             // The text is centred in its container. Example: a container 400 wide with text 200
@@ -1103,7 +1103,7 @@ namespace SolraBex
                 .MyDownloadViewModel
                 .ObservableForProperty(model => model.State)
                 .Where(state => !IsClosing)
-                .Where(state => state.Value == TransferState.InProgress)
+                .Where(state => state.Value == TransferState.Running)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(DownloadRunningHandler);
 
@@ -1127,7 +1127,7 @@ namespace SolraBex
                 .MyDownloadViewModel
                 .ObservableForProperty(model => model.State)
                 .Where(state => !IsClosing)
-                .Where(state => state.Value == TransferState.Error)
+                .Where(state => state.Value == TransferState.Errored)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(DownloadErroredHandler);
 
@@ -1182,7 +1182,7 @@ namespace SolraBex
         {
             // Buttons are disabled and the pause button hidden because downloads cannot be paused
             // from this window.
-            BusinessMetrics.Fire(BusinessMetricEventName.DownloadStart, string.Empty);
+            BusinessMetrics.Fire(BusinessMetricEventName.DownloadInitiated, string.Empty);
             this.DisableUploadDownloadButtons();
             this.PauseResumeButton.Hidden = true;
 
@@ -1213,7 +1213,7 @@ namespace SolraBex
         private void DownloadCompletedHandler(IObservedChange<DownloadViewModel, TransferState> transferState)
         {
             var downloadViewModel = this._mainWindowViewModel.MyDownloadViewModel;
-            BusinessMetrics.Fire(BusinessMetricEventName.DownloadComplete, string.Empty, downloadViewModel.ErrorCount);
+            BusinessMetrics.Fire(BusinessMetricEventName.DownloadCompleted, string.Empty, downloadViewModel.ErrorCount);
             this.ShowDownloadCompleteResultMessage();
             this.UploadDownloadCurentText.StringValue = string.Empty;
         }
@@ -1336,7 +1336,7 @@ namespace SolraBex
                 .MyUploadViewModel
                 .ObservableForProperty(model => model.State)
                 .Where(d => !IsClosing)
-                .Where(state => state.Value == TransferState.InProgress)
+                .Where(state => state.Value == TransferState.Running)
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Subscribe(UploadRunningHandler);
 
@@ -1368,7 +1368,7 @@ namespace SolraBex
                 .MyUploadViewModel
                 .ObservableForProperty(model => model.State)
                 .Where(d => !IsClosing)
-                .Where(state => state.Value == TransferState.Error)
+                .Where(state => state.Value == TransferState.Errored)
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Subscribe(UploadErroredHandler);
 
@@ -1564,7 +1564,7 @@ namespace SolraBex
         private void UploadCompletedHandler(IObservedChange<UploadViewModel, TransferState> transferState)
         {
             var uploadViewModel = this._mainWindowViewModel.MyUploadViewModel;
-            BusinessMetrics.Fire(BusinessMetricEventName.UploadComplete, string.Empty, (int)uploadViewModel.ErrorCount);
+            BusinessMetrics.Fire(BusinessMetricEventName.UploadCompleted, string.Empty, (int)uploadViewModel.ErrorCount);
             this.ShowUploadCompleteResultMessage();
             this.UploadDownloadCurentText.StringValue = string.Empty;
         }

@@ -3,7 +3,6 @@ using MonoMac.AppKit;
 using System.Reactive.Linq;
 using System.Reactive;
 using SolraBex.UXModels.Main;
-using SolraBex.Services.Upload.Batch;
 using SolraBex.Services;
 using SolraBex.ViewModels.Transfer;
 using CloudDriveCore;

@@ -252,7 +252,7 @@ namespace SolraBex
         private static string GetUrlFromEnumDescription(string enumDescription)
         {
             UserLink link;
-            return (Enum.TryParse(enumDescription, out link) && link != UserLink.None)
+            return (Enum.TryParse(enumDescription, out link) && link != UserLink.Callback)
                 ? _linkCommandFactory.GetUrl(link)
                 : string.Empty;
         }

@@ -3,11 +3,8 @@ using System;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
 using SolraBex.Services;
-using SolraBex.Services.TaskProvider;
-using SolraBex.Services.Paritition;
 using CloudDriveCore;
 
-using CloudDriveCore.Upload;
 using SolraBex.ViewModels.Transfer;
 
 namespace SolraBex
@@ -25,13 +22,11 @@ namespace SolraBex
 		public static bool CancelUploadDownloads(TransferState downloadState, TransferState uploadState, CancelUploadDownloadsMsgTypes msgType){
 			// Starts as true when neither transfer is active; a confirmation prompt below
 			// overrides it.
-			bool shouldCancel = (downloadState != TransferState.Downloading) && (uploadState != TransferState.Uploading) && 
-				(downloadState != TransferState.Merging) && (uploadState != TransferState.Validating);
+			// A paused upload is still active: cancelling it loses what is left to upload.
+			bool shouldCancel = (downloadState != TransferState.Running) && (uploadState != TransferState.Running) && 
+				(uploadState != TransferState.Paused);
 
-			// ConfirmCancellingDownloads also triggers the prompt here, even though it does not
-			// make the initial value false.
-			if (downloadState == TransferState.Downloading || downloadState == TransferState.Merging ||
-				downloadState == TransferState.ConfirmCancellingDownloads) {
+			if (downloadState == TransferState.Running) {
 				
 				string cancelDownloadMsg;
 				switch(msgType){
@@ -50,7 +45,7 @@ namespace SolraBex
 				string cancelDownloadMessageHeader = I18N.Localized ("CancelDownloadMsgBoxHeaderMW", "Cancel Download");
 				shouldCancel = MessageBoxHelpers.Confirm (cancelDownloadMessageHeader, cancelDownloadMsg);
 			}
-			if (uploadState == TransferState.Uploading || uploadState == TransferState.Validating) {
+			if (uploadState == TransferState.Running || uploadState == TransferState.Paused) {
 				string cancelUploadMsg;
 				switch (msgType) {
 				case CancelUploadDownloadsMsgTypes.UserCanceled:

@@ -131,7 +131,7 @@ namespace SolraBex {
                 {
                     return;
                 }
-                BusinessMetrics.Fire(BusinessMetricEventName.FTUECampaignPromotionWindowClosed, String.Empty);
+                BusinessMetrics.Fire(BusinessMetricEventName.CustomerManuallyClosedPricingWindow, String.Empty);
             };
         }
 
@@ -175,7 +175,7 @@ namespace SolraBex {
             public void campaignReady() {
                 _promotionWindowController.StopAndDisposeTimer();
                 //fire business metric to notify that campaign is configured and about to be displayed to the user
-                BusinessMetrics.Fire(BusinessMetricEventName.FTUECampaignIsReady, String.Empty);
+                BusinessMetrics.Fire(BusinessMetricEventName.CustomerSawPricingChange, String.Empty);
             }
 
             /// <summary>

@@ -47,10 +47,8 @@ namespace ReactiveUI.Legacy
 
         public void Execute(object parameter)
         {
-            if (!CanExecute(parameter))
-            {
-                return;
-            }
+            // Runs whatever canExecute says: callers execute a command after changing the state it
+            // depends on (a cancel sets Cancelled first).
             _executed.OnNext(parameter);
         }
 

@@ -78,7 +78,7 @@ namespace SolraBex.Models
             }
             // Each return to available swaps in a fresh network source and linked token, because a
             // cancelled source cannot be reset; requests already running keep the old token.
-            detector.WhenAnyValue(model => model.IsAvailable).Subscribe(isAvailable =>
+            detector.WhenAnyValue(model => model.IsAvailable).Skip(1).Subscribe(isAvailable =>
             {
                 if (isAvailable)
                 {
