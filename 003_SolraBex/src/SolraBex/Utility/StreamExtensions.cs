@@ -9,7 +9,7 @@ namespace SolraBex.Utility
 {
     public static class StreamExtensions
     {
-        private static readonly Platform.Utility.NetworkChangeEventListener NetworkChanges = new Platform.Utility.NetworkChangeEventListener();
+        private static readonly NetworkChangeEventSource NetworkChanges = new NetworkChangeEventSource();
 
         public static Stream NetworkCancellableStream(this Stream src)
         {
