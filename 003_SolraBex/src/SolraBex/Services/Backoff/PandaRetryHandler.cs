@@ -63,6 +63,7 @@ namespace SolraBex.Services.Backoff
                     return response;
                 }
 
+                response.Dispose();
                 _log.HealthMetric(BackoffMetric, new Dictionary<BackoffDelayMetricCounters, object> { { BackoffDelayMetricCounters.Delay, (long)delay.TotalMilliseconds } });
                 using (var delayCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposed.Token))
                 {
