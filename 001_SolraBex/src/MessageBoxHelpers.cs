@@ -22,9 +22,7 @@ namespace SolraBex
 		public static bool CancelUploadDownloads(TransferState downloadState, TransferState uploadState, CancelUploadDownloadsMsgTypes msgType){
 			// Starts as true when neither transfer is active; a confirmation prompt below
 			// overrides it.
-			// A paused upload is still active: cancelling it loses what is left to upload.
-			bool shouldCancel = (downloadState != TransferState.Running) && (uploadState != TransferState.Running) && 
-				(uploadState != TransferState.Paused);
+			bool shouldCancel = (downloadState != TransferState.Running) && (uploadState != TransferState.Running);
 
 			if (downloadState == TransferState.Running) {
 				
@@ -45,7 +43,7 @@ namespace SolraBex
 				string cancelDownloadMessageHeader = I18N.Localized ("CancelDownloadMsgBoxHeaderMW", "Cancel Download");
 				shouldCancel = MessageBoxHelpers.Confirm (cancelDownloadMessageHeader, cancelDownloadMsg);
 			}
-			if (uploadState == TransferState.Running || uploadState == TransferState.Paused) {
+			if (uploadState == TransferState.Running) {
 				string cancelUploadMsg;
 				switch (msgType) {
 				case CancelUploadDownloadsMsgTypes.UserCanceled:

@@ -133,6 +133,7 @@ namespace SolraBex.Tests
         private static void TrySignIn(string password)
         {
             var login = Shown<LoginWindowController>();
+            var until = DateTime.UtcNow.AddSeconds(30);
             do
             {
                 Thread.Sleep(200);
@@ -141,7 +142,7 @@ namespace SolraBex.Tests
                 Click(login, "SignInButtonAction:");
                 Eventually(() => Outlet<OverlayView>(login, "SpinnerModal").Hidden);
             }
-            while (Shown<LoginWindowController>() != null && Outlet<NSTextField>(login, "ErrorLabel").StringValue == I18N.Localized("ConnectionErrorLW"));
+            while (Shown<LoginWindowController>() != null && Outlet<NSTextField>(login, "ErrorLabel").StringValue == I18N.Localized("ConnectionErrorLW") && DateTime.UtcNow < until);
         }
 
         private static MainWindowController SignIn()
