@@ -69,7 +69,10 @@ namespace SolraBex.Stubs
             });
             g.MapGet("account/usage", () => { lock (s) return Store.Json(Usage(s)); });
             g.MapGet("account/benefits", () => Store.Json(new { benefits = new object[0], count = 0 }));
-            g.MapGet("account/splash", () => Store.Json(new { }));
+            // The campaign is the one placed in the data folder as splash.json, if any.
+            g.MapGet("account/splash", () => File.Exists(Path.Combine(s.Dir, "splash.json"))
+                ? Results.Text(File.ReadAllText(Path.Combine(s.Dir, "splash.json")), "application/json")
+                : Store.Json(new { }));
 
             g.MapGet("changes", (HttpRequest r) =>
             {
