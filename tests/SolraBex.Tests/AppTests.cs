@@ -3,7 +3,6 @@ namespace SolraBex.Tests
     using System;
     using System.IO;
     using System.Linq;
-    using System.Reactive.Concurrency;
     using System.Reactive.Linq;
     using System.Reflection;
     using System.Text;
@@ -77,24 +76,16 @@ namespace SolraBex.Tests
             Eventually(() => Shown<LoginWindowController>() != null);
         }
 
-        /// <summary>
-        /// As the program's Main does, on a thread of its own that the main-thread queue runs on; as on the Mac,
-        /// the view models' changes reach the windows through that queue.
-        /// </summary>
+        /// <summary>As the program's Main does, on a thread of its own that the main-thread queue runs on.</summary>
         private static void Launch()
         {
             NSApplication.AppDelegateType = typeof(AppDelegate);
             new Thread(() =>
             {
-                RxApp.MainThreadScheduler = new SynchronizationContextScheduler(new MainQueue());
+                NSApplication.Init();
                 NSApplication.Main(new string[0]);
             }) { IsBackground = true }.Start();
             Eventually(() => NSApplication.SharedApplication.Running);
-        }
-
-        private class MainQueue : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state) => NSApplication.SharedApplication.BeginInvokeOnMainThread(() => d(state));
         }
 
         private static void Quit()
@@ -251,6 +242,17 @@ namespace SolraBex.Tests
             var view = Outlet<MainView>(main, "MyMainView");
             Assert.Equal("1 item was uploaded.", Result(main, () => { Click(view, "draggingEntered:", drag); Click(view, "performDragOperation:", drag); }));
             Assert.Equal(new[] { "a.txt", "b.txt", "c.txt" }, ServerFiles());
+
+            // View Files hands the address to the browser command, here one that notes it.
+            var browser = Path.Combine(_dir, "browser");
+            Directory.CreateDirectory(browser);
+            File.WriteAllText(Path.Combine(browser, "xdg-open"), $"#!/bin/sh\necho \"$1\" > \"{browser}/opened\"\n");
+            File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            System.Environment.SetEnvironmentVariable("PATH", browser + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+            Click(main, "ViewFilesInCloudDriveBtn:");
+            Eventually(() => File.Exists(Path.Combine(browser, "opened")) && File.ReadAllText(Path.Combine(browser, "opened")).EndsWith("\n"));
+            Assert.Equal($"https://www.{SolraBex.Configuration.UserInfo.Domain}/clouddrive?sf=1\n", File.ReadAllText(Path.Combine(browser, "opened")));
+            Assert.DoesNotContain("[alert]", Console());
 
             // The download takes its totals from the account, as the button shows them.
             Eventually(() => Outlet<NSButton>(main, "DownloadEntireCloudDriveButton").Title.Contains(SolraBex.Utility.FileSize.ToString(14)));

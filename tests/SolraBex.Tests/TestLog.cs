@@ -20,6 +20,8 @@ namespace SolraBex.Tests
             var home = Path.Combine(Path.GetTempPath(), "solrabex-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
+            // The apps' Terminate would end the test host, as it ends an app's process.
+            MonoMac.AppKit.NSApplication.ExitsOnTerminate = false;
             Attach();
         }
 

@@ -70,7 +70,7 @@ namespace SolraBex.Tests
 
             // As the program starts it: the loop runs until the updater closes its last window.
             NSApplication.AppDelegateType = typeof(UpdaterDelegate);
-            var run = Task.Run(() => NSApplication.Main(new string[0]));
+            var run = Task.Factory.StartNew(() => { NSApplication.Init(); NSApplication.Main(new string[0]); }, TaskCreationOptions.LongRunning);
             Assert.True(SpinWait.SpinUntil(() => NSApplication.SharedApplication.Running, 10000));
             var viewModel = ViewModel();
             await run.WaitAsync(TimeSpan.FromSeconds(60));

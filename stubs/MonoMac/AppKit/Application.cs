@@ -42,19 +42,23 @@ namespace MonoMac.AppKit
 
         public NSWindow[] Windows { get { lock (_windows) return _windows.ToArray(); } }
 
-        public static void Init() { }
+        public static void Init() { MainThreadScheduler.Register(); }
 
         // The class a main nib would create; a test that has several apps loaded names the one it starts.
         public static Type AppDelegateType { get; set; }
 
+        // As AppKit does, the process ends once Terminate has stopped the loop; in-process tests keep their host with false.
+        public static bool ExitsOnTerminate { get; set; } = true;
+
         // Runs on the calling thread: makes the [Register("AppDelegate")] class (with the outlets a main nib would
-        // fill), calls FinishedLaunching, then runs the main-thread queue until Terminate.
+        // fill), calls FinishedLaunching, then runs the main-thread queue until Terminate, and ends the process (code 0).
         public static void Main(string[] args)
         {
             var app = SharedApplication;
             app._terminated = false;
             lock (app._windows) app._windows.Clear();
             MainLoop.Enter();
+            MainThreadScheduler.Register();
             try
             {
                 app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(AppDelegateType ?? FindAppDelegate(), true);
@@ -68,6 +72,8 @@ namespace MonoMac.AppKit
                 app._running = false;
                 MainLoop.Leave();
             }
+            if (ExitsOnTerminate)
+                System.Environment.Exit(0);
         }
 
         static Type FindAppDelegate()
