@@ -218,8 +218,8 @@ namespace SolraBex
         private void Initialize()
         {
             this._linkCommandFactory = new LinkCommandFactory(UserLinks.LinkFormats,
-                link => { Process.Start(link); },
-                link => { Process.Start(link); });
+                link => { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true }); },
+                link => { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true }); });
             this._mainWindowDelegate = new MainWindowDelegate();
             this.InitErrorListView();
         }
