@@ -56,9 +56,9 @@ namespace SolraBex.Tests
             return scope;
         }
 
-        private static void Eventually(Func<bool> condition)
+        private static void Eventually(Func<bool> condition, int seconds = 20)
         {
-            var until = DateTime.UtcNow.AddSeconds(20);
+            var until = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < until, "timed out");
@@ -96,28 +96,31 @@ namespace SolraBex.Tests
                 Assert.Equal("5", (string)settings["HealthMetricsConfiguration"]["MaxLogFiles"]);
                 Assert.Null(settings["S3Configuration"]);
 
-                // The server holds the edited file; the source downloads it and keeps a copy.
-                settings["HealthMetricsConfiguration"]["MaxLogFiles"] = "7";
-                memory.SetValue(S3Configuration.BaseAddress, Server.Value + "config/");
-                File.WriteAllText(Path.Combine(Data, "config", "remote.json"), file.ToString());
+                // The local copy downloads the file every second, its own Interval; the server holds the edited file.
+                settings["S3Configuration"] = new JObject { ["IsDownloadEnabled"] = "true", ["Interval"] = "00:00:01", ["BaseAddress"] = Server.Value + "config/", ["RelativeUri"] = "remote.json" };
+                // Large, so that it loads slower than the refreshes start, as at a cold start.
+                settings["Padding"] = new string('x', 20 << 20);
                 string cached = Path.Combine(Root, "cache", "remote.json");
-                memory.SetValue(S3Configuration.RelativeUri, "remote.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                File.WriteAllText(cached, file.ToString());
+                settings.Remove("Padding");
+                settings["HealthMetricsConfiguration"]["MaxLogFiles"] = "7";
+                File.WriteAllText(Path.Combine(Data, "config", "remote.json"), file.ToString());
                 memory.SetValue(S3Configuration.LocalPath, cached);
-                memory.SetValue(S3Configuration.Interval, "00:00:00.1");
 
+                // As the app adds it: the download replaces the local copy.
                 using (var remote = new S3ConfigurationSource("Remote", new HttpClientProvider(null)))
                 {
                     ConfigurableManager.AddSource(remote);
-                    Eventually(() => HealthMetricsConfiguration.MaxLogFiles.Value == 7);
+                    Eventually(() => HealthMetricsConfiguration.MaxLogFiles.Value == 7, 5);
                 }
-                Assert.True(File.Exists(cached));
+                Assert.Equal(file.ToString(), File.ReadAllText(cached));
             }
 
             // The next start reads the kept copy before any download.
             using (Settings(out var memory))
             {
                 memory.SetValue(S3Configuration.LocalPath, Path.Combine(Root, "cache", "remote.json"));
-                memory.SetValue(S3Configuration.IsDownloadEnabled, false);
                 Assert.Equal(5, HealthMetricsConfiguration.MaxLogFiles.Value);
                 using (var remote = new S3ConfigurationSource("Remote", new HttpClientProvider(null)))
                 {

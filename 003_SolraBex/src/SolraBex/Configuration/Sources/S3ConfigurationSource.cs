@@ -73,11 +73,11 @@ namespace SolraBex.Configuration.Sources
             {
                 // Set when the source is added: the refreshes start then, so that they read their
                 // address and Interval from the sources added by then, this one included.
+                _updateConfiguration = value;
                 if (value != null && Interlocked.Exchange(ref _refreshing, 1) == 0)
                 {
                     Task.Run(() => RefreshLoopAsync(_stop.Token));
                 }
-                _updateConfiguration = value;
             }
         }
 
@@ -116,6 +116,10 @@ namespace SolraBex.Configuration.Sources
 
         private async Task RefreshLoopAsync(CancellationToken token)
         {
+            // The first Interval is the file's own: once it is loaded, the manager takes its values in.
+            await InitTask;
+            UpdateConfiguration();
+
             while (!token.IsCancellationRequested)
             {
                 await Task.Delay(S3Configuration.Interval.Value, token);
