@@ -231,10 +231,11 @@ namespace SolraBex.Tests
         {
             Start();
             var main = SignIn();
-            var picked = MakeTree("Picked", ("a.txt", "alpha"), ("sub/b.txt", "beta"));
+            var picked = MakeTree("Picked", ("a.txt", "alpha"), ("sub/b.txt", "beta"), (".DS_Store", "finder"), ("Old.photolibrary/p.jpg", "photo"));
             var dropped = MakeTree("Dropped", ("c.txt", "gamma"));
 
             Assert.Equal("2 items were uploaded.", Result(main, () => { Pick(picked); Click(main, "UploadFoldersFiles:"); }));
+            Assert.Contains("[alert] " + I18N.Localized("SkippingiPhotoHeaderMW"), Console());
 
             var item = new NSPasteboardItem();
             item.SetStringForType(new NSUrl(dropped, true).AbsoluteString, "public.file-url");
@@ -252,7 +253,7 @@ namespace SolraBex.Tests
             Click(main, "ViewFilesInCloudDriveBtn:");
             Eventually(() => File.Exists(Path.Combine(browser, "opened")) && File.ReadAllText(Path.Combine(browser, "opened")).EndsWith("\n"));
             Assert.Equal($"https://www.{SolraBex.Configuration.UserInfo.Domain}/clouddrive?sf=1\n", File.ReadAllText(Path.Combine(browser, "opened")));
-            Assert.DoesNotContain("[alert]", Console());
+            Assert.DoesNotContain("[alert] " + I18N.Localized("CloudDriveDesktopNoBrowserFoundMsgHeader"), Console());
 
             // The download takes its totals from the account, as the button shows them.
             Eventually(() => Outlet<NSButton>(main, "DownloadEntireCloudDriveButton").Title.Contains(SolraBex.Utility.FileSize.ToString(14)));
@@ -261,6 +262,9 @@ namespace SolraBex.Tests
             Assert.StartsWith("3 items were downloaded.", Result(main, () => { Pick(destination); Click(main, "DownloadEntireCloudDrive:"); }));
             Assert.Equal("beta", File.ReadAllText(Path.Combine(destination, "Picked", "sub", "b.txt")));
             Assert.Equal("gamma", File.ReadAllText(Path.Combine(destination, "Dropped", "c.txt")));
+            var modified = JsonNode.Parse(File.ReadAllText(Path.Combine(Data, "state.json")))["nodes"].AsObject()
+                .Select(p => p.Value).Single(n => (string)n["name"] == "c.txt")["modifiedDate"].GetValue<DateTime>();
+            Assert.Equal(modified, File.GetLastWriteTimeUtc(Path.Combine(destination, "Dropped", "c.txt")), TimeSpan.FromSeconds(1));
         }
 
         [Fact]

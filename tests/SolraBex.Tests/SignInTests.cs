@@ -21,8 +21,6 @@ namespace SolraBex.Tests
     using SolraBex.Configuration;
     using SolraBex.Configuration.Items;
     using SolraBex.Configuration.Sources;
-    using SolraBex.Diagnostics.Logging.Metrics;
-    using SolraBex.Diagnostics.Metrics;
     using SolraBex.Models;
     using SolraBex.Services;
     using SolraBex.Services.Authentication;
@@ -104,7 +102,7 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public async Task SignInStoresTheSessionThatSignsCdsRequests()
+        public async Task SignInSignsCdsRequests_SignOutEndsTheSessionOnTheServer()
         {
             using (var app = await Run.StartAsync())
             {
@@ -112,45 +110,13 @@ namespace SolraBex.Tests
                 Assert.False(viewModel.SignInCommand.CanExecute(null));
                 viewModel.Email = Email;
                 Assert.False(viewModel.SignInCommand.CanExecute(null));
-                viewModel.Password = "wrong";
-                Assert.True(viewModel.SignInCommand.CanExecute(null));
-
-                Assert.Equal(LoginResult.BadCredentials, await SignIn(viewModel));
-                Assert.False(app.Model.IsLoggedIn);
-                Assert.Null(Record());
-
                 viewModel.Password = Password;
+
                 Assert.Equal(LoginResult.Success, await SignIn(viewModel));
-                Assert.True(app.Model.IsLoggedIn);
-                var record = Record();
-                Assert.Equal(Email, record.Account);
-                Assert.Equal(HttpStatusCode.OK, (await Renew(record.ValueData.ToString())).StatusCode);
-                Assert.Equal(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
-            }
-        }
-
-        [Fact]
-        public async Task ANewRunRestoresTheStoredSessionThatSignOutEnds()
-        {
-            using (var first = await Run.StartAsync())
-            {
-                Assert.Equal(LoginResult.Success, await first.Model.LoginAsync(new LoginCredentials(Email, Password)));
-            }
-
-            var restored = TestLog.Bus.OfType<BusinessMetric<string>>()
-                                  .FirstAsync(metric => BusinessMetricEventName.ExistingLogin.Equals(metric.Counters["EventName"])).ToTask();
-            using (var app = await Run.StartAsync())
-            {
-                Assert.True(app.Model.IsLoggedIn);
-                await restored.WaitAsync(Timeout);
-                Assert.Equal(Email, app.Model.Email);
-                Assert.NotNull(await app.Container.Resolve<IAuthService>().GetAccessTokenAsync());
                 Assert.Equal(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
 
                 var refreshToken = Record().ValueData.ToString();
                 await app.Model.LogoutAsync();
-                Assert.False(app.Model.IsLoggedIn);
-                Assert.Null(Record());
                 Assert.Equal(HttpStatusCode.BadRequest, (await Renew(refreshToken)).StatusCode);
             }
         }

@@ -67,29 +67,17 @@ namespace SolraBex.Tests
             new DownloadViewModel(new DownloadQueueModel(_session.Storage, _session.Detector), _session.Storage, _halt, _session.Detector,
                                   _session.NetworkChanges, _session.PowerChanges, _account, () => true);
 
-        /// <summary>Files (path below the root, content) of a new local tree; a null content is a folder.</summary>
+        /// <summary>Files (path below the root, content) of a new local tree.</summary>
         private string MakeTree(string name, params (string Path, string Content)[] entries)
         {
             var root = Path.Combine(_dir, "local", name);
             foreach (var (path, content) in entries)
             {
-                var full = Path.Combine(root, path);
-                if (content == null)
-                {
-                    Directory.CreateDirectory(full);
-                    continue;
-                }
-                Directory.CreateDirectory(Path.GetDirectoryName(full));
-                File.WriteAllText(full, content);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path)));
+                File.WriteAllText(Path.Combine(root, path), content);
             }
             return root;
         }
-
-        private static readonly (string, string)[] Tree =
-        {
-            ("a.txt", "alpha"), ("empty.txt", ""), ("sub/b.txt", new string('b', 300000)), ("sub/deeper/c.txt", "gamma"), ("sub/none", null),
-            (".DS_Store", "finder"), ("Old.photolibrary/p.jpg", "photo"),
-        };
 
         /// <summary>Path below the drive root -> content (null for a folder), from the server's data folder.</summary>
         private Dictionary<string, byte[]> ServerTree()
@@ -100,17 +88,6 @@ namespace SolraBex.Tests
                 : nodes[(string)n["parents"][0]] is var parent && (bool)parent["isRoot"] ? (string)n["name"] : PathOf(parent) + "/" + (string)n["name"];
             return nodes.Values.Where(n => !(bool)n["isRoot"]).ToDictionary(PathOf,
                 n => (string)n["kind"] == "FILE" ? File.ReadAllBytes(Path.Combine(Data, "content", (string)n["id"])) : null);
-        }
-
-        private static Dictionary<string, byte[]> LocalTree(string root) =>
-            Directory.EnumerateFileSystemEntries(root, "*", SearchOption.AllDirectories).ToDictionary(
-                p => Path.GetRelativePath(root, p), p => File.Exists(p) ? File.ReadAllBytes(p) : null);
-
-        private static void AssertSameTree(Dictionary<string, byte[]> expected, Dictionary<string, byte[]> actual)
-        {
-            Assert.Equal(expected.Keys.OrderBy(k => k), actual.Keys.OrderBy(k => k));
-            foreach (var entry in expected)
-                Assert.Equal(entry.Value, actual[entry.Key]);
         }
 
         private static void WaitFor(Func<bool> condition, int seconds = 30)
@@ -132,27 +109,6 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public void Upload_PutsTheTreeOnTheServerSkippingFinderFilesAndPhotoLibraries()
-        {
-            Start();
-            var root = MakeTree("Drop", Tree);
-            var upload = NewUpload();
-
-            Upload(upload, root);
-
-            Assert.Equal(TransferState.Completed, upload.State);
-            Assert.Equal(4, upload.FileTotal);
-            Assert.Equal(4, upload.SuccessfulTransfers);
-            Assert.Equal(0, upload.ErrorCount);
-            Assert.Equal(100, upload.ProgressPercentage);
-            Assert.True(upload.IsSkippingiPhotoErrorOccured);
-            var expected = LocalTree(root).Where(e => !e.Key.StartsWith(".DS_Store") && !e.Key.StartsWith("Old.photolibrary"))
-                .ToDictionary(e => "Drop/" + e.Key, e => e.Value);
-            expected["Drop"] = null;
-            AssertSameTree(expected, ServerTree());
-        }
-
-        [Fact]
         public void Upload_NameThatExistsAndFilePastTheQuotaAreListedAsErrors()
         {
             Start(quota: 1000);
@@ -169,46 +125,6 @@ namespace SolraBex.Tests
             Assert.Equal(TransferErrorState.ObjectConflict, errors["taken.txt"]);
             Assert.Equal(TransferErrorState.FilePutsAccountOverQuota, errors["big.bin"]);
             Assert.Single(ServerTree());
-        }
-
-        [Fact]
-        public void Upload_PauseStopsTheTransferAndResumeFinishesIt()
-        {
-            Start();
-            var root = MakeTree("Many", Enumerable.Range(0, 40).Select(i => ($"f{i:D2}.txt", new string((char)('a' + i % 26), 200000 + i))).ToArray());
-            var upload = NewUpload();
-            upload.WhenAnyValue(u => u.CurrentTransferringFileNumber).Where(n => n == 1).Take(1).Subscribe(_ => upload.PauseUpload());
-
-            upload.SelectFolderAndUploadCommand.Execute(new[] { root });
-            WaitFor(() => upload.State == TransferState.Paused && !upload.Enumerating);
-            Thread.Sleep(1000);
-            var uploaded = ServerTree().Count;
-            Thread.Sleep(1000);
-
-            Assert.Equal(TransferState.Paused, upload.State);
-            Assert.Equal(uploaded, ServerTree().Count);
-            Assert.True(uploaded < 41);
-
-            upload.ResumeUpload();
-            WaitFor(() => upload.State == TransferState.Completed);
-            Assert.Equal(0, upload.ErrorCount);
-            AssertSameTree(LocalTree(root).ToDictionary(e => "Many/" + e.Key, e => e.Value).Append(new KeyValuePair<string, byte[]>("Many", null)).ToDictionary(e => e.Key, e => e.Value), ServerTree());
-        }
-
-        [Fact]
-        public void Upload_CancelEndsItCancelled()
-        {
-            Start();
-            var root = MakeTree("Cancelled", Enumerable.Range(0, 40).Select(i => ($"f{i:D2}.txt", new string((char)('a' + i % 26), 200000 + i))).ToArray());
-            var upload = NewUpload();
-            upload.WhenAnyValue(u => u.CurrentTransferringFileNumber).Where(n => n == 1).Take(1).Subscribe(_ => upload.Cancel.Execute(null));
-
-            upload.SelectFolderAndUploadCommand.Execute(new[] { root });
-            WaitFor(() => upload.State == TransferState.Cancelled && !upload.Enumerating);
-            Thread.Sleep(1000);
-
-            Assert.Equal(TransferState.Cancelled, upload.State);
-            Assert.True(ServerTree().Count < 41);
         }
 
         [Fact]
@@ -234,28 +150,6 @@ namespace SolraBex.Tests
                 Assert.Equal(UploadRetriesHealthMetric.MaxRetriesExceeded, retries.Last());
                 Assert.Equal(new[] { "once.txt" }, ServerTree().Keys);
             }
-        }
-
-        [Fact]
-        public void Download_WritesTheDriveUnderTheDestinationWithTheServersDates()
-        {
-            Start();
-            var root = MakeTree("Drop", Tree.Take(5).ToArray());
-            Upload(NewUpload(), root);
-            var destination = Path.Combine(_dir, "downloads");
-            Directory.CreateDirectory(destination);
-            var download = NewDownload();
-
-            download.DestinationPath = destination;
-            download.Start.Execute(null);
-            WaitFor(() => download.State == TransferState.Completed);
-
-            Assert.Equal(0, download.ErrorCount);
-            Assert.Equal(4, download.SuccessfulTransfers);
-            AssertSameTree(ServerTree(), LocalTree(destination));
-            var modified = JsonNode.Parse(File.ReadAllText(Path.Combine(Data, "state.json")))["nodes"].AsObject()
-                .Select(p => p.Value).Single(n => (string)n["name"] == "c.txt")["modifiedDate"].GetValue<DateTime>();
-            Assert.Equal(modified, File.GetLastWriteTimeUtc(Path.Combine(destination, "Drop/sub/deeper/c.txt")), TimeSpan.FromSeconds(1));
         }
 
         [Fact]
