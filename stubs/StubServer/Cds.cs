@@ -45,16 +45,18 @@ namespace SolraBex.Stubs
 
         private static void Map(RouteGroupBuilder g, Store s)
         {
+            // The account exists once set up; its domain (as retailUrl www.<domain>) and country are account.json's.
             g.MapGet("account/endpoint", (HttpRequest r) =>
             {
-                var root = $"{r.Scheme}://{r.Host}/";
-                return Store.Json(new
-                {
-                    contentUrl = root + "content/", metadataUrl = root + "drive/v1/", customerExists = true, countryAtSignup = "US",
-                    marketplaceAtSignup = "ATVPDKIKX0DER", region = "NA", retailUrl = "www.amazon.com"
-                });
+                var (root, account) = ($"{r.Scheme}://{r.Host}/", s.Account());
+                lock (s)
+                    return Store.Json(new
+                    {
+                        contentUrl = root + "content/", metadataUrl = root + "drive/v1/", customerExists = s.State.termsOfUse != null,
+                        countryAtSignup = Store.Country(account), retailUrl = "www." + (Store.Str(account["domain"]) ?? "example.com")
+                    });
             });
-            g.MapGet("account/info", () => { lock (s) return Store.Json(new { termsOfUse = s.State.termsOfUse, status = "ACTIVE" }); });
+            g.MapGet("account/info", () => { lock (s) return Store.Json(new { termsOfUse = s.State.termsOfUse }); });
             g.MapPost("account", async (HttpRequest r) =>
             {
                 var terms = Store.Str((await Store.ReadJson(r.Body))?["termsOfUse"]);
@@ -63,12 +65,15 @@ namespace SolraBex.Stubs
                 lock (s) { s.State.termsOfUse = terms; s.Save(); }
                 return Store.Json(new { });
             });
+            // Plans and benefits ({benefit, expiration}) are account.json's, if any.
             g.MapGet("account/quota", () =>
             {
-                lock (s) return Store.Json(new { quota = s.Quota, available = Math.Max(0, s.Quota - s.Used), lastCalculated = DateTime.UtcNow, plans = new string[0], benefits = new object[0] });
+                var account = s.Account();
+                lock (s) return Store.Json(new { quota = s.Quota, available = Math.Max(0, s.Quota - s.Used), plans = account["plans"] ?? new JsonArray(), benefits = account["benefits"] ?? new JsonArray() });
             });
             g.MapGet("account/usage", () => { lock (s) return Store.Json(Usage(s)); });
-            g.MapGet("account/benefits", () => Store.Json(new { benefits = new object[0], count = 0 }));
+            g.MapGet("account/benefits", () =>
+                Store.Json(new { benefits = (s.Account()["benefits"] as JsonArray ?? new JsonArray()).Select(b => new { benefit = Store.Str(b?["benefit"]) }) }));
             // The campaign is the one placed in the data folder as splash.json, if any.
             g.MapGet("account/splash", () => File.Exists(Path.Combine(s.Dir, "splash.json"))
                 ? Results.Text(File.ReadAllText(Path.Combine(s.Dir, "splash.json")), "application/json")

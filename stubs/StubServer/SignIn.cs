@@ -15,7 +15,6 @@ namespace SolraBex.Stubs
             app.MapPost("/auth/register", async (HttpRequest request) =>
             {
                 var body = await Store.ReadJson(request.Body);
-                var requestId = Guid.NewGuid().ToString();
                 lock (store)
                 {
                     var accessToken = Store.Str(body?["auth_data"]?["access_token"]);
@@ -24,26 +23,20 @@ namespace SolraBex.Stubs
                         var grant = store.Valid(accessToken);
                         var domain = Store.Str(body["cookies"]?["domain"]);
                         if (grant == null || domain == null)
-                            return Failure(requestId, "InvalidToken", "The access token is not valid or no cookie domain was given");
-                        var cookies = new[] { ("session-id", store.State.refresh[grant.refresh]), ("session-token", Store.NewToken("")) }
-                            .Select(c => new { Domain = domain, Expires = DateTime.UtcNow.AddYears(1), HttpOnly = true, Name = c.Item1, Path = "/", Secure = true, Value = c.Item2 });
-                        return Store.Json(new { request_id = requestId, response = new { success = new { customer_id = store.CustomerId, tokens = new { website_cookies = cookies } } } });
+                            return Failure("InvalidToken", "The access token is not valid or no cookie domain was given");
+                        var cookies = new[] { new { Domain = domain, Name = "session", Path = "/", Value = store.State.refresh[grant.refresh] } };
+                        return Store.Json(new { response = new { success = new { tokens = new { website_cookies = cookies } } } });
                     }
 
                     var credentials = body?["auth_data"]?["email_password"];
                     if (!string.Equals(Store.Str(credentials?["email"]), store.Email, StringComparison.OrdinalIgnoreCase) || Store.Str(credentials?["password"]) != store.Password)
-                        return Failure(requestId, "InvalidValue", "The email address or password is not correct");
+                        return Failure("InvalidValue", "The email address or password is not correct");
                     var refresh = Store.NewToken("refresh-");
                     store.State.refresh[refresh] = Guid.NewGuid().ToString();
                     var access = store.Issue(refresh);
-                    var name = store.Email.Split('@')[0];
-                    var customerInfo = new
-                    {
-                        account_pool = "Amazon", country_of_residence = "US", given_name = name, name,
-                        preferred_marketplace = "ATVPDKIKX0DER", source_of_country_of_residence = "account", user_id = "amzn1.account." + store.CustomerId
-                    };
+                    var customerInfo = new { name = store.Email.Split('@')[0], country_of_residence = Store.Country(store.Account()) };
                     var tokens = new { bearer = new { access_token = access, refresh_token = refresh, expires_in = store.Lifetime } };
-                    return Store.Json(new { request_id = requestId, response = new { success = new { customer_id = store.CustomerId, extensions = new { customer_info = customerInfo }, tokens } } });
+                    return Store.Json(new { response = new { success = new { extensions = new { customer_info = customerInfo }, tokens } } });
                 }
             });
 
@@ -65,7 +58,7 @@ namespace SolraBex.Stubs
                 {
                     if (type != "refresh_token" || source == null || !store.State.refresh.ContainsKey(source))
                         return Store.Json(new { error = "invalid_grant", error_description = "The refresh token is not valid" }, 400);
-                    return Store.Json(new { access_token = store.Issue(source), token_type = "bearer", expires_in = store.Lifetime });
+                    return Store.Json(new { access_token = store.Issue(source), expires_in = store.Lifetime });
                 }
             });
 
@@ -86,7 +79,6 @@ namespace SolraBex.Stubs
             });
         }
 
-        private static IResult Failure(string requestId, string code, string message) =>
-            Store.Json(new { request_id = requestId, response = new { error = new { code, message, detail = (string)null } } }, 400);
+        private static IResult Failure(string code, string message) => Store.Json(new { response = new { error = new { code, message } } }, 400);
     }
 }

@@ -121,7 +121,7 @@ namespace SolraBex.Stubs
         public long seq;
     }
 
-    /// <summary>The data folder: state.json (node tree, sessions), content/&lt;node id&gt;, metrics/, updates/, config/. Lock it while touching State.</summary>
+    /// <summary>The data folder: state.json (node tree, sessions), content/&lt;node id&gt;, metrics/, updates/, config/, splash.json, account.json. Lock it while touching State.</summary>
     internal sealed class Store
     {
         private static readonly JsonSerializerOptions Keep = new JsonSerializerOptions { IncludeFields = true };
@@ -132,7 +132,7 @@ namespace SolraBex.Stubs
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { t => { foreach (var p in t.Properties.Where(p => p.Name == "seq").ToList()) t.Properties.Remove(p); } } }
         };
 
-        public readonly string Dir, Email, Password, CustomerId;
+        public readonly string Dir, Email, Password;
         public readonly long Quota;
         public readonly int Lifetime;
         public readonly State State;
@@ -141,7 +141,6 @@ namespace SolraBex.Stubs
         public Store(string dir, string email, string password, long quota, int lifetime)
         {
             (Dir, Email, Password, Quota, Lifetime) = (dir, email, password, quota, lifetime);
-            CustomerId = "A" + Convert.ToHexString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(email.ToLowerInvariant())))[..13];
             foreach (var sub in new[] { "content", "metrics/det", "metrics/forester", "updates", "config" })
                 Directory.CreateDirectory(Path.Combine(dir, sub));
             var file = Path.Combine(dir, "state.json");
@@ -167,6 +166,16 @@ namespace SolraBex.Stubs
         public static string NewToken(string prefix) => prefix + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
         public string ContentPath(string id) => Path.Combine(Dir, "content", id);
+
+        /// <summary>account.json, read on every call: the account's plans, benefits, domain and country ({} without it).</summary>
+        public JsonNode Account()
+        {
+            var file = Path.Combine(Dir, "account.json");
+            return (File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file), new JsonNodeOptions { PropertyNameCaseInsensitive = true }) : null) ?? new JsonObject();
+        }
+
+        /// <summary>The account's country: account.json's, else "US" (a key of the parts' region maps).</summary>
+        public static string Country(JsonNode account) => Str(account["country"]) ?? "US";
 
         public void Save()
         {

@@ -32,11 +32,10 @@ namespace SolraBex.Tests
     {
         private const long Quota = 1000000;
 
+        private static readonly string Data = Path.Combine(Path.GetTempPath(), "solrabex-cds-" + Guid.NewGuid().ToString("N"));
+
         private static readonly Lazy<string> Server = new Lazy<string>(() =>
-        {
-            var data = Path.Combine(Path.GetTempPath(), "solrabex-cds-" + Guid.NewGuid().ToString("N"));
-            return SolraBex.Stubs.StubServer.Start(new[] { "--port", "0", "--data", data, "--email", "cds@example.com", "--password", "pw", "--quota", Quota.ToString() }).Urls.First() + "/";
-        });
+            SolraBex.Stubs.StubServer.Start(new[] { "--port", "0", "--data", Data, "--email", "cds@example.com", "--password", "pw", "--quota", Quota.ToString() }).Urls.First() + "/");
 
         private static readonly HttpClient Http = new HttpClient();
 
@@ -76,19 +75,26 @@ namespace SolraBex.Tests
             return WithSession(async session =>
             {
                 var cds = session.Storage.Service;
-                Assert.Equal("amazon.com", await cds.ValidateCustomerDomain());
+                var account = Path.Combine(Data, "account.json");
+                File.WriteAllText(account, @"{""domain"": ""example.org"", ""plans"": [""CDSPUS0002""], ""benefits"": [{""benefit"": ""CDSPB00001"", ""expiration"": ""2999-01-01T00:00:00Z""}]}");
+                Assert.Equal("example.org", await cds.ValidateCustomerDomain());
                 Assert.Equal("1.0.0", (await cds.GetAccountInfo()).Content.termsOfUse);
                 Assert.True(await cds.IsValidAccount());
 
                 var quota = await session.Storage.GetQuotaAsync();
                 Assert.Equal(Quota, quota.Content.quota);
-                Assert.False(cds.HasUnlimitedEverything(quota.Content));
+                Assert.True(cds.HasUnlimitedEverything(quota.Content) && cds.HasPrime(quota.Content));
                 var usage = await session.Storage.GetUsageAsync();
                 Assert.All(new[] { usage.Content.doc, usage.Content.photo, usage.Content.video, usage.Content.other }, category => Assert.NotNull(category.total));
                 var benefits = await session.Storage.GetAvailableBenefitsAsync();
                 Assert.Equal(RequestStatus.Success, benefits.Status);
-                Assert.False(cds.IsPrimeAvailableForRegion(benefits.Content));
+                Assert.True(cds.IsPrimeAvailableForRegion(benefits.Content));
                 Assert.Equal(RequestStatus.Success, (await cds.GetCampaign()).Status);
+
+                // Without account.json the next answers hold no plans or benefits.
+                File.Delete(account);
+                Assert.False(cds.HasUnlimitedEverything((await session.Storage.GetQuotaAsync()).Content));
+                Assert.False(cds.IsPrimeAvailableForRegion((await session.Storage.GetAvailableBenefitsAsync()).Content));
             });
         }
 
