@@ -193,7 +193,14 @@ namespace SolraBex
 		/// </summary>
 		private async void ShowPromotion ()
 		{
-			var campaign = await _model.CDSStorageService.Service.GetCampaign (_cancellationTokenSource.Token);
+			var request = _model.CDSStorageService.Service.GetCampaign (_cancellationTokenSource.Token);
+			try {
+				await request;
+			} catch (OperationCanceledException) {
+				// The app is quitting: cancellation is the one failure that the CDS calls throw.
+				return;
+			}
+			var campaign = request.Result;
 			if (campaign.Status != RequestStatus.Success || string.IsNullOrEmpty (campaign.Content.url)) {
 				return;
 			}

@@ -13,7 +13,9 @@ namespace ReactiveUI.Legacy
     /// <summary>
     /// A command that signals each parameter it is executed with. It executes only while the last
     /// value of canExecute (initialCondition until the first one) is true and no registered async
-    /// call is still running. Exceptions of canExecute and of the async calls go to ThrownExceptions.
+    /// call is still running. The async calls' results arrive on RxApp.MainThreadScheduler, as their
+    /// callers update windows with them. Exceptions of canExecute and of the async calls go to
+    /// ThrownExceptions.
     /// </summary>
     public class ReactiveCommand : IObservable<object>, ICommand
     {
@@ -89,7 +91,7 @@ namespace ReactiveUI.Legacy
                     })
                     .Subscribe(results.OnNext, _thrownExceptions.OnNext);
             });
-            return results;
+            return results.ObserveOn(RxApp.MainThreadScheduler);
         }
 
         void RaiseCanExecuteChangedIfNeeded()

@@ -24,14 +24,20 @@ namespace SolraBex.Stubs
         public static void Map(WebApplication app, Store s)
         {
             foreach (var prefix in new[] { "/drive/v1", "/content" })
-                Map(app.MapGroup(prefix).AddEndpointFilter(async (context, next) => Gate(s, context.HttpContext.Request) ?? await next(context)), s);
+                Map(app.MapGroup(prefix).AddEndpointFilter(async (context, next) =>
+                {
+                    // Content calls wait while a test holds them, unless the client gives up first.
+                    if (prefix == "/content" && s.Held is TaskCompletionSource held)
+                        await held.Task.WaitAsync(context.HttpContext.RequestAborted);
+                    return Gate(s, context.HttpContext.Request) ?? await next(context);
+                }), s);
         }
 
         private static IResult Gate(Store s, HttpRequest request)
         {
             lock (s)
             {
-                if (s.FailNext > 0)
+                if (s.FailNext > 0 && request.Path.Value.StartsWith(s.FailPrefix))
                 {
                     s.FailNext--;
                     return Store.Error(s.FailStatus, "SERVICE_UNAVAILABLE", "Service unavailable, try again later");

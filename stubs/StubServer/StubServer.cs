@@ -72,12 +72,15 @@ namespace SolraBex.Stubs
                     return Results.File(full, new FileExtensionContentTypeProvider().TryGetContentType(full, out var type) ? type : "application/octet-stream");
                 });
 
-            // For tests: the next CDS call(s) answer with a status (503 unless ?status=), and access tokens expire now.
-            app.MapPost("/stub/fail-once", (int? status, int? count) =>
+            // For tests: the next CDS call(s) (whose path starts with ?prefix=, if given) answer with a status (503 unless ?status=), and access tokens expire now.
+            app.MapPost("/stub/fail-once", (int? status, int? count, string prefix) =>
             {
-                lock (store) { store.FailStatus = status ?? 503; store.FailNext = count ?? 1; }
+                lock (store) { store.FailStatus = status ?? 503; store.FailNext = count ?? 1; store.FailPrefix = prefix ?? ""; }
                 return Results.Ok();
             });
+            // For tests: content calls wait from /stub/hold until /stub/release.
+            app.MapPost("/stub/hold", () => { store.Held = new TaskCompletionSource(); return Results.Ok(); });
+            app.MapPost("/stub/release", () => { store.Held?.TrySetResult(); store.Held = null; return Results.Ok(); });
             app.MapPost("/stub/expire", () =>
             {
                 lock (store) { foreach (var grant in store.State.access.Values) grant.expires = DateTime.MinValue; store.Save(); }
@@ -137,6 +140,8 @@ namespace SolraBex.Stubs
         public readonly int Lifetime;
         public readonly State State;
         public int FailNext, FailStatus;
+        public string FailPrefix = "";
+        public volatile TaskCompletionSource Held;
 
         public Store(string dir, string email, string password, long quota, int lifetime)
         {

@@ -35,6 +35,12 @@ namespace SolraBex.Tests
 
         public void Dispose()
         {
+            // The app's one session outlives it in this process, as it would not in the app's own: signing out ends it.
+            if (NSApplication.SharedApplication.Running && Shown<MainWindowController>() != null)
+            {
+                Click(NSApplication.SharedApplication.Delegate, "SignOutAction:");
+                Eventually(() => Shown<LoginWindowController>() != null);
+            }
             Quit();
             // The session a test leaves in the keychain would be found by the next one.
             KeyChainUtility.DeleteKey(KeyChainUtility.RefreshTokenKey);
@@ -132,6 +138,8 @@ namespace SolraBex.Tests
                 Outlet<NSTextField>(login, "PasswordTextField").StringValue = password;
                 Click(login, "SignInButtonAction:");
                 Eventually(() => Outlet<OverlayView>(login, "SpinnerModal").Hidden);
+                // The answer reaches the window in one main-thread callback; an empty one after it sees it whole.
+                NSApplication.SharedApplication.InvokeOnMainThread(() => { });
             }
             while (Shown<LoginWindowController>() != null && Outlet<NSTextField>(login, "ErrorLabel").StringValue == I18N.Localized("ConnectionErrorLW") && DateTime.UtcNow < until);
         }
@@ -252,7 +260,7 @@ namespace SolraBex.Tests
             System.Environment.SetEnvironmentVariable("PATH", browser + ":" + System.Environment.GetEnvironmentVariable("PATH"));
             Click(main, "ViewFilesInCloudDriveBtn:");
             Eventually(() => File.Exists(Path.Combine(browser, "opened")) && File.ReadAllText(Path.Combine(browser, "opened")).EndsWith("\n"));
-            Assert.Equal($"https://www.{SolraBex.Configuration.UserInfo.Domain}/clouddrive?sf=1\n", File.ReadAllText(Path.Combine(browser, "opened")));
+            Assert.Equal("https://www.example.com/clouddrive?sf=1\n", File.ReadAllText(Path.Combine(browser, "opened")));
             Assert.DoesNotContain("[alert] " + I18N.Localized("CloudDriveDesktopNoBrowserFoundMsgHeader"), Console());
 
             // The download takes its totals from the account, as the button shows them.
@@ -274,16 +282,17 @@ namespace SolraBex.Tests
             var main = SignIn();
             var pauseResume = Outlet<NSButton>(main, "PauseResumeButton");
 
+            var stub = new System.Net.Http.HttpClient { BaseAddress = new Uri(_server.Urls.First() + "/stub/") };
             var result = Result(main, () =>
             {
+                // The server holds the files, so that the pause comes while they are under way.
+                stub.PostAsync("hold", null).Wait();
                 UploadAndWhileUploading(main, MakeTree("Paused", Many(40)), () => Click(main, "PauseResumeButtonAction:"));
                 Assert.Equal(I18N.Localized("ResumeMW"), pauseResume.Title);
                 Eventually(() => Outlet<NSText>(main, "UploadDownloadProgressText").Value.StartsWith(I18N.Localized("UploadingPausedMW")));
+                stub.PostAsync("release", null).Wait();
                 Thread.Sleep(1000);
-                int uploaded = ServerFiles().Length;
-                Thread.Sleep(1000);
-                Assert.Equal(uploaded, ServerFiles().Length);
-                Assert.True(uploaded < 40);
+                Assert.Empty(ServerFiles());
                 Click(main, "PauseResumeButtonAction:");
                 Assert.Equal(I18N.Localized("PauseMW"), pauseResume.Title);
             });
@@ -303,10 +312,12 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public void OverQuota_TheFailedFileIsListedFromTheResultLink_ThenTheBannerAndTheAlertShow()
+        public void OverQuota_TheFailedFileIsListedFromTheResultLink_PrimeAndUnlimitedPhotosShowUntilTheAccountLosesThem()
         {
             Start(quota: 1000);
+            File.WriteAllText(Path.Combine(Data, "account.json"), "{\"plans\": [\"CDSPUS0003\"], \"benefits\": [{\"benefit\": \"CDSPB00001\", \"expiration\": \"2999-01-01T00:00:00Z\"}]}");
             var main = SignIn();
+            Eventually(() => !Outlet<NSImageView>(main, "AmazonPrimeLogo").Hidden);
             var root = MakeTree("Full", ("fits.txt", new string('f', 1000)), ("big.bin", new string('x', 2000)));
 
             var result = Result(main, () => { Pick(root); Click(main, "UploadFoldersFiles:"); });
@@ -322,8 +333,15 @@ namespace SolraBex.Tests
             Assert.Contains("big.bin", Text(errors, "ErrorListTextView"));
             Assert.False(errors.WindowIsClosed);
 
+            // Photos stay unlimited, so the banner says so and the upload button does not stop at the alert.
             Eventually(() => !Outlet<NSBox>(main, "AlertBox").Hidden);
-            Assert.Contains("You are out of storage", ((NSText)Outlet<NSBox>(main, "AlertBox").ContentView).Value);
+            Assert.Contains("You are out of storage for videos and files. Photos still upload.", ((NSText)Outlet<NSBox>(main, "AlertBox").ContentView).Value);
+            Click(main, "UploadFoldersFiles:");
+            Assert.DoesNotContain("[alert] " + I18N.Localized("OverQuotaDialogBoxHeaderMW"), Console());
+
+            // Once the account has neither, the next poll hides the footer and the upload button stops at the alert.
+            File.Delete(Path.Combine(Data, "account.json"));
+            Eventually(() => Outlet<NSImageView>(main, "AmazonPrimeLogo").Hidden && !main.MyMainWindowViewModel.MyUploadViewModel.IsUnlimitedPhotos);
             Click(main, "UploadFoldersFiles:");
             Eventually(() => Console().Contains("[alert] " + I18N.Localized("OverQuotaDialogBoxHeaderMW")));
         }

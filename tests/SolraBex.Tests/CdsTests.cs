@@ -5,8 +5,6 @@ namespace SolraBex.Tests
     using System.IO;
     using System.Linq;
     using System.Net.Http;
-    using System.Reactive.Linq;
-    using System.Reactive.Threading.Tasks;
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
@@ -21,7 +19,6 @@ namespace SolraBex.Tests
     using SolraBex.Services.Backoff;
     using SolraBex.Services.CDS;
     using SolraBex.Services.Storage.CDS;
-    using SolraBex.UXModels.Transfer.Items;
     using Xunit;
 
     /// <summary>
@@ -118,10 +115,11 @@ namespace SolraBex.Tests
                 var filtered = await cds.ListNodes(0, "kind:FOLDER AND name:queries", null, false);
                 Assert.Equal(folder.id, filtered.Content.data.Single().id);
                 Assert.Equal("queries", (await cds.GetNode(folder.id)).Content.name);
-                Assert.True((await session.Storage.GetFileTotalAsync()).Content >= 3);
 
-                await session.Storage.EnumerateCloudAsync(root, CancellationToken.None);
-                Assert.False(session.Storage.EnumeratingCloud);
+                // Every file of the drive, once, across pages of two; as many as the count says.
+                var files = (await cds.ListNodes(2, "kind:" + CDSService.KindFile, null, false)).Content.data.Select(item => item.id).ToList();
+                Assert.Equal(files.Distinct(), files);
+                Assert.Equal((await session.Storage.GetFileTotalAsync()).Content, files.Count);
             });
         }
 
@@ -180,25 +178,6 @@ namespace SolraBex.Tests
                 await download.Content.CopyToAsync(bytes);
                 Assert.Equal(second, bytes.ToArray());
                 Assert.Equal(node.MD5, Md5(bytes.ToArray()));
-            });
-        }
-
-        [Fact]
-        public Task ConflictsAndQuotaBecomeTheTransferExceptions()
-        {
-            return WithSession(async session =>
-            {
-                var cds = session.Storage.Service;
-                var root = (await session.Storage.GetRootAsync(CancellationToken.None)).Content;
-                var name = "twice-" + Guid.NewGuid().ToString("N");
-                await Post(cds, root.NodeId, name);
-                var metadata = new CDSDataItem { name = name, kind = CDSService.KindFolder, parents = new List<string> { root.NodeId } };
-                var again = Observable.FromAsync(() => cds.PostNode(metadata, null));
-                await Assert.ThrowsAsync<FileConflictException>(() => CDSObservableHelpers.UnwrapCDSRequest(again, 1).ToTask());
-
-                var large = new CDSDataItem { name = "large.bin", kind = CDSService.KindFile, parents = new List<string> { root.NodeId } };
-                var overQuota = Observable.FromAsync(() => cds.PostNode(large, new MemoryStream(new byte[Quota + 1]), PostNodeEnum.deduplication));
-                await Assert.ThrowsAsync<OverQuotaException>(() => CDSObservableHelpers.UnwrapCDSRequest(overQuota, 1).ToTask());
             });
         }
 

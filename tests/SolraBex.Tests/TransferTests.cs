@@ -137,12 +137,12 @@ namespace SolraBex.Tests
             {
                 var upload = NewUpload();
                 var http = new System.Net.Http.HttpClient();
-                http.PostAsync(_server.Urls.First() + "/stub/fail-once?status=400&count=1", null).Wait();
+                http.PostAsync(_server.Urls.First() + "/stub/fail-once?status=400&count=1&prefix=/content", null).Wait();
                 Upload(upload, Path.Combine(root, "once.txt"));
                 Assert.Equal(0, upload.ErrorCount);
                 Assert.Single(retries);
 
-                http.PostAsync(_server.Urls.First() + "/stub/fail-once?status=400&count=100", null).Wait();
+                http.PostAsync(_server.Urls.First() + "/stub/fail-once?status=400&count=100&prefix=/content", null).Wait();
                 Upload(upload, Path.Combine(root, "never.txt"));
 
                 Assert.Equal(TransferErrorState.UnknownError, Assert.Single(upload.GetErrors()).ErrorState);

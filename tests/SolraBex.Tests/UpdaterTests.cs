@@ -44,6 +44,8 @@ namespace SolraBex.Tests
             var settings = new MemoryConfigurationSource();
             ConfigurableManager.AddSource(settings);
             settings.SetValue(HealthMetricsConfiguration.BaseAddress, address + "metrics/det");
+            // As in the updater's own process, nobody has signed in.
+            UserInfo.Domain = null;
 
             foreach (var path in new[] { AutoUpdate.UpdaterLocalTempUnzippedDirectory.ValueAsPath, AutoUpdate.InstallLocation.ValueAsPath })
             {
