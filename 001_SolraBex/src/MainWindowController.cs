@@ -1490,7 +1490,7 @@ namespace SolraBex
             this.UploadDownloadCurentText.StringValue = string.Empty;
 
             // The value is reset only when the bar is at 0. Resuming a paused upload enters
-            // InProgress again and keeps the progress already shown.
+            // Running again and keeps the progress already shown.
             if (UploadDownloadProgressIndicator.DoubleValue == 0)
             {
                 this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(Constants.ProgressMinPercentage, Constants.ProgressStartPercentage);

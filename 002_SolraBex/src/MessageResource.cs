@@ -19,7 +19,7 @@ namespace SolraBex
 
         public static bool Confirm(string header, string message)
         {
-            NSAlert alert = GenerateBlankDialogBox(header, message, NSAlertStyle.Warning, NSImageName.MenuMixedStateTemplate,
+            NSAlert alert = GenerateBlankDialogBox(header, message, NSAlertStyle.Warning, NSImageName.Info,
                 I18N.Localized("Retry", "Retry ..."), I18N.Localized("OK", "OK ..."));
 
             return alert.RunModal() == 1000;

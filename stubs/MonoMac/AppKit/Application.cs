@@ -187,7 +187,7 @@ namespace MonoMac.AppKit
 
     public enum NSAlertStyle { Warning, Informational, Critical }
 
-    public enum NSAlertButtonReturn { First = 1000, Second = 1001, Third = 1002 }
+    public enum NSAlertButtonReturn { First = 1000, Second = 1001 }
 
     public class NSAlert : NSObject
     {
@@ -260,8 +260,6 @@ namespace MonoMac.AppKit
         readonly List<NSUrl> _opened = new List<NSUrl>();
 
         public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
-
-        public NSUrl[] OpenedUrls { get { lock (_opened) return _opened.ToArray(); } }
 
         // Records and prints the URL; no browser is started.
         public bool OpenUrl(NSUrl url)

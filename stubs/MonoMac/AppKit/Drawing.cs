@@ -26,19 +26,16 @@ namespace MonoMac.AppKit
 
         public void SetStroke() { }
         public void SetFill() { }
-
-        public override string ToString() => string.Format("NSColor({0}, {1}, {2}, {3})", _r, _g, _b, _a);
     }
 
     public class NSFont : NSObject
     {
-        NSFont(string name, float size) { FontName = name; PointSize = size; }
+        NSFont(string name, float size) { PointSize = size; }
 
         public static NSFont SystemFontOfSize(float fontSize) => new NSFont("System", fontSize);
         public static NSFont BoldSystemFontOfSize(float fontSize) => new NSFont("System-Bold", fontSize);
         public static NSFont FromFontName(string fontName, float fontSize) => new NSFont(fontName, fontSize);
 
-        public string FontName { get; private set; }
         public float PointSize { get; private set; }
     }
 
@@ -51,19 +48,18 @@ namespace MonoMac.AppKit
     public enum NSImageName
     {
         Caution,
+        Info,
         MenuMixedStateTemplate,
     }
 
-    // Blank: an image keeps the file path or name it came from.
+    // Blank.
     public class NSImage : NSObject
     {
         public NSImage() { }
-        public NSImage(string fileName) { Name = fileName; }
+        public NSImage(string fileName) { }
 
-        public static NSImage ImageNamed(string name) => new NSImage { Name = name };
-        public static NSImage ImageNamed(NSImageName name) => new NSImage { Name = name.ToString() };
+        public static NSImage ImageNamed(NSImageName name) => new NSImage();
 
-        public string Name { get; set; }
         public SizeF Size { get; set; }
     }
 
@@ -81,10 +77,7 @@ namespace MonoMac.AppKit
     public enum NSTextAlignment
     {
         Left,
-        Right,
         Center,
-        Justified,
-        Natural,
     }
 
     public enum NSUnderlineStyle

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using MonoMac.CoreAnimation;
 using MonoMac.CoreImage;
 using MonoMac.Foundation;
@@ -10,10 +9,10 @@ using MonoMac.ObjCRuntime;
 
 namespace MonoMac.AppKit
 {
-    public enum NSWindowOrderingMode { Below = -1, Out = 0, Above = 1 }
+    public enum NSWindowOrderingMode { Below = -1, Above = 1 }
 
     [Flags]
-    public enum NSDragOperation { None = 0, Copy = 1, Link = 2, Generic = 4, Move = 16 }
+    public enum NSDragOperation { None = 0, Copy = 1 }
 
     [Flags]
     public enum NSTrackingAreaOptions { MouseEnteredAndExited = 1, ActiveAlways = 0x80 }
@@ -26,11 +25,7 @@ namespace MonoMac.AppKit
     {
         public NSTrackingArea(RectangleF rect, NSTrackingAreaOptions options, NSObject owner, NSDictionary userInfo)
         {
-            Rect = rect; Options = options; Owner = owner;
         }
-        public RectangleF Rect { get; private set; }
-        public NSTrackingAreaOptions Options { get; private set; }
-        public NSObject Owner { get; private set; }
     }
 
     public class NSPasteboard : NSObject
@@ -69,10 +64,8 @@ namespace MonoMac.AppKit
         public bool WantsLayer { get; set; }
         public CALayer Layer { get => _layer ?? (_layer = new CALayer()); set => _layer = value; }
         public CIFilter[] ContentFilters { get; set; }
-        public string[] RegisteredDragTypes { get; private set; } = new string[0];
 
         public NSView Superview { get; private set; }
-        public NSView[] Subviews => _subviews.ToArray();
 
         public void SetFrameSize(SizeF newSize) { Frame = new RectangleF(Frame.Location, newSize); }
         public void SetFrameOrigin(PointF newOrigin) { Frame = new RectangleF(newOrigin, Frame.Size); }
@@ -105,20 +98,20 @@ namespace MonoMac.AppKit
         public virtual void MouseEntered(NSEvent theEvent) { }
         public virtual void MouseExited(NSEvent theEvent) { }
 
-        public void RegisterForDraggedTypes(string[] newTypes) { RegisteredDragTypes = newTypes.ToArray(); }
-        public void UnregisterDraggedTypes() { RegisteredDragTypes = new string[0]; }
+        public void RegisterForDraggedTypes(string[] newTypes) { }
+        public void UnregisterDraggedTypes() { }
         public virtual NSDragOperation DraggingEntered(NSDraggingInfo sender) => NSDragOperation.None;
         public virtual bool PerformDragOperation(NSDraggingInfo sender) => false;
         public virtual void DraggingExited(NSDraggingInfo sender) { }
         public virtual void DraggingEnded(NSDraggingInfo sender) { }
     }
 
-    public enum NSBackgroundStyle { Light, Dark, Raised, Lowered }
-    public enum NSTextFieldBezelStyle { Square, Rounded }
-    public enum NSCellType { Null, Text, Image }
-    public enum NSControlSize { Regular, Small, Mini }
-    public enum NSControlTint { Default, Blue, Graphite, Clear }
-    public enum NSUserInterfaceLayoutDirection { LeftToRight, RightToLeft }
+    public enum NSBackgroundStyle { }
+    public enum NSTextFieldBezelStyle { }
+    public enum NSCellType { }
+    public enum NSControlSize { }
+    public enum NSControlTint { }
+    public enum NSUserInterfaceLayoutDirection { }
 
     public class NSCell : NSObject
     {
@@ -172,7 +165,6 @@ namespace MonoMac.AppKit
         public NSSecureTextFieldCell() { }
         public NSSecureTextFieldCell(IntPtr handle) : base(handle) { }
         public NSSecureTextFieldCell(NSCoder coder) : base(coder) { }
-        public NSSecureTextFieldCell(string aString) : base(aString) { }
     }
 
     public class NSButtonCell : NSCell
@@ -195,7 +187,6 @@ namespace MonoMac.AppKit
         public virtual bool Enabled { get; set; } = true;
         public string StringValue { get => Cell.StringValue; set => Cell.StringValue = value; }
         public NSAttributedString AttributedStringValue { get => Cell.AttributedStringValue; set => Cell.AttributedStringValue = value; }
-        public NSFont Font { get => Cell.Font; set => Cell.Font = value; }
         public Selector Action { get; set; }
         public NSObject Target { get; set; }
 
@@ -212,7 +203,7 @@ namespace MonoMac.AppKit
         public void SizeToFit() { }
     }
 
-    public enum NSBezelStyle { Rounded = 1, ShadowlessSquare = 6 }
+    public enum NSBezelStyle { ShadowlessSquare = 6 }
 
     public class NSButton : NSControl
     {
@@ -237,10 +228,6 @@ namespace MonoMac.AppKit
 
     public class NSTextField : NSControl
     {
-        public NSTextField() { }
-        public NSTextField(IntPtr handle) : base(handle) { }
-        public NSTextField(NSCoder coder) : base(coder) { }
-
         internal override NSCell MakeCell() => new NSTextFieldCell();
 
         public new NSTextFieldCell Cell { get => (NSTextFieldCell)base.Cell; set => base.Cell = value; }
@@ -249,31 +236,25 @@ namespace MonoMac.AppKit
 
         public event EventHandler Changed;
 
-        // Typing in the field ends here; the sender of Changed is the notification, as in AppKit.
-        public virtual void TextDidChange(NSNotification notification) { Changed?.Invoke(notification, EventArgs.Empty); }
-
         public void SelectText(NSObject sender) { }
     }
 
-    public enum NSImageAlignment { Center, Top, TopLeft, TopRight, Left, Bottom, BottomLeft, BottomRight, Right }
+    public enum NSImageAlignment { Top, Left }
 
     public class NSImageView : NSControl
     {
         public NSImageView() { }
-        public NSImageView(IntPtr handle) : base(handle) { }
-        public NSImageView(NSCoder coder) : base(coder) { }
 
         public NSImage Image { get; set; }
         public NSImageAlignment ImageAlignment { get; set; }
     }
 
-    public enum NSBoxType { NSBoxPrimary, NSBoxSecondary, NSBoxSeparator, NSBoxOldStyle, NSBoxCustom }
+    public enum NSBoxType { NSBoxCustom }
 
     public class NSBox : NSView
     {
         NSView _contentView;
 
-        public NSBox() { }
         public NSBox(IntPtr handle) : base(handle) { }
         public NSBox(NSCoder coder) : base(coder) { }
 
@@ -297,13 +278,11 @@ namespace MonoMac.AppKit
         public void SizeToFit() { }
     }
 
-    public enum NSProgressIndicatorStyle { Bar, Spinning }
+    public enum NSProgressIndicatorStyle { Spinning }
 
     public class NSProgressIndicator : NSView
     {
         public NSProgressIndicator() { }
-        public NSProgressIndicator(IntPtr handle) : base(handle) { }
-        public NSProgressIndicator(NSCoder coder) : base(coder) { }
 
         public double MinValue { get; set; }
         public double MaxValue { get; set; } = 100;
@@ -312,10 +291,9 @@ namespace MonoMac.AppKit
         public NSProgressIndicatorStyle Style { get; set; }
         public bool IsDisplayedWhenStopped { get; set; }
         public bool UsesThreadedAnimation { get; set; }
-        public bool Animating { get; private set; }
 
-        public void StartAnimation(NSObject sender) { Animating = true; }
-        public void StopAnimation(NSObject sender) { Animating = false; }
+        public void StartAnimation(NSObject sender) { }
+        public void StopAnimation(NSObject sender) { }
         public void SizeToFit() { }
     }
 

@@ -8,7 +8,7 @@ using MonoMac.Foundation;
 namespace MonoMac.AppKit
 {
     [Flags]
-    public enum NSWindowStyle { Borderless = 0, Titled = 1, Closable = 2, Miniaturizable = 4, Resizable = 8 }
+    public enum NSWindowStyle { Titled = 1, Closable = 2, Miniaturizable = 4 }
 
     public class NSWindowDelegate : NSObject
     {
@@ -32,7 +32,6 @@ namespace MonoMac.AppKit
         public RectangleF Frame { get; set; }
         public virtual bool CanBecomeMainWindow => true;
         public NSWindowController WindowController { get; internal set; }
-        public bool IsVisible { get; private set; }
 
         public event EventHandler WillClose;
 
@@ -45,22 +44,13 @@ namespace MonoMac.AppKit
         public void OrderFront(NSObject sender)
         {
             Console.WriteLine("[window] " + Title);
-            IsVisible = true;
             NSApplication.SharedApplication.WindowShown(this);
-        }
-
-        // The close button: the delegate may refuse.
-        public void PerformClose(NSObject sender)
-        {
-            if (Delegate == null || Delegate.WindowShouldClose(this))
-                Close();
         }
 
         public virtual void Close()
         {
             WillClose?.Invoke(this, EventArgs.Empty);
             NSNotificationCenter.DefaultCenter.PostNotificationName(WillCloseNotification, this);
-            IsVisible = false;
             NSApplication.SharedApplication.WindowClosed(this);
         }
     }

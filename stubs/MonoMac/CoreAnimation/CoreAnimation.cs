@@ -14,7 +14,6 @@ namespace MonoMac.CoreAnimation
         public float BorderWidth { get; set; }
         public CGColor BackgroundColor { get; set; }
         public RectangleF Frame { get; set; }
-        public CALayer[] Sublayers => _sublayers.ToArray();
 
         public void AddSublayer(CALayer layer) { _sublayers.Add(layer); }
     }

@@ -3,7 +3,6 @@ namespace MonoMac.CoreGraphics
 {
     public class CGColor
     {
-        public CGColor(float red, float green, float blue, float alpha) { Components = new[] { red, green, blue, alpha }; }
-        public float[] Components { get; private set; }
+        public CGColor(float red, float green, float blue, float alpha) { }
     }
 }

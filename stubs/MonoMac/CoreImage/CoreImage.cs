@@ -5,11 +5,10 @@ namespace MonoMac.CoreImage
 {
     public class CIFilter : NSObject
     {
-        CIFilter(string name) { Name = name; }
+        CIFilter(string name) { }
 
         public static CIFilter FromName(string filterName) => new CIFilter(filterName);
 
-        public string Name { get; private set; }
         public void SetDefaults() { }
     }
 }

@@ -43,7 +43,6 @@ namespace MonoMac.Foundation
 
         public string Value => _text;
         public int Length => _text.Length;
-        public override string ToString() => _text;
 
         // An estimate from the font's point size: there is no text layout here.
         public SizeF Size

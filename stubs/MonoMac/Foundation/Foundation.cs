@@ -40,10 +40,8 @@ namespace MonoMac.Foundation
         readonly Dictionary<string, NSObject> _values = new Dictionary<string, NSObject>();
 
         public NSObject() { }
-        public NSObject(IntPtr handle) { Handle = handle; }
+        public NSObject(IntPtr handle) { }
         public NSObject(NSCoder coder) { }
-
-        public IntPtr Handle { get; protected set; }
 
         public virtual void AwakeFromNib() { }
 
@@ -51,10 +49,6 @@ namespace MonoMac.Foundation
         public void BeginInvokeOnMainThread(NSAction action) { MainLoop.Post(() => action()); }
 
         public virtual void SetValueForKey(NSObject value, NSString key) { lock (_values) _values[key.ToString()] = value; }
-        public virtual NSObject ValueForKey(NSString key)
-        {
-            lock (_values) return _values.TryGetValue(key.ToString(), out var value) ? value : null;
-        }
 
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { }
@@ -73,7 +67,6 @@ namespace MonoMac.Foundation
         public override bool Equals(object obj) => obj is NSString other && other._value == _value;
         public override int GetHashCode() => _value.GetHashCode();
         public static implicit operator string(NSString str) => str?._value;
-        public static explicit operator NSString(string str) => str == null ? null : new NSString(str);
     }
 
     public class NSValue : NSObject
@@ -85,9 +78,6 @@ namespace MonoMac.Foundation
         readonly int _value;
         public NSNumber(int value) { _value = value; }
         public int Int32Value => _value;
-        public override string ToString() => _value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public override bool Equals(object obj) => obj is NSNumber other && other._value == _value;
-        public override int GetHashCode() => _value.GetHashCode();
     }
 
     public class NSData : NSObject
@@ -97,7 +87,6 @@ namespace MonoMac.Foundation
         public static NSData FromString(string s) => new NSData(Encoding.UTF8.GetBytes(s ?? string.Empty));
         public static NSData FromArray(byte[] buffer) => new NSData((byte[])buffer.Clone());
         public byte[] ToArray() => (byte[])_bytes.Clone();
-        public ulong Length => (ulong)_bytes.Length;
         public override string ToString() => Encoding.UTF8.GetString(_bytes);
     }
 
@@ -105,7 +94,6 @@ namespace MonoMac.Foundation
     {
         public NSError(string localizedDescription) { LocalizedDescription = localizedDescription; }
         public string LocalizedDescription { get; private set; }
-        public override string ToString() => LocalizedDescription;
     }
 
     public class NSException : NSObject
@@ -142,7 +130,6 @@ namespace MonoMac.Foundation
             Pairs.Add(new KeyValuePair<NSObject, NSObject>(key, value));
         }
 
-        public int Count => Pairs.Count;
         public NSObject[] Keys => Pairs.Select(p => p.Key).ToArray();
         public NSObject[] Values => Pairs.Select(p => p.Value).ToArray();
         public NSObject this[NSObject key] => Pairs.Where(p => p.Key.Equals(key)).Select(p => p.Value).FirstOrDefault();
@@ -150,8 +137,7 @@ namespace MonoMac.Foundation
 
     public class NSNotification : NSObject
     {
-        public NSNotification(string name, NSObject obj) { Name = name; Object = obj; }
-        public string Name { get; private set; }
+        public NSNotification(string name, NSObject obj) { Object = obj; }
         public NSObject Object { get; private set; }
     }
 
@@ -210,10 +196,9 @@ namespace MonoMac.Foundation
     {
         public NSHttpCookie(string name, string value, string path, string domain)
         {
-            Name = name; Value = value; Path = path; Domain = domain;
+            Name = name; Path = path; Domain = domain;
         }
         public string Name { get; private set; }
-        public string Value { get; private set; }
         public string Path { get; private set; }
         public string Domain { get; private set; }
     }
@@ -223,8 +208,6 @@ namespace MonoMac.Foundation
         readonly List<NSHttpCookie> _cookies = new List<NSHttpCookie>();
 
         public static NSHttpCookieStorage SharedStorage { get; } = new NSHttpCookieStorage();
-
-        public NSHttpCookie[] Cookies { get { lock (_cookies) return _cookies.ToArray(); } }
 
         public void SetCookie(NSHttpCookie cookie)
         {

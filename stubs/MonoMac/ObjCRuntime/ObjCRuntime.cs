@@ -5,8 +5,5 @@ namespace MonoMac.ObjCRuntime
     {
         public Selector(string name) { Name = name; }
         public string Name { get; private set; }
-        public override bool Equals(object obj) => obj is Selector other && other.Name == Name;
-        public override int GetHashCode() => Name == null ? 0 : Name.GetHashCode();
-        public override string ToString() => Name;
     }
 }

@@ -74,7 +74,7 @@ namespace SolraBex.ViewModels.Transfer
         /// Static like the error subject. The static OnTransferItemChangedState publishes to it,
         /// and each instance keeps only events whose TransferType matches its own.
         /// </summary>
-        private static ISubject<StateChangedInfo> _stateChangeEvents = Subject.Synchronize(new Subject<StateChangedInfo>());
+        private static Subject<StateChangedInfo> _stateChangeEvents = new Subject<StateChangedInfo>();
 
         private readonly ObservableAsPropertyHelper<long> _progressBytesHelper;
         private readonly ObservableAsPropertyHelper<int> _progressPercentageHelper;

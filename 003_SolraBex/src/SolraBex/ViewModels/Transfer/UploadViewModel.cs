@@ -388,7 +388,7 @@ namespace SolraBex.ViewModels.Transfer
         {
             // This undoes the counting of a file that did not finish, so the progress shown drops
             // back by that file's bytes.
-            Interlocked.Add(ref _totalBytesUploaded, -currentFileBytes);
+            _totalBytesUploaded -= currentFileBytes;
             CurrentTransferringFileNumber--;
             OnTransferNext(_totalBytesUploaded);
         }
