@@ -27,7 +27,7 @@ namespace SolraBex.Configuration.Sources
             _endpointValue = new ConfigurationValue(this, Items.ADriveConfiguration.InitialEndpoint.Value);
         }
 
-        private bool _isRunning = false;
+        private int _isRunning = 0;
         private ConfigurationValue _endpointValue;
 
         public override Action UpdateConfiguration
@@ -52,37 +52,37 @@ namespace SolraBex.Configuration.Sources
         public async Task RefreshEndpointAsync(CancellationToken cancellationToken)
         {
             // A refresh that arrives while one is in progress returns at once instead of waiting
-            // for it. The flag is not set atomically, so two threads can still both pass this
-            // check.
-            if (!_isRunning)
+            // for it.
+            if (Interlocked.CompareExchange(ref _isRunning, 1, 0) == 0)
             {
-                _isRunning = true;
-
-                var endpointResponse = await _accountService.GetEndpointsExternalAsync(cancellationToken);
-                if (endpointResponse.StatusCode == RequestStatus.Success)
+                try
                 {
-                    if (!endpointResponse.CustomerExists)
+                    var endpointResponse = await _accountService.GetEndpointsExternalAsync(cancellationToken);
+                    if (endpointResponse.StatusCode == RequestStatus.Success)
                     {
-                        // The new-user metric is fired whether or not account creation succeeds.
-                        var customerResponse = await _accountService.CreateAccountAsync(cancellationToken);
-                        if (customerResponse.StatusCode == RequestStatus.Success)
+                        if (!endpointResponse.CustomerExists)
                         {
-                            // Nothing
-                        }
+                            // The new-user metric is fired whether or not account creation succeeds.
+                            var customerResponse = await _accountService.CreateAccountAsync(cancellationToken);
+                            if (customerResponse.StatusCode == RequestStatus.Success)
+                            {
+                                // Nothing
+                            }
                         
-                        BusinessMetrics.Fire(BusinessMetricEventName.NewUser, String.Empty);
+                            BusinessMetrics.Fire(BusinessMetricEventName.NewUser, String.Empty);
+                        }
+
+                        // Save off the endpoint
+                        _endpointValue = new ConfigurationValue(this, endpointResponse.Endpoint);
+
+                        if(UpdateConfiguration != null)
+                            UpdateConfiguration();
                     }
-
-                    // Save off the endpoint
-                    _endpointValue = new ConfigurationValue(this, endpointResponse.Endpoint);
-
-                    if(UpdateConfiguration != null)
-                        UpdateConfiguration();
                 }
-
-                // Not in a finally block, so an exception or cancellation above leaves the flag
-                // set and blocks all later refreshes.
-                _isRunning = false;
+                finally
+                {
+                    _isRunning = 0;
+                }
             }
         }
 
