@@ -87,9 +87,9 @@ namespace SolraBex
             set
             {
                 base.Enabled = value;
-                // The cursor depends on Enabled: a disabled button shows the arrow cursor, so the
-                // rects must be rebuilt.
-                ResetCursorRects();
+                // The title color and the cursor depend on Enabled: a disabled button shows the
+                // disabled color and the arrow cursor, so both are reapplied.
+                updateButtonState();
             }
         }
 
