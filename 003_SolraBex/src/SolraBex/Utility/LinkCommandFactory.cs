@@ -133,6 +133,8 @@ namespace SolraBex.Utility
                     // if anything goes wrong, then default browser may be missing or all browsers may be missing
                 catch (Exception)
                 {
+                    // A failed lookup above leaves format null; it is formatted as the empty string.
+                    format = format ?? string.Empty;
                     // still try fallback method if the default method fails
                     try
                     {
