@@ -109,7 +109,7 @@ namespace SolraBex.Utility
 
         /// <summary>
         /// Fire-and-forget HEAD probe. Any completed response, including an HTTP error status,
-        /// counts as available. Only a faulted send marks the network down.
+        /// counts as available. A faulted or canceled (timed-out) send marks the network down.
         /// </summary>
         public void SetNetworkStatus()
         {
@@ -117,10 +117,12 @@ namespace SolraBex.Utility
             var taskResponse = _httpClient.SendAsync(requestMessage);
             taskResponse.ContinueWith(response =>
             {
-                if (response.Status == TaskStatus.Faulted)
+                requestMessage.Dispose();
+                if (response.Status != TaskStatus.RanToCompletion)
                     IsAvailable = false;
                 else
-                    IsAvailable = true;
+                    using (response.Result)
+                        IsAvailable = true;
             });
         }
 
