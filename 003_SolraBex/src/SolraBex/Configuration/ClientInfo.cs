@@ -71,12 +71,13 @@ namespace SolraBex.Configuration
 
         /// <summary>
         /// The serial number is computed lazily, at most once, and under a lock, so file access and
-        /// hardware queries happen only on first use.
+        /// hardware queries happen only on first use. InstallId is the same stored value.
         /// </summary>
         static ClientInfo()
         {
             GetLazySerialNumber = new Lazy<string>(GetSerialNumber, LazyThreadSafetyMode.ExecutionAndPublication);
             SerialNumber = new Configurable<string>(() => SerialNumber, GetLazySerialNumber);
+            InstallId = GetLazySerialNumber;
         }
 
         /// <summary>
