@@ -40,7 +40,7 @@ namespace SolraBex.Utility.Threading
         protected void Dispatch(Action action)
         {
             // A null action is ignored. Dispatch returns at once; an exception from the action
-            // goes to the subscription with no error handler rather than to the caller.
+            // ends at the subscription's error handler, so the thread goes on with the next action.
             if (action != null)
             {
                 ((IObservable<object>)Observable.Defer(
@@ -48,7 +48,7 @@ namespace SolraBex.Utility.Threading
                     {
                         action();
                         return Observable.Empty<object>();
-                    })).SubscribeOn(this.Scheduler).Subscribe();
+                    })).SubscribeOn(this.Scheduler).Subscribe(_ => { }, e => { });
             }
         }
     }
