@@ -57,11 +57,10 @@ namespace SolraBex.Utility
             }
             else
             {
-                // Characters are replaced before the drive is removed, and ':' is an invalid
-                // file-name character, so "C:\\a" no longer matches a drive and stays whole apart
-                // from the replacement.
-                string newPath = _invalidPathCharRegex.Replace(path, _invalidPathCharReplacement);
-                returnVal = RemoveDrive(newPath);
+                // The drive or root is removed before characters are replaced, since the
+                // replacement turns its ':' or separators into '_' and it would no longer match.
+                string newPath = RemoveDrive(path);
+                returnVal = _invalidPathCharRegex.Replace(newPath, _invalidPathCharReplacement);
             }
 
             return returnVal;
