@@ -237,6 +237,7 @@ namespace SolraBex.Configuration
             public List<ConfigurationSource> Sources = new List<ConfigurationSource>();
 
             private SourceScope _inner = Empty;
+            private bool _verifyKeys;
 
             /// <summary>
             /// Sentinel with no inner scope; it ends the IsUpdateAllowed recursion.
@@ -246,7 +247,7 @@ namespace SolraBex.Configuration
             public SourceScope(bool verifyKeys, SourceScope inner)
             {
                 _inner = inner;
-                IsVerifyingKeys = verifyKeys;
+                IsVerifyingKeys = _verifyKeys = verifyKeys;
             }
 
             private SourceScope() { }
@@ -271,7 +272,7 @@ namespace SolraBex.Configuration
                 // removed sources.
                 Version++;
 
-                IsVerifyingKeys = false;
+                IsVerifyingKeys = _inner._verifyKeys;
                 _scope = _inner;
             }
 
