@@ -352,6 +352,7 @@ namespace System.Net.Http
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
+            sentRequest = true;
             var webRequest = CreateWebRequest(request);
             HttpWebResponse webResponse = null;
 
