@@ -161,7 +161,7 @@ namespace CloudDriveCore
                 var request = new HttpRequestMessage(HttpMethod.Get, NetworkCheckerRemoteAddress.Value);
                 request.Headers.UserAgent.Add(new ProductInfoHeaderValue("CloudDriveMac", ClientInfo.Version.Value));
                 // Only headers are awaited here, and the body is read below only on success.
-                var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 if (response.IsSuccessStatusCode && response.Content != null)
                 {
                     var content = await response.Content.ReadAsStringAsync();

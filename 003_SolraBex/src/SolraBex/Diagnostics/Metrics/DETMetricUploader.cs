@@ -99,7 +99,7 @@ namespace SolraBex.Diagnostics.Metrics
             httpRequestMessage.RequestUri = GetUri(name);
             try
             {
-                var handler = new HttpClientHandler();
+                using var handler = new HttpClientHandler();
                 // Uses the system proxy settings so uploads follow the same route as other desktop
                 // traffic.
                 handler.Proxy = MonoMac.CoreFoundation.CFNetwork.GetDefaultProxy();
@@ -141,8 +141,8 @@ namespace SolraBex.Diagnostics.Metrics
                 }
                 if (Items.HealthMetricsConfiguration.RegionMap != null && UserInfo.Domain != null)
                 {
-                    // Throws if the domain is not a key of the region map.
-                    region = Items.HealthMetricsConfiguration.RegionMap.Value[UserInfo.Domain];
+                    // A domain that is not a key of the region map leaves the region empty.
+                    Items.HealthMetricsConfiguration.RegionMap.Value.TryGetValue(UserInfo.Domain, out region);
                 }
                 if (UserInfo.Domain != null)
                 {

@@ -49,6 +49,10 @@ namespace SolraBex.Diagnostics.Metrics
                 _current.Subscribe
                 (
                     async pair => {
+                                      // The request's content holds the log file open; it and the
+                                      // response are released before the file is deleted.
+                                      pair.Response.RequestMessage?.Dispose();
+                                      pair.Response.Dispose();
                                       // A file is deleted only on a success status, so a failed
                                       // upload leaves it in place for the next run.
                                       if (pair.Response.IsSuccessStatusCode)
