@@ -16,6 +16,7 @@ namespace SolraBex.Tests
     using SolraBex.Diagnostics.Logging.Backends;
     using SolraBex.Diagnostics.Metrics;
     using SolraBex.Services;
+    using SolraBex.Services.Account;
     using Xunit;
 
     /// <summary>
@@ -205,6 +206,97 @@ namespace SolraBex.Tests
                 Assert.False(await detector.CheckAvailabilityAsync());
                 detector.Dispose();
             }
+        }
+
+        /// <summary>
+        /// An account service whose first endpoint request fails as on a network error.
+        /// </summary>
+        private class FlakyAccounts : ADriveAccountService
+        {
+            public static readonly Uri Endpoint = new Uri("https://endpoint.example/drive/");
+            private int _calls;
+
+            public Task<ServiceResponse> CreateAccountAsync(CancellationToken cancellationToken) => Task.FromResult(new ServiceResponse(RequestStatus.Success));
+
+            public Task<AccountDetailsResponse> GetAccountDetailsAsync(CancellationToken cancellationToken) => Task.FromResult(new AccountDetailsResponse());
+
+            public async Task<EndpointResponse> GetEndpointsExternalAsync(CancellationToken cancellationToken)
+            {
+                await Task.Yield();
+                if (_calls++ == 0)
+                {
+                    throw new System.Net.Http.HttpRequestException("network down");
+                }
+                return new EndpointResponse { StatusCode = RequestStatus.Success, CustomerExists = true, Endpoint = Endpoint };
+            }
+        }
+
+        [Fact]
+        public async Task EndpointRefreshRunsAgainAfterAFailedOne()
+        {
+            using (Settings(out _))
+            {
+                var source = new ADriveConfigurationSource("ADrive", new FlakyAccounts());
+                ConfigurableManager.AddSource(source);
+                await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => source.RefreshEndpointAsync(CancellationToken.None));
+                await source.RefreshEndpointAsync(CancellationToken.None);
+                Assert.Equal(FlakyAccounts.Endpoint, ADriveConfiguration.ResolvedEndpoint.Value);
+            }
+        }
+
+        [Fact]
+        public void DisabledCustomCursorButtonTakesTheDisabledColor()
+        {
+            // 001 has a CustomCursorButton of the same name, so the core library's is taken from its assembly.
+            dynamic button = Activator.CreateInstance(typeof(ClientInfo).Assembly.GetType("SolraBex.CustomCursorButton"));
+            button.Title = "Upload";
+            button.NormalColor = MonoMac.AppKit.NSColor.Black;
+            button.DisabledColor = MonoMac.AppKit.NSColor.White;
+            button.Enabled = false;
+            MonoMac.Foundation.NSAttributedString title = button.AttributedTitle;
+            Assert.Same(MonoMac.AppKit.NSColor.White, title.GetAttribute(MonoMac.Foundation.NSAttributedString.ForegroundColorAttributeName, 0, out _));
+        }
+
+        [Fact]
+        public void LinkWithoutAFormatStillEndsInTheNoBrowserMessage()
+        {
+            // Callback has no entry in the link formats, and no browser opens any URL.
+            var unable = new ManualResetEventSlim();
+            using (TestLog.Bus.Where(e => e.ToString().Contains("\"EventName\":\"UnableToLaunchLink\",\"Status\":\"None\",\"Details\":\"Callback\"")).Subscribe(_ => unable.Set()))
+            using (Settings(out _))
+            {
+                Action<string> noBrowser = url => throw new InvalidOperationException("no browser");
+                var command = (ReactiveUI.Legacy.ReactiveCommand)new SolraBex.Utility.LinkCommandFactory(UserLinks.LinkFormats, noBrowser, noBrowser).GetCommand(SolraBex.Utility.UserLink.Callback);
+                Exception thrown = null;
+                using (command.ThrownExceptions.Subscribe(e => thrown = e))
+                {
+                    command.Execute(null);
+                    Eventually(() => command.CanExecute(null));
+                }
+                Assert.Null(thrown);
+                Assert.True(unable.IsSet);
+            }
+        }
+
+        private class Worker : SolraBex.Utility.Threading.BackgroundThread
+        {
+            public void Run(Action action) => Dispatch(action);
+        }
+
+        [Fact]
+        public void BackgroundThreadGoesOnAfterAFailedAction()
+        {
+            var worker = new Worker();
+            var ran = new ManualResetEventSlim();
+            worker.Run(() => throw new InvalidOperationException("failed"));
+            worker.Run(ran.Set);
+            Assert.True(ran.Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void PathFixDropsTheRootBeforeReplacingCharacters()
+        {
+            Assert.Equal("Users_me_notes.txt", SolraBex.Utility.PathUtilityCore.PathFix("/Users/me/notes.txt"));
         }
     }
 }
