@@ -178,11 +178,18 @@ namespace SolraBex.ViewModels.Transfer
                 String[] paths = (String[])pathsObj;
                 // Enumeration runs in the background so the command completes at once. FileTotal
                 // is then taken from the queue, replacing the running count made during
-                // enumeration.
+                // enumeration, also when the enumeration fails or is cancelled part way.
                 Task.Run(async () =>
                 {
                     UploadQueue.EnumeratingFileSystem = true;
-                    await PopulateStats(paths, TransferCancellationToken);
+                    try
+                    {
+                        await PopulateStats(paths, TransferCancellationToken);
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Event(LogEvents.EnumerationFailure, ex, string.Join(", ", paths));
+                    }
                     UploadQueue.EnumeratingFileSystem = false;
                     FileTotal = UploadQueue.GetFileTotal();
                 }, TransferCancellationToken);
