@@ -124,7 +124,8 @@ namespace SolraBex.ViewModels.Transfer
 				State = TransferState.Running;
 				_lowDiskCheckTimer.Start();
 
-				// Perform cloud enumeration (in background)
+				// Perform cloud enumeration (in background); if fetching the root or the
+				// enumeration fails, the download stops and ends as errored.
 				Task.Run(async () => {
 					var response = await storageService.GetRootAsync(TransferCancellationToken);
 					var root = response.Content;
@@ -133,7 +134,10 @@ namespace SolraBex.ViewModels.Transfer
 					FileTotal = _acctViewModel.FileTotal;
 					// Async db load of the enumerated cloud.
 					await storageService.EnumerateCloudAsync(root, TransferCancellationToken);
-				});
+				}).ContinueWith(task => {
+					CancelTransfer();
+					OnTransferError(LogEvents.DownloadQueueError, task.Exception);
+				}, TaskContinuationOptions.OnlyOnFaulted);
 
 
 				FrozenProgressTimer.Start();
