@@ -153,6 +153,35 @@ namespace SolraBex.Tests
         }
 
         [Fact]
+        public void Upload_FolderThatCannotBeMadeInTheCloudEndsTheEnumeration()
+        {
+            Start();
+            // The drive holds a file named like the dropped folder, so no folder of that name can be made.
+            var upload = NewUpload();
+            Upload(upload, Path.Combine(MakeTree("File", ("Drop", "a file")), "Drop"));
+            var root = MakeTree("Folder", ("Drop/sub/b.txt", "beta"));
+
+            Upload(upload, Path.Combine(root, "Drop"));
+
+            Assert.Equal(TransferState.Completed, upload.State);
+            Assert.False(upload.Enumerating);
+        }
+
+        [Fact]
+        public void Download_RootThatCannotBeFetchedEndsAsErrored()
+        {
+            Start();
+            var download = NewDownload();
+            download.DestinationPath = Directory.CreateDirectory(Path.Combine(_dir, "downloads")).FullName;
+            // Two failures: the account's first file count may take one of them.
+            new System.Net.Http.HttpClient().PostAsync(_server.Urls.First() + "/stub/fail-once?status=400&count=2&prefix=/drive/v1/nodes", null).Wait();
+
+            download.Start.Execute(null);
+
+            WaitFor(() => download.State == TransferState.Errored);
+        }
+
+        [Fact]
         public void Download_AFileThatFailsIsListedAsAnError()
         {
             Start();
