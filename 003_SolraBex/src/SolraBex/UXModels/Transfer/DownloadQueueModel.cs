@@ -40,11 +40,11 @@ namespace SolraBex.UXModels.Transfer
                 return Observable.Using(() => transferItem,
                     item => Observable.Do(
                          Observable.Catch(
-                            item.Transfer(NetworkDetector).Do(async nopParam =>
+                            item.Transfer(NetworkDetector).Do(nopParam => { }, nopException =>
                            {
-                               // The wait runs in an async void handler, so Do does not wait for
-                               // it and a failure inside it is not seen by this pipeline.
-                               await NetworkDetector.WaitForInternetAvailabilityAsync();
+                               // A failed attempt waits for the internet before Retry starts the
+                               // next one; a failure of the wait fails the attempt instead.
+                               NetworkDetector.WaitForInternetAvailabilityAsync().Wait();
                            }).Retry(3),
                             (Exception ex) =>
                             {
