@@ -61,10 +61,6 @@ namespace SolraBex.Services.CDS
         {
           item.md5 = MD5.GetMD5String(uploadItem.FileItem.MD5);
         }
-        else
-        {
-          item = null;
-        }
 
         // Dates and content properties come from the local file at PathLocal, so a file that is
         // missing or unreadable can throw here.
@@ -100,9 +96,9 @@ namespace SolraBex.Services.CDS
           item = null;
           _log.Event(LogEvents.FileAccessError, exception, RuntimeUtility.MethodName(nameof(GetMetadataForItemAsync)), uploadItem.PathLocal);
         }
-        catch (Exception exception)
+        catch (Exception exception) when (!(exception is OperationCanceledException))
         {
-          // Other exceptions are logged as general errors, without the path.
+          // Other exceptions but a cancellation are logged as general errors, without the path.
           item = null;
           _log.Event(LogEvents.GeneralException, exception, RuntimeUtility.MethodName(nameof(GetMetadataForItemAsync)));
         }
