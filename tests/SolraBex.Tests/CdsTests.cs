@@ -138,6 +138,8 @@ namespace SolraBex.Tests
                 Assert.Equal("g.txt", (await cds.UpdateNode(file.id, new CDSDataItem { name = "g.txt" })).Content.name);
                 var changes = await cds.GetChanges(checkpoint, false, 0);
                 Assert.Contains(changes.Content.SelectMany(page => page.nodes), node => node.id == file.id && node.name == "g.txt");
+                // The caller's token cancels the change list too.
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cds.GetChanges(checkpoint, false, 0, new CancellationToken(true)));
 
                 Assert.Equal("TRASH", (await cds.Trash(file.id, false)).Content.status);
                 Assert.Contains((await cds.ListTrash(null)).Content.data, node => node.id == file.id);

@@ -109,15 +109,16 @@ namespace SolraBex.Services.CDS
 				var httpRequest = BuildRequest(baseUri, relativeUri, httpMethod, request, appId);
 				ServiceMetric.SetMetricName(httpRequest, ServiceCallName.GetChanges);
 
-				// Each change-list request gets its own token that fires after
-				// CDSConfiguration.Timeout, so a slow page ends with a cancellation rather than
-				// hanging.
-				var cancellationTokenSource = new CancellationTokenSource(CDSConfiguration.Timeout);
+				// Each change-list request gets its own token, linked to the caller's, that also
+				// fires after CDSConfiguration.Timeout, so a slow page ends with a cancellation
+				// rather than hanging.
+				var cancellationTokenSource = CombineCancellationTokens(cancellationTokenNullable);
+				cancellationTokenSource.CancelAfter(CDSConfiguration.Timeout);
 				var cancellationToken = cancellationTokenSource.Token;
 
 				var client = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-				// The global token and the timeout token both apply to this request, so either one
-				// cancels it.
+				// The global token and the caller's or timeout token all apply to this request, so
+				// any one cancels it.
 				var response = await PerformStandardOperation<System.Collections.Generic.List<CDSGetChangesResponse>>(client, httpRequest, cancellationTokenNullable: _cancellationTokenGlobal, passedInCancellationTokenNullable: cancellationToken);
 
 				return response;
