@@ -194,10 +194,9 @@ namespace SolraBex.Services.CDS
 
 				if (shouldNotifyAccountValidation)
 				{
-					// This can throw if the validator was already completed by an earlier
-					// successful call. The outer catch then logs it, and the domain and country
-					// are not updated.
-					_accountValidator.SetResult(true);
+					// The validator may already be completed by an earlier successful call; the
+					// domain and country are updated all the same.
+					_accountValidator.TrySetResult(true);
 
 					var retailUrl = endpointResponse.Content.retailUrl;
 					countryAtSignup = endpointResponse.Content.countryAtSignup;

@@ -19,7 +19,7 @@ namespace SolraBex.ViewModels.Transfer
     {
         #region MemberVariables
 
-        private static readonly Logger _log = LogManager.GetLogger(typeof(TransferViewModel));
+        private static readonly Logger _log = LogManager.GetLogger(typeof(AccountViewModel));
 
         protected TaskCompletionSource<bool> _accountQuotaTask;
         protected TaskCompletionSource<bool> _accountUsageTask;

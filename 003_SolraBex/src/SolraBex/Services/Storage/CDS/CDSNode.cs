@@ -78,12 +78,12 @@ namespace SolraBex.Services.Storage.CDS
         public CDSNode(CDSDataItem metadata, string path = null, bool placeholder = false)
         {
             // Incremented even for non-placeholders, so placeholder ids may skip numbers.
-            Interlocked.Increment(ref instance);
+            long id = Interlocked.Increment(ref instance);
             if (placeholder)
             {
                 // Placeholder ids come from the shared counter, so two placeholders made in one
                 // run never share a primary key.
-                NodeId = instance.ToString();
+                NodeId = id.ToString();
                     
                 Require.IsNotNull(path, () => path);
                 Path = path;

@@ -60,8 +60,8 @@ namespace SolraBex.UXModels.Transfer.Items
         { 
             get
             {
-                // Return a verbatim copy of the last update and circumvent a cross thread flush.
-                return _transferPosition;
+                // Read atomically, as the copy thread writes it, so a 64-bit value is never torn.
+                return Interlocked.Read(ref _transferPosition);
             }
         }
 

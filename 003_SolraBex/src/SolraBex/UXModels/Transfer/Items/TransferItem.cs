@@ -20,7 +20,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
 		readonly CancellationToken _cancellationToken;
 		readonly CancellationTokenSource _itemCancellationTokenSource = new CancellationTokenSource();
-		readonly CancellationTokenSource _linkedCancellationTokenSource = new CancellationTokenSource();
+		readonly CancellationTokenSource _linkedCancellationTokenSource;
 
 		TransferErrorState _errorState;
 		FileState _fileState;
