@@ -111,6 +111,11 @@ namespace SolraBex
                 HealthMetricLogger.LogHealthMetric(counters, AutoUpgradeCounters.UpdateCheckFailed);
             }
             
+            if (String.IsNullOrWhiteSpace(url) || !Uri.IsWellFormedUriString(url, UriKind.Absolute))
+            {
+                url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath.Value;
+            }
+
             var httpStatus = _updateDownloader.GetUrlHttpStatusCode(url);
             HealthMetricLogger.LogStatusHealthMetric(httpStatus);
             if (httpStatus != HttpStatusCode.OK)
@@ -129,7 +134,12 @@ namespace SolraBex
                     var currentDownloadProgressPercentage = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
                     ProgressPercentage = currentDownloadProgressPercentage;
                 },
-                exception => HealthMetricLogger.LogHealthMetric(counters, AutoUpgradeCounters.UpdateCheckFailed),
+                exception =>
+                {
+                    HealthMetricLogger.LogHealthMetric(counters, AutoUpgradeCounters.UpdateCheckFailed);
+                    if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
+                        UpdaterDownloadingState = DownloadingState.DownloadingErrored;
+                },
                 () =>
                 {
                     if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested) {
@@ -138,10 +148,6 @@ namespace SolraBex
                     }
                 });
 
-            if (String.IsNullOrWhiteSpace(url) || !Uri.IsWellFormedUriString(url, UriKind.Absolute))
-            {
-                url = Common.AutoUpdateConfiguration.UpdaterRemoteBackupPath.Value;
-            }
             var uri = new Uri(url);
 
             _updateDownloader.DownloadFile(uri, Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath, _cancellationTokenSource.Token);
@@ -176,8 +182,8 @@ namespace SolraBex
             {
                 string removeTempDir = "\"\"" + "rm -Rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath.ValueAsPath) + "\" ;" + "\"\"";
                 string unzip = "\"\"" + "unzip -o \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath) +
-                    "\" -d \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempUnzippedDirectory.ValueAsPath) + "\" ;" + "\"\"";
-                string removeOldApp ="\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.MainAppLocationLocal.ValueAsPath) + "\" ;\"\"";
+                    "\" -d \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempUnzippedDirectory.ValueAsPath) + "\" &&" + "\"\"";
+                string removeOldApp ="\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.MainAppLocationLocal.ValueAsPath) + "\" &&\"\"";
                 string updateApp = "\"\"" + "mv -f \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPath.ValueAsPath) + 
                     "\" \"" + EscapeForShell(Common.AutoUpdateConfiguration.InstallLocation.ValueAsPath) + "\" ;" + "\"\"";
                 string removeZip = "\"\"" + "rm -rf \"" + EscapeForShell(Common.AutoUpdateConfiguration.UpdaterLocalTempPathZipped.ValueAsPath) + "\" ;" + "\"\"";

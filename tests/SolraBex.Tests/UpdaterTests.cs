@@ -35,15 +35,15 @@ namespace SolraBex.Tests
         readonly string _data = Path.Combine(Path.GetTempPath(), "solrabex-updater-" + Guid.NewGuid().ToString("N"));
         readonly WebApplication _server;
         readonly IDisposable _scope;
+        readonly MemoryConfigurationSource _settings = new MemoryConfigurationSource();
 
         public UpdaterTests()
         {
             _server = SolraBex.Stubs.StubServer.Start(new[] { "--port", "0", "--data", _data, "--email", "user@example.com", "--password", "pw" });
             var address = _server.Urls.First() + "/";
             _scope = ConfigurableManager.Initialize();
-            var settings = new MemoryConfigurationSource();
-            ConfigurableManager.AddSource(settings);
-            settings.SetValue(HealthMetricsConfiguration.BaseAddress, address + "metrics/det");
+            ConfigurableManager.AddSource(_settings);
+            _settings.SetValue(HealthMetricsConfiguration.BaseAddress, address + "metrics/det");
             // As in the updater's own process, nobody has signed in.
             UserInfo.Domain = null;
 
@@ -115,6 +115,33 @@ namespace SolraBex.Tests
             Assert.Equal(0, (int)viewModel.counters[Counters.DownloadSuccess]);
             Assert.Equal(OldApp, File.ReadAllText(AutoUpdate.MainAppLocationLocal.ValueAsPath));
             Assert.False(File.Exists(Launched));
+        }
+
+        [Fact]
+        public async Task Updater_AnEmptyAddressFallsBackToTheBackup_ACorruptUpdateLeavesTheOldAppInPlace()
+        {
+            File.WriteAllText(AutoUpdate.JsonFilePathForCheckingStatusUpdate.ValueAsPath,
+                new JObject { ["DownloadBaseUri"] = "", ["DownloadRelativeUri"] = "" }.ToString());
+            _settings.SetValue(AutoUpdate.UpdaterRemoteBackupPath, _server.Urls.First() + "/updates/SolraBex.zip");
+            File.WriteAllText(Path.Combine(_data, "updates", "SolraBex.zip"), "a truncated download");
+            var viewModel = new UpdateViewModel(new updater::SolraBex.UpdateDownloader(), new CancellationTokenSource());
+
+            Assert.True(viewModel.StartDownloading());
+            Assert.True(SpinWait.SpinUntil(() => viewModel.UpdaterDownloadingState == State.DownloadCompleted, 10000));
+            await viewModel.StartInstalling();
+
+            Assert.Equal(OldApp, File.ReadAllText(AutoUpdate.MainAppLocationLocal.ValueAsPath));
+        }
+
+        [Fact]
+        public void Updater_AFailedDownloadIsReportedAsAnError()
+        {
+            Publish();
+            _settings.SetValue(AutoUpdate.UpdaterLocalTempPathZipped, Path.Combine(_data, "missing", "SolraBex.zip"));
+            var viewModel = new UpdateViewModel(new updater::SolraBex.UpdateDownloader(), new CancellationTokenSource());
+
+            Assert.True(viewModel.StartDownloading());
+            Assert.True(SpinWait.SpinUntil(() => viewModel.UpdaterDownloadingState == State.DownloadingErrored, 10000));
         }
 
         static string Launched
