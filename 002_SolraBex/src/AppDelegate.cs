@@ -17,6 +17,7 @@ namespace SolraBex
 	{
 		private MainWindowController mainWindowController;
 		private CancellationTokenSource _cancellationTokenSource;
+		private IDisposable _stateSubscription;
 
 		public AppDelegate ()
 		{
@@ -48,7 +49,7 @@ namespace SolraBex
 
 			// Not marshalled to the main thread, so the UI work below goes through
 			// InvokeOnMainThread or runs on whichever thread changed the state.
-			mainWindowController.MyUpdateDownloaderVM
+			_stateSubscription = mainWindowController.MyUpdateDownloaderVM
 				.ObservableForProperty (x => x.UpdaterDownloadingState)
 				.Subscribe (currentDownloadingState => {
 				if (currentDownloadingState.Value == UpdateDownloaderVM.DownloadingState.CloseApplication) {
@@ -77,8 +78,9 @@ namespace SolraBex
 						mainWindowController.Dispose ();
 						mainWindowController = null;
 					}
-					// Recursive call sets up a new subscription on the new view model; the old
-					// view model's subscription stays in place.
+					// The old view model's subscription ends here; the recursive call sets up a new
+					// one on the new view model.
+					_stateSubscription.Dispose ();
 					DownloadUpdate ();
 				}
 			});
