@@ -158,7 +158,7 @@ namespace Platform.Utility
                     {
                         // An existing entry is removed before adding, since adding a record that
                         // already exists does not overwrite it.
-                        SecKeyChain.Remove(record);
+                        SecKeyChain.Remove(new SecRecord(SecKind.GenericPassword) { Label = key });
                         record.ValueData = NSData.FromString(value);
                         SecKeyChain.Add(record);
                     }

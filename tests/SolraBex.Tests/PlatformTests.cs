@@ -39,7 +39,17 @@ namespace SolraBex.Tests
 
             using (var record = KeyChainUtility.GetRecord(SecKind.GenericPassword, key))
                 Assert.Equal("new", record.ValueData.ToString());
+
+            // Another account signed in from another region replaces it too.
+            KeyChainUtility.SetValue(key, "other", "other@example.com", "JP", "www.example.com", "serial-1");
+            using (var record = KeyChainUtility.GetRecord(SecKind.GenericPassword, key))
+            {
+                Assert.Equal("other", record.ValueData.ToString());
+                Assert.Equal("other@example.com", record.Account);
+                Assert.Equal("JP", record.Comment);
+            }
             KeyChainUtility.DeleteKey(key);
+            Assert.Null(KeyChainUtility.GetRecord(SecKind.GenericPassword, key));
         }
     }
 }
