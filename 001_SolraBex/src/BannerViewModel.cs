@@ -36,8 +36,8 @@ namespace SolraBex
         }
 
         /// <summary>
-        /// Values share bits, so HasFlag(Quota) matches every quota state, and Network also matches
-        /// both quota kinds because it contains their bits 1 and 2.
+        /// Values share bits, so HasFlag(Quota) matches every quota state and HasFlag(Network) the
+        /// network state; NetworkDisconnect has its own bit rather than Quota's.
         /// </summary>
         [Flags]
         public enum BannerStates
@@ -53,7 +53,7 @@ namespace SolraBex
             UnlimitedPhotosNearQuota = 1 << 2 | Quota,
             UnlimitedPhotosOverQuota = UnlimitedPhotosNearQuota,
             Network = 1 << 2 | 1 << 1, 
-            NetworkDisconnect = Network | 1 << 0,
+            NetworkDisconnect = Network | 1 << 4,
             iPhoto = 1 << 3
         }
 

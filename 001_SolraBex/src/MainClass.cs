@@ -126,11 +126,11 @@ namespace SolraBex
 			// not delivered to the sinks started in StartLogging.
 			EventStream.Observer.OnCompleted ();
 
-			// FailFast runs only when getting or closing the process handle throws. Otherwise the
-			// handler returns normally.
+			// The process is ended here; FailFast runs only when getting or killing the process
+			// throws.
 			try {
 				var process = Process.GetCurrentProcess();
-				process.Close();
+				process.Kill();
 			} catch {
 				System.Environment.FailFast("Crashing.", e);
 			}
@@ -183,9 +183,9 @@ namespace SolraBex
 					// Unable to write crash files, so give up
 					return;
 				}
-				// The name has second precision, so two crashes in the same second share a file
-				// and the StreamWriter overwrites the earlier crash data.
-				string filename = logDir + "/appcrash_" + DateTime.UtcNow.ToString ("yyyy-MM-dd_HH.mm.ss") + ".dmp";
+				// The name has millisecond precision, so crashes in the same second keep files of
+				// their own.
+				string filename = logDir + "/appcrash_" + DateTime.UtcNow.ToString ("yyyy-MM-dd_HH.mm.ss.fff") + ".dmp";
 				using (var crashData = new StreamWriter(filename + ".crashdata")) {
 					// Each .Value may throw. That throw goes to the outer catch, which leaves the
 					// crash-data file part-written and skips the marker file.

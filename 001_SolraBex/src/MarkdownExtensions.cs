@@ -177,14 +177,12 @@ namespace SolraBex
         public static NSUrl GetHyperlink(this NSAttributedString attrText, int startIndex = 0)
         {
             NSRange range;
-            NSUrl url;
+            NSUrl url = null;
             var current = startIndex;
-            do
+            while (url == null && current < attrText.Length)
             {
-                // The index is advanced before the loop condition runs, so an empty string is
-                // still queried once at index 0.
                 url = attrText.GetAttribute(NSAttributedString.LinkAttributeName, current++, out range) as NSUrl;
-            } while (url == null && current < attrText.Length);
+            }
 
             return url;
         }

@@ -70,7 +70,7 @@ namespace SolraBex {
 				theRect.Width,
 				theRect.Height) {
 					Y = theRect.Y + offsetY,
-					X = offsetX,
+					X = theRect.X + offsetX,
 					Width = theRect.Width - 2 * offsetX
 			};
 

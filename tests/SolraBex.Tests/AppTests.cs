@@ -345,5 +345,39 @@ namespace SolraBex.Tests
             Click(main, "UploadFoldersFiles:");
             Eventually(() => Console().Contains("[alert] " + I18N.Localized("OverQuotaDialogBoxHeaderMW")));
         }
+
+        [Fact]
+        public void Offline_TheBannerStaysWhenTheQuotaBecomesKnown()
+        {
+            Start();
+            SignIn();
+            Quit();
+            // The next start finds the probe gone, so it is offline, and the quota is unknown until the server answers it.
+            string server = _server.Urls.First() + "/";
+            string path = S3Configuration.LocalPath.ValueAsPath;
+            var settings = JObject.Parse(File.ReadAllText(path));
+            settings["SolraBex"]["Configurables"]["SolraBex.Core"]["NetworkDetector"]["NetworkCheckerRemoteAddress"] = server + "probe/gone";
+            File.WriteAllText(path, settings.ToString());
+            var stub = new System.Net.Http.HttpClient { BaseAddress = new Uri(server + "stub/") };
+            stub.PostAsync("fail-once?status=400&count=1000000&prefix=/drive/v1/account/quota", null).Wait();
+            Launch();
+            Eventually(() => Shown<MainWindowController>() is MainWindowController m && !Outlet<NSBox>(m, "AlertBox").Hidden);
+            var main = Shown<MainWindowController>();
+
+            stub.PostAsync("fail-once?count=0", null).Wait();
+            Eventually(() => main.AccountViewModel.QuotaState == CloudDriveCore.AccountQuotaStates.Fine);
+            NSApplication.SharedApplication.InvokeOnMainThread(() => { });
+            Assert.False(Outlet<NSBox>(main, "AlertBox").Hidden);
+            Assert.Equal(I18N.Localized("NetworkDisconnectedMW"), ((NSText)Outlet<NSBox>(main, "AlertBox").ContentView).Value);
+        }
+
+        [Fact]
+        public void FileSizeFormatsInAStringWithoutAFormat_CenteredTextKeepsTheFrameOrigin()
+        {
+            Assert.Equal("Size: " + SolraBex.Utility.FileSize.ToString(1536), $"Size: {new SolraBex.Utility.FileSize(1536)}");
+
+            var title = new VerticallyCenteredTextFieldCell("Email").TitleRectForBounds(new System.Drawing.RectangleF(20, 0, 200, 40));
+            Assert.Equal(new System.Drawing.RectangleF(28, 7, 184, 40), title);
+        }
     }
 }

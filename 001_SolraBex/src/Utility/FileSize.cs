@@ -12,8 +12,7 @@ namespace SolraBex.Utility
 	{
 		private readonly long _bytes;
 		/// <summary>
-		/// Not readonly: ToString(unit, ...) switches it to N2 for GB and TB, and that change stays
-		/// on this copy for later calls.
+		/// The precision below GB; ToString(unit, ...) uses N2 in its place for GB and TB.
 		/// </summary>
 		private string precisionFormat;
 
@@ -54,8 +53,8 @@ namespace SolraBex.Utility
 		}
 
 		/// <summary>
-		/// Accepts the unit letters B, K, M, G and T in either case, plus C for the largest unit
-		/// that gives a value of at least 1. Any other format, including null, throws
+		/// Accepts the unit letters B, K, M, G and T in either case, plus C (or null, the general
+		/// format) for the largest unit that gives a value of at least 1. Any other format throws
 		/// NotSupportedException.
 		/// </summary>
 		public string ToString (string format, IFormatProvider formatProvider)
@@ -78,6 +77,7 @@ namespace SolraBex.Utility
 				return this.ToString (FileSizeUnit.TeraBytes, formatProvider);
 			case "C":
 			case "c":
+			case null:
 				var unit = this.GetCondensedFileSizeUnit ();
 				return this.ToString (unit, formatProvider);
 			default:
@@ -99,11 +99,12 @@ namespace SolraBex.Utility
 			}
 			// GB and TB get two decimals. For example, 1610612736 bytes gives "1.50 GB", while
 			// smaller units keep N1.
+			var precision = precisionFormat;
 			if (unit == FileSizeUnit.GigaBytes || unit == FileSizeUnit.TeraBytes) {
-				precisionFormat = "N2";
+				precision = "N2";
 			}
 			return string.Join (" ", new[] {
-				((double)Bytes / (long)unit).ToString (precisionFormat, formatProvider),
+				((double)Bytes / (long)unit).ToString (precision, formatProvider),
 				this.GetFileSizeUnitString (unit)
 			});
 		}
