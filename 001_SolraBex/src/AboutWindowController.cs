@@ -67,7 +67,7 @@ namespace SolraBex
             string commitId = Platform.Environment.CommitId;
             // The localized format takes two arguments: {0} is the assembly version and {1} the
             // commit id.
-            this.VersionLabel.StringValue = string.Format(I18N.Localized ("VersionAW", "Third Party Licenses  ..."),
+            this.VersionLabel.StringValue = string.Format(I18N.Localized ("VersionAW", "Version {0} ({1})  ..."),
                 Platform.Environment.AssemblyVersion,
                 commitId);
 

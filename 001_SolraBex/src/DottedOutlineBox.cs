@@ -110,7 +110,7 @@ namespace SolraBex
 
 		public void setBorderColor(NSColor color){
 			if (color != null) {
-				BorderColor = BorderColor;
+				BorderColor = color;
 			}
 		}
 	}

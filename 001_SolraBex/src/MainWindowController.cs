@@ -1309,6 +1309,7 @@ namespace SolraBex
                     }
                     else if (!IsUploadPausedByUser)
                     {
+                        this.IsProgressBarUploadPaused = false;
                         this.ToggleProgressBarOnPauseResume(false);
                         _mainWindowViewModel.MyUploadViewModel.ResumeUpload();
                         this.UploadDownloadBox.Hidden = false;

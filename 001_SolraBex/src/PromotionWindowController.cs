@@ -259,11 +259,11 @@ namespace SolraBex {
         /// </summary>
         public void StopAndDisposeTimer()
         {
-            if (_ftueKillTimer != null)
+            var timer = System.Threading.Interlocked.Exchange(ref _ftueKillTimer, null);
+            if (timer != null)
             {
-                _ftueKillTimer.Stop();
-                _ftueKillTimer.Dispose();
-                _ftueKillTimer = null;
+                timer.Stop();
+                timer.Dispose();
             }
         }
 

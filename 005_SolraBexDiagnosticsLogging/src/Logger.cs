@@ -31,9 +31,9 @@ namespace SolraBex.Diagnostics.Logging
         internal Logger(Type forType, IObserver<LogEvent> logStream)
         {
             this._logStream = logStream;
-            // Only the text after the last dot is kept, so "A.B.Outer+Inner" becomes
-            // "Outer+Inner"; a null type throws here.
-            this._typeName = forType.ToString().Split('.').Last();
+            // Only the text after the last dot before any type arguments is kept, so
+            // "A.B.Outer+Inner" becomes "Outer+Inner"; a null type throws here.
+            this._typeName = forType.ToString().Split('[')[0].Split('.').Last();
         }
 
         /// <summary>
