@@ -338,10 +338,14 @@ namespace SolraBex.Services.Authentication.Panda
                                   try
                                   {
                                       // The refresh timer is stopped for the duration of the
-                                      // update, so a slow request cannot overlap the next tick.
+                                      // update, so a slow request cannot overlap the next tick. A
+                                      // clear during the update leaves it stopped.
                                       _refreshTimer.Stop();
                                       await UpdateAccessTokenAsync();
-                                      _refreshTimer.Start();
+                                      if (_accessToken != null)
+                                      {
+                                          _refreshTimer.Start();
+                                      }
                                   }
                                   catch( Exception e )
                                   {
@@ -370,19 +374,20 @@ namespace SolraBex.Services.Authentication.Panda
                 // This isn't a bug. _accessTokenLatch is biased to complete the latch immediately if
                 // an access token is available. ClearAccessTokenSync and SetAccessTokenSync are the
                 // only functions replacing the latch within the dispatch queue, and atomically check
-                // for a valid token before doing so.
-                return _accessTokenLatch.Task;
+                // for a valid token before doing so. A cancelled caller stops waiting.
+                return _accessTokenLatch.Task.WaitAsync( cancellationToken );
             }
 
             /// <summary>
             /// The refresh token is stored before the access token, because SetAccessTokenSync
-            /// requires it.
+            /// requires it. A canceller cancelled by an earlier logout is replaced.
             /// </summary>
             public void Login( RefreshToken refreshToken, AccessToken accessToken )
             {
                 Dispatch( () =>
                           {
                               _refreshToken = Require.IsNotNull( refreshToken, "RefreshToken" );
+                              RefreshCancellerUpdate();
                               SetAccessTokenSync( Require.IsNotNull( accessToken, "AccessToken" ) );
                           } );
             }
@@ -519,7 +524,8 @@ namespace SolraBex.Services.Authentication.Panda
                     // Refresh timer is lowest priority
                     var time = new TimeSpan( 0, 0, 0, 0, (int)(accessTokenLifetime.TotalMilliseconds
                                                                * Items.AccessTokenRefreshScaling.Value) );
-                    _refreshTimer.Reset();
+                    _refreshTimer.Interval = time;
+                    _refreshTimer.Start();
                 }
             }
 
@@ -539,13 +545,13 @@ namespace SolraBex.Services.Authentication.Panda
                 if (UpdateAccessTokenAllowFirstCallerThrough())
                 {
                     RefreshCancellerUpdate();
-                    AccessTokenResponse response = await _outer._service.GetAccessTokenAsync( _refreshToken,
-                                                                                              _refreshCanceller.Token );
-
                     var oldLatch = _updateAccessTokenLock;
-                    var statusCode = response.StatusCode;
+                    var statusCode = RequestStatus.Unknown;
                     try
                     {
+                        AccessTokenResponse response = await _outer._service.GetAccessTokenAsync( _refreshToken,
+                                                                                                  _refreshCanceller.Token );
+                        statusCode = response.StatusCode;
                         // The canceller can be null if Logout() was called during an update
                         if (_refreshCanceller != null && !_refreshCanceller.IsCancellationRequested)
                         {
@@ -570,6 +576,7 @@ namespace SolraBex.Services.Authentication.Panda
                                     {
                                         retryInterval = Items.AccessTokenRetryMinInterval.Value;
                                     }
+                                    _refreshTimer.Interval = retryInterval;
                                     _refreshTimer.Reset();
                                     break;
 
@@ -583,9 +590,9 @@ namespace SolraBex.Services.Authentication.Panda
                     finally
                     {
                         // This runs in finally so the lock is always released and its waiters
-                        // always resume, even when the switch throws. Without it, later updates
-                        // would wait on the old lock forever.
-                        oldLatch = Interlocked.Exchange( ref _updateAccessTokenLock, null );
+                        // always resume, even when the service call or the switch throws. Without
+                        // it, later updates would wait on the old lock forever.
+                        Interlocked.CompareExchange( ref _updateAccessTokenLock, null, oldLatch );
                         oldLatch.SetResult( statusCode );
                     }
                 }
