@@ -267,8 +267,15 @@ namespace SolraBex.Models
         public async Task LogoutAsync()
         {
             // The device is deregistered while the access token is still held; the saved session
-            // is removed whatever the service answers.
-            await _loginService.LogoutAsync(_token);
+            // is removed whatever the service answers, also when the call fails (offline).
+            try
+            {
+                await _loginService.LogoutAsync(_token);
+            }
+            catch (Exception ex)
+            {
+                _log.Event(LogEvents.NetworkFailure, ex);
+            }
             BusinessMetrics.Fire(BusinessMetricEventName.Logout, string.Empty);
             ForcedSignOut();
         }
@@ -325,7 +332,9 @@ namespace SolraBex.Models
 
 				if (loginResponse.StatusCode != RequestStatus.Success)
 				{
-                    ForcedSignOut();
+                    // Only a refusal (Unauthorized) deletes the stored session; any other answer,
+                    // such as a server error or a cancelled call, keeps it for the next try.
+                    ForcedSignOut(loginResponse.StatusCode == RequestStatus.Unauthorized);
 					return;
 				}
 
@@ -350,8 +359,8 @@ namespace SolraBex.Models
 			catch (Exception ex)
 			{
 			    _log.Event(LogEvents.NetworkFailure, ex);
-                // Any exception, including cancellation, signs out and deletes the stored key.
-                ForcedSignOut();
+                // Any exception signs out; only one other than cancellation deletes the stored key.
+                ForcedSignOut(!(ex is OperationCanceledException));
 			}
 		}
 
