@@ -51,15 +51,23 @@ namespace CloudDriveCore
             // StartRefreshInterval restarts it, so if renewal throws, the timer stays stopped.
             _timer.Stop();
 
-            var accessToken = await _authService.RenewAccessTokenAsync();
-            // There is one immediate retry. If the token is still expired, the next attempt comes
-            // after 5 seconds.
-            if (accessToken.IsExpired)
+            try
             {
-                accessToken = await _authService.RenewAccessTokenAsync();
-            }
+                var accessToken = await _authService.RenewAccessTokenAsync();
+                // There is one immediate retry. If the token is still expired, the next attempt comes
+                // after 5 seconds.
+                if (accessToken.IsExpired)
+                {
+                    accessToken = await _authService.RenewAccessTokenAsync();
+                }
 
-            StartRefreshInterval(accessToken.Expiration);
+                StartRefreshInterval(accessToken.Expiration);
+            }
+            catch (Exception)
+            {
+                // Nothing may escape this async void handler. A renewal that throws, or a refused
+                // one (a null token), leaves the timer stopped.
+            }
         }
     }
 }
