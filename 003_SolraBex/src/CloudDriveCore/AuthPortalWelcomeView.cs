@@ -155,7 +155,7 @@ namespace CloudDriveCore
             _view.SetFrameOrigin(new PointF(imageLocation.X, 
                 imageLocation.Y - titleTextView.Frame.Height - descTextView.Frame.Height - 6));
 
-            _view.SetFrameSize(new SizeF(descTextView.Frame.Width, descTextView.Frame.Height + descTextView.Frame.Height));
+            _view.SetFrameSize(new SizeF(descTextView.Frame.Width, titleTextView.Frame.Height + descTextView.Frame.Height + 3));
 
             // Title sits 3 points above the description inside the block. The description is
             // anchored at the block's origin.

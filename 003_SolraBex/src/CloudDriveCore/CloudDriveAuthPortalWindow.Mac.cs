@@ -343,7 +343,8 @@ namespace CloudDriveCore
 
         public void Init()
         {
-            // Subscribed for the window's lifetime and never removed in this class.
+            // Subscribed for the window's lifetime; ShowAuthPortal removes it when it closes the
+            // window after sign-in.
             _networkDetector.AvailabilityChanged += NetworkDetector_AvailabilityChanged;
 
             SetContentSize(AuthPortalWindowConstants.AuthPortalWindowSize);
@@ -500,6 +501,7 @@ namespace CloudDriveCore
                 NSNotificationCenter.DefaultCenter.RemoveObserver(_windowCloseObserver);
             }
 
+            _networkDetector.AvailabilityChanged -= NetworkDetector_AvailabilityChanged;
             Close();
             return accessToken;
         }

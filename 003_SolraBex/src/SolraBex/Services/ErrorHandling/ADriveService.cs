@@ -47,8 +47,8 @@ namespace SolraBex.Services.ErrorHandling
 
         /// <summary>
         /// Logs the parsed request id, code and message when the body deserializes to an
-        /// ADriveErrorResponse. For a null or empty body, or one that yields null, it logs only the
-        /// method and status.
+        /// ADriveErrorResponse with an error object. For a null or empty body, or one that yields null
+        /// or no error object, it logs only the method and status.
         /// </summary>
         public static void ADriveFailure(this Logger log, string methodName, HttpStatusCode statusCode, string responseString = null)
         {
@@ -56,7 +56,7 @@ namespace SolraBex.Services.ErrorHandling
             if (!String.IsNullOrEmpty(responseString))
             {
                 var response = JsonUtil.DeserializeObject<ADriveErrorResponse>(responseString);
-                if (response != null)
+                if (response != null && response.Error != null)
                 {
                     logged = true;
                     log.Event(LogEvents.ServiceError, methodName, statusCode, response.RequestId, response.Error.Code, response.Error.Message);
@@ -99,7 +99,7 @@ namespace SolraBex.Services.ErrorHandling
                     {
                         result = RequestStatus.RetryNow;
                     }
-                    else if (errorResponse3 != null && errorResponse3.Error.Code == ErrorObjectExists)
+                    else if (errorResponse3 != null && errorResponse3.Error != null && errorResponse3.Error.Code == ErrorObjectExists)
                     {
                         result = RequestStatus.ObjectExists;
                     }

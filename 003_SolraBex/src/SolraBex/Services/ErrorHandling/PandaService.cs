@@ -97,14 +97,15 @@ namespace SolraBex.Services.ErrorHandling
         }
 
         /// <summary>
-        /// The structured event is written only when the body parses and contains a request object.
+        /// The structured event is written only when the body parses and contains a request object
+        /// with its error.
         /// Otherwise the raw responseData is logged as-is under the Warn-level event.
         /// </summary>
         public static void PandaError(this Logger log, string method, HttpStatusCode statusCode, string responseData)
         {
             PandaErrorResponse pandaErrorResponse = JsonUtil.DeserializeObject<PandaErrorResponse>(responseData);
 
-            if (pandaErrorResponse != null && pandaErrorResponse.request != null)
+            if (pandaErrorResponse != null && pandaErrorResponse.request != null && pandaErrorResponse.request.error != null)
             {
                 log.Event(LogEvents.ErrorResponse, method, pandaErrorResponse.request.error.code, pandaErrorResponse.request.error.message, pandaErrorResponse.request.error.detail, pandaErrorResponse.requestId, statusCode);
             }
