@@ -18,6 +18,7 @@ namespace SolraBex.Tests
     using MonoMac.Security;
     using Newtonsoft.Json.Linq;
     using Platform.Utility;
+    using ReactiveUI;
     using SolraBex.Configuration;
     using SolraBex.Configuration.Items;
     using SolraBex.Configuration.Sources;
@@ -44,6 +45,7 @@ namespace SolraBex.Tests
         private static readonly HttpClient Http = new HttpClient();
 
         private readonly IDisposable _settings;
+        private readonly MemoryConfigurationSource _memory = new MemoryConfigurationSource();
 
         /// <summary>
         /// Points the addresses at the stub server; the sign-in regions, being maps, come from the
@@ -52,7 +54,7 @@ namespace SolraBex.Tests
         public SignInTests()
         {
             _settings = ConfigurableManager.Initialize();
-            var memory = new MemoryConfigurationSource();
+            var memory = _memory;
             ConfigurableManager.AddSource(memory);
             memory.SetValue(S3Configuration.IsDownloadEnabled, false);
             memory.SetValue(S3Configuration.LocalPath, Path.Combine(Root, "remote.json"));
@@ -122,6 +124,29 @@ namespace SolraBex.Tests
         }
 
         [Fact]
+        public async Task ASecondSignInRenewsAnExpiredToken_SigningOutOfflineEndsTheSession()
+        {
+            using (var app = await Run.StartAsync())
+            {
+                Assert.Equal(LoginResult.Success, await app.Model.LoginAsync(new LoginCredentials(Email, Password)));
+                await app.Model.LogoutAsync();
+                Assert.Equal(LoginResult.Success, await app.Model.LoginAsync(new LoginCredentials(Email, Password)));
+                await Http.PostAsync(Server.Value + "stub/expire", null);
+                Assert.Equal(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
+
+                // The network goes away: the probe fails, and the model, told before this test,
+                // cancels its calls.
+                var offline = app.LoginDetector.WhenAnyValue(detector => detector.IsAvailable).FirstAsync(available => !available).ToTask();
+                _memory.SetValue(SolraBex.Utility.NetworkDetector.NetworkCheckerRemoteAddress, "http://127.0.0.1:1/");
+                app.LoginDetector.SetNetworkStatus();
+                await offline.WaitAsync(Timeout);
+                await app.Model.LogoutAsync();
+                Assert.False(app.Model.IsLoggedIn);
+                Assert.Null(Record());
+            }
+        }
+
+        [Fact]
         public async Task ARefusedRenewalSignsOut()
         {
             using (var app = await Run.StartAsync())
@@ -137,6 +162,109 @@ namespace SolraBex.Tests
                 Assert.NotEqual(RequestStatus.Success, (await app.Storage.GetQuotaAsync()).Status);
                 Assert.False(app.Model.IsLoggedIn);
                 Assert.Null(Record());
+
+                // The timer renewal of the library's refresher is refused too, and ends quietly.
+                var timer = new Capture();
+                var previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(timer);
+                try
+                {
+                    ((AccessTokenRefresher)app.Container.Resolve<IAccessTokenRefresher>()).Elapsed(null, null);
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+
+                Assert.Null(await timer.Ended.Task.WaitAsync(Timeout));
+            }
+        }
+
+        [Fact]
+        public async Task ARequestSignedBeforeSignInEndsWhenItsCallerCancels()
+        {
+            using (var app = await Run.StartAsync())
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, Server.Value + "drive/v1/account/quota");
+                var sign = app.Container.Resolve<AuthenticationService>().SignRequestAsync(request, new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sign.WaitAsync(Timeout));
+            }
+        }
+
+        [Fact]
+        public async Task ACancelledRestoreKeepsTheStoredSession()
+        {
+            using (var app = await Run.StartAsync())
+            {
+                Assert.Equal(LoginResult.Success, await app.Model.LoginAsync(new LoginCredentials(Email, Password)));
+            }
+
+            // The app quits while its next start restores the session.
+            var quit = new CancellationTokenSource();
+            quit.Cancel();
+            using (var app = await Run.StartAsync(quit))
+            {
+                Assert.True(SpinWait.SpinUntil(() => !app.Model.IsLoggedIn, Timeout));
+                Assert.NotNull(Record());
+            }
+        }
+
+        /// <summary>
+        /// With a scaling that renews at the refresh timer's first 10-second poll, the token is
+        /// renewed before it expires; once the session has ended, one refused renewal deauthorizes
+        /// and the timer stays stopped.
+        /// </summary>
+        [Fact]
+        public async Task TheRefreshTimerRenewsBeforeExpiry_AndStopsOnceRefused()
+        {
+            _memory.SetValue(PandaConfiguration.AccessTokenRefreshScaling, 0.001);
+            using (var app = await Run.StartAsync())
+            {
+                var auth = app.Container.Resolve<IAuthService>();
+                var deauthorized = 0;
+                app.Container.Resolve<AuthenticationService>().Deauthorized += (sender, args) => Interlocked.Increment(ref deauthorized);
+                Assert.Equal(LoginResult.Success, await app.Model.LoginAsync(new LoginCredentials(Email, Password)));
+
+                var first = await auth.GetAccessTokenAsync();
+                var renewed = first;
+                for (var deadline = DateTime.UtcNow + Timeout; renewed.Token == first.Token && DateTime.UtcNow < deadline; renewed = await auth.GetAccessTokenAsync())
+                {
+                    await Task.Delay(200);
+                }
+
+                Assert.True(renewed.Expiration > first.Expiration);
+
+                var deregister = new HttpRequestMessage(HttpMethod.Post, Server.Value + "auth/deregister");
+                deregister.Headers.Authorization = new AuthenticationHeaderValue("bearer", renewed.Token);
+                Assert.Equal(HttpStatusCode.OK, (await Http.SendAsync(deregister)).StatusCode);
+                Assert.True(SpinWait.SpinUntil(() => deauthorized == 1, Timeout));
+                Assert.False(SpinWait.SpinUntil(() => deauthorized > 1, TimeSpan.FromSeconds(12)));
+            }
+        }
+
+        /// <summary>
+        /// Stands for the main loop an async void timer handler runs under: what is posted to it
+        /// runs at once, and an exception the handler lets escape, which would end the app, is kept.
+        /// </summary>
+        private sealed class Capture : SynchronizationContext
+        {
+            public readonly TaskCompletionSource<Exception> Ended = new TaskCompletionSource<Exception>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception e)
+                {
+                    Ended.TrySetResult(e);
+                }
+            }
+
+            public override void OperationCompleted()
+            {
+                Ended.TrySetResult(null);
             }
         }
 
@@ -149,24 +277,24 @@ namespace SolraBex.Tests
             public IContainer Container { get; private set; }
             public CDSStorageService Storage { get; private set; }
             public LoginModel Model { get; private set; }
-            private SolraBex.Utility.NetworkDetector _loginDetector;
+            public SolraBex.Utility.NetworkDetector LoginDetector { get; private set; }
 
-            public static async Task<Run> StartAsync()
+            public static async Task<Run> StartAsync(CancellationTokenSource tokenSource = null)
             {
                 var builder = new ContainerBuilder();
                 builder.RegisterModule<MacModule>();
-                var run = new Run { Container = builder.Build(), _loginDetector = new SolraBex.Utility.NetworkDetector() };
+                var run = new Run { Container = builder.Build(), LoginDetector = new SolraBex.Utility.NetworkDetector() };
                 var detector = run.Container.Resolve<INetworkDetector>();
                 Assert.True(await detector.CheckAvailabilityAsync());
-                await run._loginDetector.WaitForNetworkAsync(CancellationToken.None).WaitAsync(Timeout);
+                await run.LoginDetector.WaitForNetworkAsync(CancellationToken.None).WaitAsync(Timeout);
                 var provider = new PandaAuthenticatedHttpClientProvider(new HttpClientProvider(detector), run.Container.Resolve<IPandaService>(), run.Container.Resolve<IAuthService>());
                 run.Storage = new CDSStorageService(provider, CancellationToken.None, detector);
                 run.Model = new LoginModel.Builder
                 {
                     LoginService = run.Container.Resolve<AuthenticationService>(),
                     AccountService = run.Storage.Service,
-                    Detector = run._loginDetector,
-                    TokenSource = new CancellationTokenSource()
+                    Detector = run.LoginDetector,
+                    TokenSource = tokenSource ?? new CancellationTokenSource()
                 }.Build();
                 return run;
             }
@@ -174,7 +302,7 @@ namespace SolraBex.Tests
             public void Dispose()
             {
                 Model.Dispose();
-                _loginDetector.UnSubscribe();
+                LoginDetector.UnSubscribe();
                 Container.Dispose();
             }
         }
