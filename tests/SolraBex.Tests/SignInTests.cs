@@ -192,7 +192,7 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public async Task ACancelledRestoreKeepsTheStoredSession()
+        public async Task ACancelledOrUnreachableRestoreKeepsTheStoredSession()
         {
             using (var app = await Run.StartAsync())
             {
@@ -203,6 +203,20 @@ namespace SolraBex.Tests
             var quit = new CancellationTokenSource();
             quit.Cancel();
             using (var app = await Run.StartAsync(quit))
+            {
+                Assert.True(SpinWait.SpinUntil(() => !app.Model.IsLoggedIn, Timeout));
+                Assert.NotNull(Record());
+            }
+
+            // The next start finds nothing listening at the sign-in address.
+            var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var unreachable = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/auth/";
+            closed.Stop();
+            var remote = Path.Combine(Root, "remote.json");
+            File.WriteAllText(remote, File.ReadAllText(remote).Replace(Server.Value + "auth/", unreachable));
+            ConfigurableManager.AddSource(new S3ConfigurationSource("Unreachable", new HttpClientProvider(null)));
+            using (var app = await Run.StartAsync())
             {
                 Assert.True(SpinWait.SpinUntil(() => !app.Model.IsLoggedIn, Timeout));
                 Assert.NotNull(Record());

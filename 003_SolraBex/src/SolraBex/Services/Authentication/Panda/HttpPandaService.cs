@@ -103,7 +103,8 @@ namespace SolraBex.Services.Authentication.Panda
             catch (Exception ex)
             {
                 _log.Event(LogEvents.PandaFailure, ex, RuntimeUtility.MethodName(nameof(GetAccessTokenAsync)));
-                response = new HttpResponseMessage(HttpStatusCode.BadRequest);
+                // A failed connection is a network failure, not a refusal of the token.
+                response = new HttpResponseMessage(ex is HttpRequestException ? HttpStatusCode.ServiceUnavailable : HttpStatusCode.BadRequest);
             }
             // The content is empty unless a successful body was read and could not be parsed.
             _log.PandaError(RuntimeUtility.MethodName(nameof(GetAccessTokenAsync)), response.StatusCode, content);
