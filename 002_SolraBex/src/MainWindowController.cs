@@ -89,7 +89,7 @@ namespace SolraBex
 				// RunModal returns 1000 for the first added button, 1001 for the second, and so
 				// on.
 				int answer = oAlert.RunModal ();
-				if (answer == 1000) {
+				if (answer == (int)NSAlertButtonReturn.First) {
 					MyUpdateDownloaderVM.UpdaterDownloadingState = UpdateDownloaderVM.DownloadingState.Canceled;
 				}
 				// Cleared so the DownloadCompleted branch does not try to dismiss an alert that is

@@ -22,7 +22,7 @@ namespace SolraBex
             NSAlert alert = GenerateBlankDialogBox(header, message, NSAlertStyle.Warning, NSImageName.Info,
                 I18N.Localized("Retry", "Retry ..."), I18N.Localized("OK", "OK ..."));
 
-            return alert.RunModal() == 1000;
+            return alert.RunModal() == (int)NSAlertButtonReturn.First;
         }
     }
 }
