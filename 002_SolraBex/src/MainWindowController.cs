@@ -126,8 +126,8 @@ namespace SolraBex
 						var Buttons = oAlert.Buttons;
 						oAlert.SuppressionButton.PerformClick (this);
 						if (Buttons != null && Buttons.Count () > 1) {
-							NSButton yesButtonOnWindow = Buttons [1];
-							yesButtonOnWindow.PerformClick (oAlert.Window);
+							NSButton noButtonOnWindow = Buttons [1];
+							noButtonOnWindow.PerformClick (oAlert.Window);
 						}
 					}
 					// Cancelling is no longer offered once installing begins.
