@@ -82,20 +82,20 @@ namespace SolraBex
 		{
 			// Unused is kept when no HTTP response is received at all, such as on DNS or
 			// connection failures.
-			var urlExists = HttpStatusCode.Unused;
+			var statusCode = HttpStatusCode.Unused;
 			try {
 				var request = WebRequest.Create (url) as HttpWebRequest;
 				request.Method = "HEAD";
 				var response = request.GetResponse () as HttpWebResponse;
-				urlExists = response.StatusCode;
+				statusCode = response.StatusCode;
 			} catch (WebException e) {
 				// Only protocol errors carry a response, so 404 and 403 are returned as status
 				// codes rather than swallowed.
 				if (e.Status == WebExceptionStatus.ProtocolError) {
-					urlExists = ((HttpWebResponse)e.Response).StatusCode;
+					statusCode = ((HttpWebResponse)e.Response).StatusCode;
 				}
 			}
-			return urlExists;
+			return statusCode;
 		}
 
 		private void DownloadProgressChangedCallback (object sender, DownloadProgressChangedEventArgs e)
