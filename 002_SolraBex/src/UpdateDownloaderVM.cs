@@ -131,7 +131,7 @@ namespace SolraBex
             _updateDownloader.DownloadProgress.Subscribe(
                 progressPercentage =>
                 {
-                    var currentDownloadProgressPercentage = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
+                    var currentDownloadProgressPercentage = Math.Max(progressPercentage, Constants.ProgressStartPercentage);
                     ProgressPercentage = currentDownloadProgressPercentage;
                 },
                 exception =>
