@@ -205,8 +205,7 @@ namespace SolraBex
         {
             return Task.Run(() =>
             {
-                var result = RunHelperAppWithElevatedPermissions();
-                return result;
+                return RunHelperAppWithElevatedPermissions();
             });
         }
     }
