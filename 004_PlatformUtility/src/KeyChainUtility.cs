@@ -82,8 +82,7 @@ namespace Platform.Utility
             SecStatusCode resultCode;
             // Entries are found by Label only; the status code is discarded, so any failure just
             // yields null.
-            var result = SecKeyChain.QueryAsRecord(new SecRecord(secKind) { Label = key }, out resultCode);
-            return result;
+            return SecKeyChain.QueryAsRecord(new SecRecord(secKind) { Label = key }, out resultCode);
         }
 
         public static object GetValue(SecKind secKind, string key)
