@@ -89,7 +89,7 @@ namespace SolraBex
 				// RunModal returns 1000 for the first added button, 1001 for the second, and so
 				// on.
 				int answer = oAlert.RunModal ();
-				if (answer == 1000) {
+				if (answer == (int)NSAlertButtonReturn.First) {
 					MyUpdateDownloaderVM.UpdaterDownloadingState = UpdateDownloaderVM.DownloadingState.Canceled;
 				}
 				// Cleared so the DownloadCompleted branch does not try to dismiss an alert that is
@@ -126,8 +126,8 @@ namespace SolraBex
 						var Buttons = oAlert.Buttons;
 						oAlert.SuppressionButton.PerformClick (this);
 						if (Buttons != null && Buttons.Count () > 1) {
-							NSButton yesButtonOnWindow = Buttons [1];
-							yesButtonOnWindow.PerformClick (oAlert.Window);
+							NSButton noButtonOnWindow = Buttons [1];
+							noButtonOnWindow.PerformClick (oAlert.Window);
 						}
 					}
 					// Cancelling is no longer offered once installing begins.
