@@ -1186,7 +1186,7 @@ namespace SolraBex
             this.DisableUploadDownloadButtons();
             this.PauseResumeButton.Hidden = true;
 
-            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(615, 20));
+            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(Constants.DownloadProgressIndicatorWidth, Constants.UploadDownloadProgressIndicatorHeight));
             this.UploadDownloadProgressIndicator.MinValue = Constants.ProgressMinPercentage;
             this.UploadDownloadProgressIndicator.MaxValue = Constants.ProgressMaxPercentage;
             this.UploadDownloadCurentText.StringValue = string.Empty;
@@ -1485,7 +1485,7 @@ namespace SolraBex
         {
             // The upload bar is narrower than the download bar (526 against 615) because the pause
             // button, which is hidden during downloads, needs space next to it.
-            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(526, 20));
+            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(Constants.UploadProgressIndicatorWidth, Constants.UploadDownloadProgressIndicatorHeight));
             this.UploadDownloadProgressIndicator.MinValue = Constants.ProgressMinPercentage;
             this.UploadDownloadProgressIndicator.MaxValue = Constants.ProgressMaxPercentage;
             this.UploadDownloadCurentText.StringValue = string.Empty;
