@@ -58,10 +58,9 @@ namespace SolraBex {
 
 			var offsetY = (float)Math.Floor(((frameHeight - textHeight) / 2));
 
-			var min_offset_ratio = 0.2f;
 			// The horizontal inset is never less than 20% of the height, even when the vertical
 			// offset is small or negative.
-			var offsetX = Math.Max((offsetY / theRect.Height), min_offset_ratio);
+			var offsetX = Math.Max((offsetY / theRect.Height), MIN_HORIZONTAL_OFFSET_RATIO);
 			offsetX = (float)Math.Floor(theRect.Height * offsetX);
 
 			var newRect = new RectangleF(
