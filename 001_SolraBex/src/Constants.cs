@@ -37,8 +37,7 @@ namespace SolraBex
 				attrs.BackgroundColor = LoginWindowBackgroundColor;
 				attrs.ForegroundColor = LightGrayFontColor;
 				attrs.Font = NSFont.SystemFontOfSize(11);
-				// 1 is the single underline style.
-				attrs.UnderlineStyle = 1;
+				attrs.UnderlineStyle = (int)NSUnderlineStyle.Single;
 				attrs.Cursor = NSCursor.PointingHandCursor;
                 var paragraphStyle = new NSMutableParagraphStyle();
                 paragraphStyle.Alignment = NSTextAlignment.Center;
