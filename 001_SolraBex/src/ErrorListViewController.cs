@@ -57,7 +57,7 @@ namespace SolraBex
 			if (transferViewModel == null) {
 				return;
 			}
-			BusinessMetrics.Fire (BusinessMetricEventName.ViewedErrors, string.Empty, (int)transferViewModel.ErrorCount);
+			BusinessMetrics.Fire (BusinessMetricEventName.ViewedErrors, string.Empty, transferViewModel.ErrorCount);
 			// Showing the window loads it, and with it the outlets filled below.
 			Window.MakeKeyAndOrderFront (this);
 			WindowIsClosed = false;

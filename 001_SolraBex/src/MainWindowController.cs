@@ -532,8 +532,8 @@ namespace SolraBex
                 var urls = panel.Urls;
                 // With no selected URL, the panel's current directory is used as the destination.
                 var downloadDestination = GetFolderPath(urls != null && urls.Any() ? urls[0].Path : panel.DirectoryUrl.Path);
-                ((TransferViewModel)_mainWindowViewModel.MyDownloadViewModel).DestinationPath = downloadDestination;
-                ((TransferViewModel)_mainWindowViewModel.MyDownloadViewModel).Start.Execute(null);
+                _mainWindowViewModel.MyDownloadViewModel.DestinationPath = downloadDestination;
+                _mainWindowViewModel.MyDownloadViewModel.Start.Execute(null);
             }
         }
 
@@ -545,12 +545,12 @@ namespace SolraBex
             {
                 return;
             }
-            if (((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsNetworkAvailable)
+            if (_mainWindowViewModel.MyUploadViewModel.IsNetworkAvailable)
             {
                 // The over-quota alert applies only to accounts without unlimited photos or
                 // unlimited everything.
-                if (!((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedEverything &&
-                    !((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedPhotos &&
+                if (!_mainWindowViewModel.MyUploadViewModel.IsUnlimitedEverything &&
+                    !_mainWindowViewModel.MyUploadViewModel.IsUnlimitedPhotos &&
                     this._accountViewModel.QuotaState == AccountQuotaStates.Over)
                 {
                     // Setting the flag to true fires the IsUploadOnOverQuotaErrorOccured
@@ -1437,7 +1437,7 @@ namespace SolraBex
                 .MyUploadViewModel
                 .WhenAnyValue(model => model.FileTotal, model => model.SuccessfulTransfersAndSkippedTransfers)
                 .Where(d => !IsClosing)
-                .Where(m => ((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).State == TransferState.Paused)
+                .Where(m => _mainWindowViewModel.MyUploadViewModel.State == TransferState.Paused)
                 .Sample(this._transferStatsUpdateRate)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(value => ShowProgressPausedUI());
@@ -1565,7 +1565,7 @@ namespace SolraBex
         private void UploadCompletedHandler(IObservedChange<UploadViewModel, TransferState> transferState)
         {
             var uploadViewModel = this._mainWindowViewModel.MyUploadViewModel;
-            BusinessMetrics.Fire(BusinessMetricEventName.UploadCompleted, string.Empty, (int)uploadViewModel.ErrorCount);
+            BusinessMetrics.Fire(BusinessMetricEventName.UploadCompleted, string.Empty, uploadViewModel.ErrorCount);
             this.ShowUploadCompleteResultMessage();
             this.UploadDownloadCurentText.StringValue = string.Empty;
         }
