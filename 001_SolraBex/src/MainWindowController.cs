@@ -1198,8 +1198,8 @@ namespace SolraBex
             this.UploadDownloadBox.Hidden = false;
             this.ErrorCountBox.Hidden = true;
 
-            var orText = new NSMutableAttributedString(I18N.Localized("DownloadingMW", "Downloading  ..."));
-            this.UploadDownloadProgressText.TextStorage.SetString(orText);
+            var progressText = new NSMutableAttributedString(I18N.Localized("DownloadingMW", "Downloading  ..."));
+            this.UploadDownloadProgressText.TextStorage.SetString(progressText);
 
             //Show progress bar instead of default progress indicator
             DefaultProgressIndicator.Hidden = true;
@@ -1464,11 +1464,11 @@ namespace SolraBex
             // totals are not known yet.
             if (changed)
             {
-                var orText = new NSMutableAttributedString(I18N.Localized("CalculatingUploadMW", "CalculatingUploadMW  ..."));
-                orText.AddAttributes(new NSStringAttributes());
+                var progressText = new NSMutableAttributedString(I18N.Localized("CalculatingUploadMW", "CalculatingUploadMW  ..."));
+                progressText.AddAttributes(new NSStringAttributes());
                 this.ErrorCountBox.Hidden = true;
                 this.UploadDownloadProgressIndicator.Indeterminate = true;
-                this.UploadDownloadProgressText.TextStorage.SetString(orText);
+                this.UploadDownloadProgressText.TextStorage.SetString(progressText);
             }
             else if (_mainWindowViewModel.MyUploadViewModel.State != TransferState.Completed
                 && _mainWindowViewModel.MyUploadViewModel.State != TransferState.Cancelled)
