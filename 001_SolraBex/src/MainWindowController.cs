@@ -811,13 +811,12 @@ namespace SolraBex
         public void ShowTransferResultMessage(string message, string iconFilename, Func<NSTextView, NSUrl, uint, bool> linkClicked = null)
         {
             UploadDownloadResultBoxMessage.BackgroundColor = NSColor.Clear;
-            var ds = new NSStringAttributes()
+            UploadDownloadResultBoxMessage.LinkTextAttributes = new NSStringAttributes()
                 .Underline(NSUnderlineStyle.Single)
                 .ForegroundColor(UploadDownloadResultBoxMessage.TextColor)
                 .BackgroundColor(NSColor.Clear)
                 .Font(UploadDownloadResultBoxMessage.Font)
                 .Cursor(NSCursor.PointingHandCursor).Dictionary;
-            UploadDownloadResultBoxMessage.LinkTextAttributes = ds;
             UploadDownloadResultBoxMessage.LinkClicked = (sender, linkObj, charIndex) =>
             {
                 var url = linkObj as NSUrl;

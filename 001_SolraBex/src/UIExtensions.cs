@@ -63,7 +63,7 @@ namespace SolraBex {
 			var offsetX = Math.Max((offsetY / theRect.Height), MIN_HORIZONTAL_OFFSET_RATIO);
 			offsetX = (float)Math.Floor(theRect.Height * offsetX);
 
-			var newRect = new RectangleF(
+			return new RectangleF(
 				theRect.X,
 				theRect.Y,
 				theRect.Width,
@@ -72,8 +72,6 @@ namespace SolraBex {
 					X = theRect.X + offsetX,
 					Width = theRect.Width - 2 * offsetX
 			};
-
-			return newRect;
 		}
 
 		public static RectangleF VerticallyAlignRect(this NSTextFieldCell textField, RectangleF theRect)
