@@ -1253,7 +1253,7 @@ namespace SolraBex
         {
             // Reported values below the start percentage are raised to it. Example: a reported 0
             // still draws at ProgressStartPercentage.
-            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
+            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, Constants.ProgressStartPercentage);
         }
 
         /// <summary>
@@ -1604,7 +1604,7 @@ namespace SolraBex
             {
                 UploadDownloadProgressIndicator.Indeterminate = false;
             }
-            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
+            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, Constants.ProgressStartPercentage);
         }
 
         private void UploadViewModelStateChangedHandler()
