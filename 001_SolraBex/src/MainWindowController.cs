@@ -532,8 +532,8 @@ namespace SolraBex
                 var urls = panel.Urls;
                 // With no selected URL, the panel's current directory is used as the destination.
                 var downloadDestination = GetFolderPath(urls != null && urls.Any() ? urls[0].Path : panel.DirectoryUrl.Path);
-                ((TransferViewModel)_mainWindowViewModel.MyDownloadViewModel).DestinationPath = downloadDestination;
-                ((TransferViewModel)_mainWindowViewModel.MyDownloadViewModel).Start.Execute(null);
+                _mainWindowViewModel.MyDownloadViewModel.DestinationPath = downloadDestination;
+                _mainWindowViewModel.MyDownloadViewModel.Start.Execute(null);
             }
         }
 
@@ -545,12 +545,12 @@ namespace SolraBex
             {
                 return;
             }
-            if (((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsNetworkAvailable)
+            if (_mainWindowViewModel.MyUploadViewModel.IsNetworkAvailable)
             {
                 // The over-quota alert applies only to accounts without unlimited photos or
                 // unlimited everything.
-                if (!((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedEverything &&
-                    !((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedPhotos &&
+                if (!_mainWindowViewModel.MyUploadViewModel.IsUnlimitedEverything &&
+                    !_mainWindowViewModel.MyUploadViewModel.IsUnlimitedPhotos &&
                     this._accountViewModel.QuotaState == AccountQuotaStates.Over)
                 {
                     // Setting the flag to true fires the IsUploadOnOverQuotaErrorOccured
@@ -811,13 +811,12 @@ namespace SolraBex
         public void ShowTransferResultMessage(string message, string iconFilename, Func<NSTextView, NSUrl, uint, bool> linkClicked = null)
         {
             UploadDownloadResultBoxMessage.BackgroundColor = NSColor.Clear;
-            var ds = new NSStringAttributes()
+            UploadDownloadResultBoxMessage.LinkTextAttributes = new NSStringAttributes()
                 .Underline(NSUnderlineStyle.Single)
                 .ForegroundColor(UploadDownloadResultBoxMessage.TextColor)
                 .BackgroundColor(NSColor.Clear)
                 .Font(UploadDownloadResultBoxMessage.Font)
                 .Cursor(NSCursor.PointingHandCursor).Dictionary;
-            UploadDownloadResultBoxMessage.LinkTextAttributes = ds;
             UploadDownloadResultBoxMessage.LinkClicked = (sender, linkObj, charIndex) =>
             {
                 var url = linkObj as NSUrl;
@@ -1186,7 +1185,7 @@ namespace SolraBex
             this.DisableUploadDownloadButtons();
             this.PauseResumeButton.Hidden = true;
 
-            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(615, 20));
+            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(Constants.DownloadProgressIndicatorWidth, Constants.UploadDownloadProgressIndicatorHeight));
             this.UploadDownloadProgressIndicator.MinValue = Constants.ProgressMinPercentage;
             this.UploadDownloadProgressIndicator.MaxValue = Constants.ProgressMaxPercentage;
             this.UploadDownloadCurentText.StringValue = string.Empty;
@@ -1198,8 +1197,8 @@ namespace SolraBex
             this.UploadDownloadBox.Hidden = false;
             this.ErrorCountBox.Hidden = true;
 
-            var orText = new NSMutableAttributedString(I18N.Localized("DownloadingMW", "Downloading  ..."));
-            this.UploadDownloadProgressText.TextStorage.SetString(orText);
+            var progressText = new NSMutableAttributedString(I18N.Localized("DownloadingMW", "Downloading  ..."));
+            this.UploadDownloadProgressText.TextStorage.SetString(progressText);
 
             //Show progress bar instead of default progress indicator
             DefaultProgressIndicator.Hidden = true;
@@ -1254,7 +1253,7 @@ namespace SolraBex
         {
             // Reported values below the start percentage are raised to it. Example: a reported 0
             // still draws at ProgressStartPercentage.
-            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
+            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, Constants.ProgressStartPercentage);
         }
 
         /// <summary>
@@ -1437,7 +1436,7 @@ namespace SolraBex
                 .MyUploadViewModel
                 .WhenAnyValue(model => model.FileTotal, model => model.SuccessfulTransfersAndSkippedTransfers)
                 .Where(d => !IsClosing)
-                .Where(m => ((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).State == TransferState.Paused)
+                .Where(m => _mainWindowViewModel.MyUploadViewModel.State == TransferState.Paused)
                 .Sample(this._transferStatsUpdateRate)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(value => ShowProgressPausedUI());
@@ -1464,11 +1463,11 @@ namespace SolraBex
             // totals are not known yet.
             if (changed)
             {
-                var orText = new NSMutableAttributedString(I18N.Localized("CalculatingUploadMW", "CalculatingUploadMW  ..."));
-                orText.AddAttributes(new NSStringAttributes());
+                var progressText = new NSMutableAttributedString(I18N.Localized("CalculatingUploadMW", "CalculatingUploadMW  ..."));
+                progressText.AddAttributes(new NSStringAttributes());
                 this.ErrorCountBox.Hidden = true;
                 this.UploadDownloadProgressIndicator.Indeterminate = true;
-                this.UploadDownloadProgressText.TextStorage.SetString(orText);
+                this.UploadDownloadProgressText.TextStorage.SetString(progressText);
             }
             else if (_mainWindowViewModel.MyUploadViewModel.State != TransferState.Completed
                 && _mainWindowViewModel.MyUploadViewModel.State != TransferState.Cancelled)
@@ -1485,7 +1484,7 @@ namespace SolraBex
         {
             // The upload bar is narrower than the download bar (526 against 615) because the pause
             // button, which is hidden during downloads, needs space next to it.
-            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(526, 20));
+            this.UploadDownloadProgressIndicator.SetFrameSize(new SizeF(Constants.UploadProgressIndicatorWidth, Constants.UploadDownloadProgressIndicatorHeight));
             this.UploadDownloadProgressIndicator.MinValue = Constants.ProgressMinPercentage;
             this.UploadDownloadProgressIndicator.MaxValue = Constants.ProgressMaxPercentage;
             this.UploadDownloadCurentText.StringValue = string.Empty;
@@ -1565,7 +1564,7 @@ namespace SolraBex
         private void UploadCompletedHandler(IObservedChange<UploadViewModel, TransferState> transferState)
         {
             var uploadViewModel = this._mainWindowViewModel.MyUploadViewModel;
-            BusinessMetrics.Fire(BusinessMetricEventName.UploadCompleted, string.Empty, (int)uploadViewModel.ErrorCount);
+            BusinessMetrics.Fire(BusinessMetricEventName.UploadCompleted, string.Empty, uploadViewModel.ErrorCount);
             this.ShowUploadCompleteResultMessage();
             this.UploadDownloadCurentText.StringValue = string.Empty;
         }
@@ -1605,7 +1604,7 @@ namespace SolraBex
             {
                 UploadDownloadProgressIndicator.Indeterminate = false;
             }
-            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, (int)Constants.ProgressStartPercentage);
+            this.UploadDownloadProgressIndicator.DoubleValue = Math.Max(progressPercentage, Constants.ProgressStartPercentage);
         }
 
         private void UploadViewModelStateChangedHandler()
