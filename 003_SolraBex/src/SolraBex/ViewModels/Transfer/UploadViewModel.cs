@@ -342,7 +342,7 @@ namespace SolraBex.ViewModels.Transfer
                 } // while
             } //foreach
 
-            BusinessMetricEventName metricEvent = (BusinessMetricEventName)(isDirectoryDropped ? 47 : 46);
+            BusinessMetricEventName metricEvent = isDirectoryDropped ? BusinessMetricEventName.FoldersUploaded : BusinessMetricEventName.FilesUploaded;
             BusinessMetrics.Fire(metricEvent, InitiationMethod.ToString(), paths.Length);
         } // PopulateStats()
 
