@@ -43,12 +43,12 @@ namespace SolraBex.Utility.Threading
             // ends at the subscription's error handler, so the thread goes on with the next action.
             if (action != null)
             {
-                ((IObservable<object>)Observable.Defer(
+                Observable.Defer(
                     () =>
                     {
                         action();
                         return Observable.Empty<object>();
-                    })).SubscribeOn(this.Scheduler).Subscribe(_ => { }, e => { });
+                    }).SubscribeOn(this.Scheduler).Subscribe(_ => { }, e => { });
             }
         }
     }

@@ -373,7 +373,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
                                 // Report the progress of the task partially complete so it can be restarted.
                                 // Use -1 * the the position to remove the file from the files processed list.
-                                obs.OnNext(-1 * (long)TransferPosition);
+                                obs.OnNext(-1 * TransferPosition);
                                 obs.OnError(ex);
                                 return;
                             }
