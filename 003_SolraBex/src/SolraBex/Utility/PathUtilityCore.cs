@@ -102,14 +102,12 @@ namespace SolraBex.Utility
 
         public static string RemoveDrive(string path)
         {
-            string removedDrive = path.Substring(GetLongPathRoot(path).Length);
-            return removedDrive;
+            return path.Substring(GetLongPathRoot(path).Length);
         }
 
         public static string UnixPathFromWindowsPath(string windowsPath)
         {
-            string unixPath = windowsPath.Replace(@"\", "/");
-            return unixPath;
+            return windowsPath.Replace(@"\", "/");
         }
     }
 }

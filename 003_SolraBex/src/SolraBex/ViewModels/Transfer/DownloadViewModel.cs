@@ -148,7 +148,6 @@ namespace SolraBex.ViewModels.Transfer
 				// The flag is set here, after the enumeration task has been started. Enumerating
 				// reads this flag.
 				_storageService.EnumeratingCloud = true;
-				var model = DownloadQueue;
 				var fileDownloads = _storageService
 										.EnumerateDatabase(TransferQueue, TransferCancellationToken)
 										.Where(response => (response.Type == CDSType.File ||
@@ -160,7 +159,7 @@ namespace SolraBex.ViewModels.Transfer
 
 				// Scan turns the per-chunk byte counts into a running total. For example, chunks
 				// of 10, 20 and 5 become 10, 30 and 35.
-				model.Transfer(fileDownloads)
+				DownloadQueue.Transfer(fileDownloads)
 					 .Scan(0L, (total, chunk) => total + chunk)
 					 .Subscribe(OnTransferNext,
 						ex => OnTransferError(LogEvents.DownloadQueueError, ex),

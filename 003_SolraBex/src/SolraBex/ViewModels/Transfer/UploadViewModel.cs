@@ -359,8 +359,7 @@ namespace SolraBex.ViewModels.Transfer
             }
             String completionPath = TransferItem.CalculateCompletionPath(directory, parentPath);
             UploadItem item = new UploadItem(completionPath);
-            var task = this._storageService.UploadAsync(item, transferCancellationToken);
-            var createFolderResp = await task;
+            var createFolderResp = await this._storageService.UploadAsync(item, transferCancellationToken);
             if (createFolderResp.Status != RequestStatus.Success)
             {
                 _log.Event(LogEvents.DirectoryError, directory);

@@ -258,8 +258,7 @@ namespace SolraBex.UXModels.Transfer.Items
                                                     _ => Observable.Using(nopCancellationToken => {
                                                         // Open the local file stream for writing
                                                         // GetLocalStreamAsync does the CreateFolder action as well as the hash comparison.
-                                                        var tuple = GetLocalStreamAsync(_node.MD5, ItemCancellationToken);
-                                                        return tuple;
+                                                        return GetLocalStreamAsync(_node.MD5, ItemCancellationToken);
                                                     },
                                                     (fileStream, nopCancellationToken) => Task.Run<IObservable<long>>(() =>
                                                     {

@@ -106,8 +106,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {// Not sure how we'd get this one, but let the UI know anyway
                 string message = String.Format(CultureInfo.InvariantCulture, "Expected initial file state incorrect: " +
                     "expecting '{0}', actual '{1}'", FileState.WaitingToTransfer, State);
-                IObservable<long> ret = Observable.Throw<long>(new InvalidOperationException(message));
-                return ret;
+                return Observable.Throw<long>(new InvalidOperationException(message));
             }
 
             // A global cancel marks the item Canceled and reports nothing; an item-only cancel is
@@ -138,9 +137,8 @@ namespace SolraBex.UXModels.Transfer.Items
 
             // The upload starts only on subscribe, and the subscription is kept so Dispose can
             // stop it.
-            IObservable<long> ret2 = Observable.Create<long>(
+            return Observable.Create<long>(
                 observer => { return _transfer = TransferSubscription(observer); });
-            return ret2;
         }
 
         /// <summary>
@@ -453,8 +451,7 @@ namespace SolraBex.UXModels.Transfer.Items
                         _log.Event(LogEvents.CleanupFailed, e, LocalPath);
                     }
                 });
-            var composite = new CompositeDisposable(subscription, subscription2);
-            return composite;
+            return new CompositeDisposable(subscription, subscription2);
         }
 
         private static class LogEvents
