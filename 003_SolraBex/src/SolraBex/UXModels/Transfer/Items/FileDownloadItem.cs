@@ -194,9 +194,9 @@ namespace SolraBex.UXModels.Transfer.Items
                 // and the cancelation has been called.  In this case, we need to unwrap our exception a little bit to expose 
                 // the TargetInvocation and the Cdssdk exceptions.
                 // It would be nice if the AWSSDK did not swallow the operation canceled exception...
-                if (GlobalCancelationToken != null)
+                if (GlobalCancellationToken != null)
                 {
-                    if (GlobalCancelationToken.Value.IsCancellationRequested)
+                    if (GlobalCancellationToken.Value.IsCancellationRequested)
                     {
                         State = FileState.Canceled;
                         // A global cancellation ends the sequence with no bytes reported and a
@@ -326,9 +326,9 @@ namespace SolraBex.UXModels.Transfer.Items
                             // Unwrap our exception a little bit to expose 
                             // the TargetInvocation and the Cdssdk exceptions.  
                             // It would be nice if the AWSSDK did not swallow the operation canceled exception...
-                            if (GlobalCancelationToken != null)
+                            if (GlobalCancellationToken != null)
                             {
-                                if (GlobalCancelationToken.Value.IsCancellationRequested)
+                                if (GlobalCancellationToken.Value.IsCancellationRequested)
                                 {
                                     State = FileState.Canceled;
                                     obs.OnNext(Item.Size - TransferPosition);

@@ -113,10 +113,10 @@ namespace SolraBex.UXModels.Transfer.Items
             // treated as an error and reports the full size.
             if (ItemCancellationToken.IsCancellationRequested)
             {
-                if (GlobalCancelationToken != null)
+                if (GlobalCancellationToken != null)
                 {
 // ReSharper disable once PossibleInvalidOperationException
-                    if (GlobalCancelationToken.Value.IsCancellationRequested)
+                    if (GlobalCancellationToken.Value.IsCancellationRequested)
                     {
                         State = FileState.Canceled;
                         return Observable.Empty<long>();
@@ -384,10 +384,10 @@ namespace SolraBex.UXModels.Transfer.Items
                 }
                 else if (exception is OperationCanceledException)
                 {
-                    if (GlobalCancelationToken != null)
+                    if (GlobalCancellationToken != null)
                     {
 // ReSharper disable once PossibleInvalidOperationException
-                        if (GlobalCancelationToken.Value.IsCancellationRequested)
+                        if (GlobalCancellationToken.Value.IsCancellationRequested)
                         {
                             State = FileState.Canceled;
                             observer.OnNext(Item.Size - _transferPosition);

@@ -90,7 +90,7 @@ namespace SolraBex.UXModels.Transfer.Items
 			}
 		}
 
-		public CancellationToken? GlobalCancelationToken
+		public CancellationToken? GlobalCancellationToken
 		{
 			get { return _globalCancellationToken; }
 			private set { _globalCancellationToken = value; }
