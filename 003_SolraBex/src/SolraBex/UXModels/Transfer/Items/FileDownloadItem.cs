@@ -128,8 +128,8 @@ namespace SolraBex.UXModels.Transfer.Items
         {
             // Either the item token or the operation token cancels the linked token. The source is
             // kept in a field so Dispose can release it.
-            _linkedCancelationCreateTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
-            var cancelationToken = _linkedCancelationCreateTokenSource.Token;
+            _linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
+            var cancellationToken = _linkedCancellationTokenSource.Token;
             var folder = Path.GetDirectoryName(LocalPath);
 
             if (!FileSystemUtility.DirectoryExists(folder))
@@ -164,7 +164,7 @@ namespace SolraBex.UXModels.Transfer.Items
             // Progress callbacks arrive on the copy thread while TransferPosition is read
             // elsewhere. Interlocked.Exchange makes the 64-bit write atomic, so a reader never
             // sees a torn value.
-            stream.Subscribe(bytesTransfered => Interlocked.Exchange(ref _transferPosition, bytesTransfered), ex => _log.Event(LogEvents.TransferPositionPropertyException, ex));
+            stream.Subscribe(bytesTransferred => Interlocked.Exchange(ref _transferPosition, bytesTransferred), ex => _log.Event(LogEvents.TransferPositionPropertyException, ex));
             // Writes stop once ItemCancellationToken is cancelled, even though the file stream was
             // opened under the linked token.
             return _localStream = new CancellableStream(stream, ItemCancellationToken);
@@ -266,7 +266,7 @@ namespace SolraBex.UXModels.Transfer.Items
                                                         return progress;
                                                     }))));
                 // Marshall the results of the observable to the parent observable
-                var wrappedObservable = downloadStream.Subscribe(
+                var subscription = downloadStream.Subscribe(
                     total =>
                     {
                         // Witness progress and rest the frozen progress timer
@@ -462,7 +462,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 // Disposing the transfer ends the subscription and also deletes the temporary
                 // file. This runs after a successful move as well, and after errors or
                 // cancellation.
-                _transfer = new CompositeDisposable(wrappedObservable, cleanup);
+                _transfer = new CompositeDisposable(subscription, cleanup);
                 return _transfer;
             });
         }
@@ -481,9 +481,9 @@ namespace SolraBex.UXModels.Transfer.Items
                     _transfer.Dispose();
                 }
 
-                if (_linkedCancelationCreateTokenSource != null)
+                if (_linkedCancellationTokenSource != null)
                 {
-                    _linkedCancelationCreateTokenSource.Dispose();
+                    _linkedCancellationTokenSource.Dispose();
                 }
             }
 
@@ -669,7 +669,7 @@ namespace SolraBex.UXModels.Transfer.Items
         private static Logger _log = LogManager.GetLogger(typeof(FileDownloadItem));
 
         // Cancelation tokens
-        private CancellationTokenSource _linkedCancelationCreateTokenSource;
+        private CancellationTokenSource _linkedCancellationTokenSource;
 
         // The temporary path is where the file is written to and subsequently moved to once the MD5 hash is verified.
         private string _temporaryFileDownloadPath;
