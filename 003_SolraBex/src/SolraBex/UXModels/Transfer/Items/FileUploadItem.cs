@@ -436,7 +436,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {// OnComplete
             });
 
-            var subscription2 = Disposable.Create(
+            var cleanup = Disposable.Create(
                 () =>
                 {
                     // A completed upload needs no cleanup; every other outcome reaches the try
@@ -451,7 +451,7 @@ namespace SolraBex.UXModels.Transfer.Items
                         _log.Event(LogEvents.CleanupFailed, e, LocalPath);
                     }
                 });
-            return new CompositeDisposable(subscription, subscription2);
+            return new CompositeDisposable(subscription, cleanup);
         }
 
         private static class LogEvents
