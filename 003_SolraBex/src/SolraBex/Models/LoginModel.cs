@@ -338,11 +338,11 @@ namespace SolraBex.Models
 					return;
 				}
 
-				var name = await _accountService.ValidateCustomerDomain(_token);
+				var domain = await _accountService.ValidateCustomerDomain(_token);
 
-				if (!string.IsNullOrEmpty(name))
+				if (!string.IsNullOrEmpty(domain))
                 {
-                    UserInfo.Domain = name;
+                    UserInfo.Domain = domain;
                     BusinessMetrics.Fire(BusinessMetricEventName.ExistingLogin, string.Empty);
 					IsLoggedIn = true;
                 }
