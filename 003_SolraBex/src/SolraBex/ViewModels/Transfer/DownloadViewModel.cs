@@ -150,8 +150,8 @@ namespace SolraBex.ViewModels.Transfer
 				_storageService.EnumeratingCloud = true;
 				var fileDownloads = _storageService
 										.EnumerateDatabase(TransferQueue, TransferCancellationToken)
-										.Where(response => (response.Type == CDSType.File ||
-																response.Type == CDSType.Directory))
+										.Where(node => (node.Type == CDSType.File ||
+																node.Type == CDSType.Directory))
 										.Select(node => (node.Type == CDSType.File ?
 											(TransferItem)new FileDownloadItem(node, DestinationPath, node.Path, storageService, TransferCancellationToken) :
 											(TransferItem)new FolderDownloadItem(node, DestinationPath, node.Path, TransferCancellationToken)
