@@ -84,8 +84,8 @@ namespace SolraBex
 				// Setting the flag to true and then straight back to false presents a one-shot
 				// signal. The true value notifies listeners, and the reset lets the next drop
 				// raise it again.
-				MyMainWindowController.MyMainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccured = true;
-				MyMainWindowController.MyMainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccured = false;
+				MyMainWindowController.MyMainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccurred = true;
+				MyMainWindowController.MyMainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccurred = false;
 				return false;
 			} 
 

@@ -553,12 +553,12 @@ namespace SolraBex
                     !((TransferViewModel)_mainWindowViewModel.MyUploadViewModel).IsUnlimitedPhotos &&
                     this._accountViewModel.QuotaState == AccountQuotaStates.Over)
                 {
-                    // Setting the flag to true fires the IsUploadOnOverQuotaErrorOccured
+                    // Setting the flag to true fires the IsUploadOnOverQuotaErrorOccurred
                     // subscription in RegisterUploadEvents, which shows the over-quota alert.
                     // Resetting it to false straight away lets the next over-quota attempt raise a
                     // fresh true change; left true, a second assignment of true would not notify.
-                    this._mainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccured = true;
-                    this._mainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccured = false;
+                    this._mainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccurred = true;
+                    this._mainWindowViewModel.MyUploadViewModel.IsUploadOnOverQuotaErrorOccurred = false;
                     return;
                 }
 
@@ -701,7 +701,7 @@ namespace SolraBex
             {
                 var textSb = new StringBuilder(DisplayTextConverter.UploadIncompleteXofY(_mainWindowViewModel.MyUploadViewModel));
                 textSb.Append(System.Environment.NewLine);
-                if (uploadViewModel.IsAccountOverQuotaErrorOccured)
+                if (uploadViewModel.IsAccountOverQuotaErrorOccurred)
                 {
                     textSb.Append(I18N.Localized("TransferErrorUploadMessageLinkAddStorageMW", "Add more storage ..."));
                 }
@@ -1400,7 +1400,7 @@ namespace SolraBex
 
             this._mainWindowViewModel
                 .MyUploadViewModel
-                .WhenAnyValue(model => model.IsUploadOnOverQuotaErrorOccured)
+                .WhenAnyValue(model => model.IsUploadOnOverQuotaErrorOccurred)
                 .Where(d => !IsClosing)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Where(b => b == true)
@@ -1417,7 +1417,7 @@ namespace SolraBex
 
             this._mainWindowViewModel
                 .MyUploadViewModel
-                .WhenAnyValue(model => model.IsSkippingiPhotoErrorOccured)
+                .WhenAnyValue(model => model.IsSkippingiPhotoErrorOccurred)
                 .Where(d => !IsClosing)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Where(b => b == true)

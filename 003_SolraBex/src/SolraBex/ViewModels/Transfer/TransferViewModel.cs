@@ -99,7 +99,7 @@ namespace SolraBex.ViewModels.Transfer
 
         private long _fileTotal;
 
-        private bool _isAccountOverQuotaErrorOccured;
+        private bool _isAccountOverQuotaErrorOccurred;
 
         private bool _isNetworkAvailable;
 
@@ -142,7 +142,7 @@ namespace SolraBex.ViewModels.Transfer
             _networkDetector = Require.IsNotNull(detector, () => detector);
             _acctViewModel = Require.IsNotNull(acctViewModel, () => acctViewModel);
 
-            _isAccountOverQuotaErrorOccured = false;
+            _isAccountOverQuotaErrorOccurred = false;
 
             // Mirrors the detector's availability into a bindable property. It raises its own
             // change notification, so views bind here rather than to the detector.
@@ -342,10 +342,10 @@ namespace SolraBex.ViewModels.Transfer
         /// <summary>
         ///     Gets or sets a flag that identifies if an Account Over Quota error has happened
         /// </summary>
-        public bool IsAccountOverQuotaErrorOccured
+        public bool IsAccountOverQuotaErrorOccurred
         {
-            get { return _isAccountOverQuotaErrorOccured; }
-            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccured, value); }
+            get { return _isAccountOverQuotaErrorOccurred; }
+            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccurred, value); }
         }
 
         /// <summary>
@@ -572,7 +572,7 @@ namespace SolraBex.ViewModels.Transfer
             ErrorItems.Clear();
             ErrorCount = 0;
 
-            IsAccountOverQuotaErrorOccured = false;
+            IsAccountOverQuotaErrorOccurred = false;
             SuccessfulTransfers = 0;
             SuccessfulTransfersAndSkippedTransfers = 0;
 
@@ -778,9 +778,9 @@ namespace SolraBex.ViewModels.Transfer
             // overwrite an existing row, so the count stays equal to the stored rows.
             ErrorCount = GetErrorCount();
             // Once set, the over-quota flag stays true until Reset clears it.
-            if (!this.IsAccountOverQuotaErrorOccured && errorInfo.ErrorState == TransferErrorState.AccountOverQuota)
+            if (!this.IsAccountOverQuotaErrorOccurred && errorInfo.ErrorState == TransferErrorState.AccountOverQuota)
             {
-                this.IsAccountOverQuotaErrorOccured = true;
+                this.IsAccountOverQuotaErrorOccurred = true;
             }
         }
 

@@ -228,8 +228,8 @@ namespace SolraBex.ViewModels.Transfer
             // deciding whether to raise the over-quota flag.
             _previousState = _acctViewModel.QuotaState;
 
-            IsSkippingiPhotoErrorOccured = false;
-            IsUploadOnOverQuotaErrorOccured = false;
+            IsSkippingiPhotoErrorOccurred = false;
+            IsUploadOnOverQuotaErrorOccurred = false;
             IsRootDirectoryUploaded = false;
             
             base.Reset();
@@ -426,9 +426,9 @@ namespace SolraBex.ViewModels.Transfer
                 item.Cancel(FileState.Error, TransferErrorState.AccountOverQuota);
 
                 // The flag is raised only when the quota state at reset was neither Near nor Fine.
-                if (IsUploadOnOverQuotaErrorOccured == false && _previousState != CloudDriveCore.AccountQuotaStates.Near && _previousState != CloudDriveCore.AccountQuotaStates.Fine)
+                if (IsUploadOnOverQuotaErrorOccurred == false && _previousState != CloudDriveCore.AccountQuotaStates.Near && _previousState != CloudDriveCore.AccountQuotaStates.Fine)
                 {
-                    IsUploadOnOverQuotaErrorOccured = true;
+                    IsUploadOnOverQuotaErrorOccurred = true;
                 }
 
                 ++TransferQueue.TotalCompleted;
@@ -450,16 +450,16 @@ namespace SolraBex.ViewModels.Transfer
             return true;
         }
 
-        public bool IsSkippingiPhotoErrorOccured 
+        public bool IsSkippingiPhotoErrorOccurred 
         { 
-            get { return _isSkippingiPhotoErrorOccured; } 
-            set { this.RaiseAndSetIfChanged(ref _isSkippingiPhotoErrorOccured, value); }
+            get { return _isSkippingiPhotoErrorOccurred; } 
+            set { this.RaiseAndSetIfChanged(ref _isSkippingiPhotoErrorOccurred, value); }
         }
 
-        public bool IsUploadOnOverQuotaErrorOccured 
+        public bool IsUploadOnOverQuotaErrorOccurred 
         { 
-            get { return _isUploadOnOverQuotaErrorOccured; } 
-            set { this.RaiseAndSetIfChanged(ref _isUploadOnOverQuotaErrorOccured, value); }
+            get { return _isUploadOnOverQuotaErrorOccurred; } 
+            set { this.RaiseAndSetIfChanged(ref _isUploadOnOverQuotaErrorOccurred, value); }
         }
 
         /// <summary>
@@ -470,9 +470,9 @@ namespace SolraBex.ViewModels.Transfer
             // All other errors go through the base handling.
             if (errorInfo.ErrorState == SolraBex.UXModels.Transfer.TransferErrorState.SkippingiPhoto)
             {
-				if(IsSkippingiPhotoErrorOccured == false)
+				if(IsSkippingiPhotoErrorOccurred == false)
 				{
-					IsSkippingiPhotoErrorOccured = true;
+					IsSkippingiPhotoErrorOccurred = true;
 				}	                
             }
             else
@@ -607,8 +607,8 @@ namespace SolraBex.ViewModels.Transfer
         long _totalBytesUploaded = 0;
 
 		AccountQuotaStates _previousState;
-        bool _isSkippingiPhotoErrorOccured = false;
-		bool _isUploadOnOverQuotaErrorOccured = false;
+        bool _isSkippingiPhotoErrorOccurred = false;
+		bool _isUploadOnOverQuotaErrorOccurred = false;
 		bool _isRootDirectoryUploaded;
 
 		CancellationTokenSource _pauseUploadCancelTokenSource;
