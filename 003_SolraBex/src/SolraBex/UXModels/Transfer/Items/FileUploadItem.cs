@@ -106,18 +106,17 @@ namespace SolraBex.UXModels.Transfer.Items
             {// Not sure how we'd get this one, but let the UI know anyway
                 string message = String.Format(CultureInfo.InvariantCulture, "Expected initial file state incorrect: " +
                     "expecting '{0}', actual '{1}'", FileState.WaitingToTransfer, State);
-                IObservable<long> ret = Observable.Throw<long>(new InvalidOperationException(message));
-                return ret;
+                return Observable.Throw<long>(new InvalidOperationException(message));
             }
 
             // A global cancel marks the item Canceled and reports nothing; an item-only cancel is
             // treated as an error and reports the full size.
             if (ItemCancellationToken.IsCancellationRequested)
             {
-                if (GlobalCancelationToken != null)
+                if (GlobalCancellationToken != null)
                 {
 // ReSharper disable once PossibleInvalidOperationException
-                    if (GlobalCancelationToken.Value.IsCancellationRequested)
+                    if (GlobalCancellationToken.Value.IsCancellationRequested)
                     {
                         State = FileState.Canceled;
                         return Observable.Empty<long>();
@@ -138,9 +137,8 @@ namespace SolraBex.UXModels.Transfer.Items
 
             // The upload starts only on subscribe, and the subscription is kept so Dispose can
             // stop it.
-            IObservable<long> ret2 = Observable.Create<long>(
+            return Observable.Create<long>(
                 observer => { return _transfer = TransferSubscription(observer); });
-            return ret2;
         }
 
         /// <summary>
@@ -386,10 +384,10 @@ namespace SolraBex.UXModels.Transfer.Items
                 }
                 else if (exception is OperationCanceledException)
                 {
-                    if (GlobalCancelationToken != null)
+                    if (GlobalCancellationToken != null)
                     {
 // ReSharper disable once PossibleInvalidOperationException
-                        if (GlobalCancelationToken.Value.IsCancellationRequested)
+                        if (GlobalCancellationToken.Value.IsCancellationRequested)
                         {
                             State = FileState.Canceled;
                             observer.OnNext(Item.Size - _transferPosition);
@@ -438,7 +436,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {// OnComplete
             });
 
-            var subscription2 = Disposable.Create(
+            var cleanup = Disposable.Create(
                 () =>
                 {
                     // A completed upload needs no cleanup; every other outcome reaches the try
@@ -453,8 +451,7 @@ namespace SolraBex.UXModels.Transfer.Items
                         _log.Event(LogEvents.CleanupFailed, e, LocalPath);
                     }
                 });
-            var composite = new CompositeDisposable(subscription, subscription2);
-            return composite;
+            return new CompositeDisposable(subscription, cleanup);
         }
 
         private static class LogEvents
