@@ -1,5 +1,6 @@
 // Stays out of the build: members of the other CDSService versions (v1 in CDSService.cs, the Windows client's part of
-// CDSService.2.cs, the foreign parts of CDSService.4.cs and .7.cs, and the v2 duplicates of .4 and .6) that clash with the
+// CDSService.Helpers.cs, the foreign parts of CDSService.AccountAndChanges.cs and .PurgeRemoveRestoreSetup.cs, and the v2
+// duplicates of .AccountAndChanges and .Lists) that clash with the
 // kept members or cannot compile, and that nothing calls; moved here unchanged, each with the using lines its file lost.
 
 // from CDSService.cs
@@ -800,7 +801,7 @@ namespace SolraBex.Services.CDS
     }
 }
 
-// from CDSService.2.cs
+// from CDSService.Helpers.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Maintenance;
@@ -1102,7 +1103,7 @@ namespace SolraBex.Services.CDS
     }
 }
 
-// from CDSService.3.cs
+// from CDSService.AddBulkPurgeAccountInfo.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Services.Retry;
@@ -1111,7 +1112,7 @@ namespace SolraBex.Services.CDS
     using Common.MimeType;
 }
 
-// from CDSService.4.cs
+// from CDSService.AccountAndChanges.cs
 namespace SolraBex.Services.CDS
 {
     using Amazon;
@@ -1269,14 +1270,14 @@ namespace SolraBex.Services.CDS
     }
 }
 
-// from CDSService.5.cs
+// from CDSService.NodesQuotaUsage.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Models.CDS;
     using SolraBex.Services.Cache;
 }
 
-// from CDSService.6.cs
+// from CDSService.Lists.cs
 namespace SolraBex.Services.CDS
 {
     using Common;
@@ -1342,7 +1343,7 @@ namespace SolraBex.Services.CDS
     }
 }
 
-// from CDSService.7.cs
+// from CDSService.PurgeRemoveRestoreSetup.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Services.Network;
@@ -1461,7 +1462,7 @@ namespace SolraBex.Services.CDS
     }
 }
 
-// from CDSService.8.cs
+// from CDSService.SetupTrashUpdateValidate.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Exceptions;
@@ -1472,7 +1473,7 @@ namespace SolraBex.Services.CDS
     using SolraBex.Types;
 }
 
-// from CDSService.9.cs
+// from CDSService.ResponsesAndEndpoint.cs
 namespace SolraBex.Services.CDS
 {
     using SolraBex.Models;
