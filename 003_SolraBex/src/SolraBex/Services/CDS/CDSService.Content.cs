@@ -150,8 +150,8 @@ namespace SolraBex.Services.CDS
             fileContent.Headers.ContentType = new MediaTypeHeaderValue(ApplicationOctetStream);
             return new MultipartFormDataContent
             {
-                { new StringContent(JsonUtil.GetJsonString(metadata)), ContentDispostionMetadata },
-                { fileContent, ContentDispostionFileData, metadata.name }
+                { new StringContent(JsonUtil.GetJsonString(metadata)), ContentDispositionMetadata },
+                { fileContent, ContentDispositionFileData, metadata.name }
             };
         }
     }

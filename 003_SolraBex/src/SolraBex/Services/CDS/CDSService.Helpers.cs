@@ -187,7 +187,7 @@ namespace SolraBex.Services.CDS {
             if (metadata != null) {
                 var metadataJson = JsonUtil.GetJsonString(metadata);
                 var metadataContent = new StringContent(metadataJson);
-                multipartContent.Add(metadataContent, ContentDispostionMetadata);
+                multipartContent.Add(metadataContent, ContentDispositionMetadata);
             }
             if (fileContent != null) {
                 fileContent.Headers.ContentType = new MediaTypeHeaderValue(ApplicationOctetStream);
@@ -195,7 +195,7 @@ namespace SolraBex.Services.CDS {
                     Name = "contentFile",
                     FileName = MD5.GetMD5String(uploadItem.FileItem.MD5)
                 };
-                multipartContent.Add(fileContent, ContentDispostionFileData, uploadItem.Name);
+                multipartContent.Add(fileContent, ContentDispositionFileData, uploadItem.Name);
             }
             return multipartContent;
         }

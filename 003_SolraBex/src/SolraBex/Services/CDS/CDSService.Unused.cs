@@ -617,12 +617,12 @@ namespace SolraBex.Services.CDS
 					
 					// The metadata part is added before the file part, so the server sees the
 					// metadata first.
-					multipartFormDataContent.Add (metadataContent, ContentDispostionMetadata);
+					multipartFormDataContent.Add (metadataContent, ContentDispositionMetadata);
 					if(!String.IsNullOrEmpty(uploadItem.batchItemClient.uploadSourcePath)) {
 						System.IO.Stream contentStream = await file.OpenAsync (FileAccess.Read);
 						StreamContent fileDataContent = new StreamContent (contentStream);
 						fileDataContent.Headers.ContentType = MediaTypeHeaderValue.Parse (ApplicationOctetStream);
-						multipartFormDataContent.Add (fileDataContent, ContentDispostionFileData);
+						multipartFormDataContent.Add (fileDataContent, ContentDispositionFileData);
 					}
 				}
 			}
@@ -734,12 +734,12 @@ namespace SolraBex.Services.CDS
 				CombinedLogger.Instance.Info("Put Node DataItem: " + dataItemJson);
 				HttpContent metadataContent = new StringContent (dataItemJson);
 
-				multipartFormDataContent.Add (metadataContent, ContentDispostionMetadata);
+				multipartFormDataContent.Add (metadataContent, ContentDispositionMetadata);
 				if(!String.IsNullOrEmpty(dataItem.filePath)) {
 					System.IO.Stream contentStream = await file.OpenAsync (FileAccess.Read);
 					StreamContent fileDataContent = new StreamContent(contentStream);
 					fileDataContent.Headers.ContentType = MediaTypeHeaderValue.Parse(ApplicationOctetStream);
-					multipartFormDataContent.Add (fileDataContent, ContentDispostionFileData);
+					multipartFormDataContent.Add (fileDataContent, ContentDispositionFileData);
 				}
 			}
 

@@ -31,8 +31,8 @@ namespace SolraBex.Services.CDS {
 		public const string KindFile = "FILE";
 		public const string KindFolder = "FOLDER";
 		private const int CDSNodeLimit = 1000;
-		private const string ContentDispostionFileData = "file";
-		private const string ContentDispostionMetadata = "metadata";
+		private const string ContentDispositionFileData = "file";
+		private const string ContentDispositionMetadata = "metadata";
 		private const string PatchOperation = "PATCH";
 		private const string ServicePlanPrimeBenefit = "CDSPB00001";
 		private const string ServicePlanUnlimitedEverything = "CDSPUS0002";
