@@ -602,7 +602,7 @@ namespace SolraBex.Services.CDS
 		}
 	}
 
-	public class CDSGeCampaignParameters : CDSStandardRequestParameters
+	public class CDSGetCampaignParameters : CDSStandardRequestParameters
 	{
 	}
 
