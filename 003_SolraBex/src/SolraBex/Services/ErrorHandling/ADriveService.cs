@@ -74,18 +74,18 @@ namespace SolraBex.Services.ErrorHandling
         /// </summary>
         public static RequestStatus MapStatusCode(HttpStatusCode statusCode, string responseData = "")
         {
-            ADriveErrorResponse errorResponse3 = null;
-            S3.PostErrorResponse errorResponse4 = null;
+            ADriveErrorResponse jsonErrorResponse = null;
+            S3.PostErrorResponse xmlErrorResponse = null;
 
             if (!string.IsNullOrEmpty(responseData))
             {
                 // JSON is tried first. A null result, from either a JsonException or an empty
                 // parse, sends the same body to the XML parser, so at most one of the two
                 // responses is non-null.
-                errorResponse3 = General.JsonParseResponseString<ADriveErrorResponse>(responseData, "MapStatusCode");
-                if (errorResponse3 == null)
+                jsonErrorResponse = General.JsonParseResponseString<ADriveErrorResponse>(responseData, "MapStatusCode");
+                if (jsonErrorResponse == null)
                 {
-                    errorResponse4 = General.XmlParseResponseString<S3.PostErrorResponse>(responseData, "MapStatusCode");
+                    xmlErrorResponse = General.XmlParseResponseString<S3.PostErrorResponse>(responseData, "MapStatusCode");
                 }
             }
 
@@ -95,11 +95,11 @@ namespace SolraBex.Services.ErrorHandling
                 case HttpStatusCode.BadRequest:
                     // The XML RequestTimeout code is checked before the JSON object-exists code.
                     // Any 400 that matches neither is Fatal, including one with no body at all.
-                    if (errorResponse4 != null && errorResponse4.Code == ErrorRequestTimeout)
+                    if (xmlErrorResponse != null && xmlErrorResponse.Code == ErrorRequestTimeout)
                     {
                         result = RequestStatus.RetryNow;
                     }
-                    else if (errorResponse3 != null && errorResponse3.Error != null && errorResponse3.Error.Code == ErrorObjectExists)
+                    else if (jsonErrorResponse != null && jsonErrorResponse.Error != null && jsonErrorResponse.Error.Code == ErrorObjectExists)
                     {
                         result = RequestStatus.ObjectExists;
                     }
