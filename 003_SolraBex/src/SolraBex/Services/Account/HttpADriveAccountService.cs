@@ -28,12 +28,12 @@ namespace SolraBex.Services.Account
 	{
 		private readonly CDSService _accountService;
 		private readonly AuthenticatedClientProvider _clientProvider;
-        private readonly RetryHandler _RetryHandler;
+        private readonly RetryHandler _retryHandler;
 
 		public HttpADriveAccountService(AuthenticatedClientProvider clientProvider, RetryHandler backoffPolicy, CDSService accountService)
 		{
 			_clientProvider = Require.IsNotNull(clientProvider, "AuthenticatedClientProvider");
-			_RetryHandler = Require.IsNotNull(backoffPolicy, "Backoff handler");
+			_retryHandler = Require.IsNotNull(backoffPolicy, "Backoff handler");
 			_accountService = Require.IsNotNull(accountService, () => accountService);
 		}
 
@@ -163,7 +163,7 @@ namespace SolraBex.Services.Account
 
 			// Each retry attempt re-checks the account and builds a fresh request, because an
 			// HttpRequestMessage cannot be sent twice.
-			var responseMessage = await _RetryHandler.SendWithRetryAsync(async delegate
+			var responseMessage = await _retryHandler.SendWithRetryAsync(async delegate
 				{
                     // An invalid account gives a synthetic 401 without any network call, so the
                     // callers map it like a server refusal.

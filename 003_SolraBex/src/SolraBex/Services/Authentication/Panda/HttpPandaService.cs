@@ -35,10 +35,10 @@ namespace SolraBex.Services.Authentication.Panda
         private readonly RetryHandler _retryHandler;
         private readonly ClientProvider _transport;
         private static readonly Logger _log = LogManager.GetLogger(typeof (HttpPandaService));
-        public HttpPandaService(ClientProvider transport, RetryHandler RetryHandler)
+        public HttpPandaService(ClientProvider transport, RetryHandler retryHandler)
         {
             _transport = Require.IsNotNull(transport, "Transport");
-            _retryHandler = Require.IsNotNull(RetryHandler, "Backoff handler");
+            _retryHandler = Require.IsNotNull(retryHandler, "Backoff handler");
         }
 
         public async Task<ServiceResponse> DeregisterDeviceAsync(AccessToken accessToken, CancellationToken cancellationToken)
