@@ -28,17 +28,17 @@ namespace SolraBex.Services.CDS
 
 			Require.IsNotNull (id, () => id);
 
-			var CDSGetEndpointResponse = await EndpointResponse ();
+			var endpointResponse = await EndpointResponse ();
 
 			// Starts out holding the endpoint status, so a failed lookup returns that status with
 			// no content.
-			var returnValue = new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+			var returnValue = new CDSResponse<CDSStandardListResponse> (endpointResponse.Status);
 
-			switch (CDSGetEndpointResponse.Status)
+			switch (endpointResponse.Status)
 			{
 			case RequestStatus.Success:
 
-				var content = CDSGetEndpointResponse.Content;
+				var content = endpointResponse.Content;
 
 				var baseUri = content.metadataUrl;
 
@@ -94,13 +94,13 @@ namespace SolraBex.Services.CDS
 		public async Task<CDSResponse<CDSStandardListResponse>>  ListNodes (long limitIn, string filtersIn, CancellationToken? cancellationTokenNullable, bool shortCircuit)
 		{
 
-			var CDSGetEndpointResponse = await EndpointResponse ();
+			var endpointResponse = await EndpointResponse ();
 
-			switch (CDSGetEndpointResponse.Status)
+			switch (endpointResponse.Status)
 			{
 			case RequestStatus.Success:
 
-				var content = CDSGetEndpointResponse.Content;
+				var content = endpointResponse.Content;
 
 				var baseUri = content.metadataUrl;
 
@@ -124,7 +124,7 @@ namespace SolraBex.Services.CDS
 
 			default:
 
-				return new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+				return new CDSResponse<CDSStandardListResponse> (endpointResponse.Status);
 
 			}
 
@@ -136,13 +136,13 @@ namespace SolraBex.Services.CDS
 			Require.IsNotNull (id, () => id);
 			Require.IsNotNull (owner, () => owner);
 
-			var CDSGetEndpointResponse = await EndpointResponse();
+			var endpointResponse = await EndpointResponse();
 
-			switch (CDSGetEndpointResponse.Status)
+			switch (endpointResponse.Status)
 			{
 			case RequestStatus.Success:
 
-				var content = CDSGetEndpointResponse.Content;
+				var content = endpointResponse.Content;
 
 				var baseUri = content.metadataUrl;
 
@@ -169,7 +169,7 @@ namespace SolraBex.Services.CDS
 
 			default:
 
-				return new CDSResponse<CDSListPropertiesResponse> (CDSGetEndpointResponse.Status);
+				return new CDSResponse<CDSListPropertiesResponse> (endpointResponse.Status);
 
 			}
 
@@ -181,13 +181,13 @@ namespace SolraBex.Services.CDS
 		public async Task<CDSResponse<CDSStandardListResponse>> ListTrash (CancellationToken? cancellationTokenNullable)
 		{
 
-			var CDSGetEndpointResponse = await EndpointResponse ();
+			var endpointResponse = await EndpointResponse ();
 
-			switch (CDSGetEndpointResponse.Status)
+			switch (endpointResponse.Status)
 			{
 			case RequestStatus.Success:
 
-				var content = CDSGetEndpointResponse.Content;
+				var content = endpointResponse.Content;
 
 				var baseUri = content.metadataUrl;
 
@@ -209,7 +209,7 @@ namespace SolraBex.Services.CDS
 
 			default:
 
-				return new CDSResponse<CDSStandardListResponse> (CDSGetEndpointResponse.Status);
+				return new CDSResponse<CDSStandardListResponse> (endpointResponse.Status);
 
 			}
 

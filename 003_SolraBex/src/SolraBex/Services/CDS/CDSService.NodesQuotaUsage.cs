@@ -281,13 +281,12 @@ namespace SolraBex.Services.CDS
     public async Task<CDSResponse<CDSGetUsageResponse>> GetUsage(CancellationToken? cancellationTokenNullable = null)
     {
       CDSResponse<CDSGetEndpointResponse>       endpointResponse                    = await EndpointResponse();
-      CDSResponse<CDSGetUsageResponse>          quota;
+      CDSResponse<CDSGetUsageResponse>          usage;
 
       if (endpointResponse.Status == RequestStatus.Success)
       {
         CDSGetEndpointResponse                  endpoint                            = endpointResponse.Content;
         Uri                                     baseUri                             = endpoint.metadataUrl;
-        // The usage result is stored in a variable named quota, but it holds the usage response.
         Uri                                     relativeUri                         = CDSConfiguration.CDSRelativeUriUsage.Value;
         HttpMethod                              httpMethod                          = HttpMethod.Get;
         CDSGetUsageRequestParameters            request                             = new CDSGetUsageRequestParameters();
@@ -296,14 +295,14 @@ namespace SolraBex.Services.CDS
         HttpClient                              httpClient                          = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
         SolraBex.Diagnostics.Metrics.ServiceMetric.SetMetricName(httpRequestMessage, SolraBex.Diagnostics.Metrics.ServiceCallName.GetUsage);
-        quota                                                                       = await PerformStandardOperation<CDSGetUsageResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable: cancellationTokenNullable);
+        usage                                                                       = await PerformStandardOperation<CDSGetUsageResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable: cancellationTokenNullable);
       }
       else
       {
-        quota                                                                       = new CDSResponse<CDSGetUsageResponse>(endpointResponse.Status);
+        usage                                                                       = new CDSResponse<CDSGetUsageResponse>(endpointResponse.Status);
       }
 
-      return quota;
+      return usage;
     }
   }
 }
