@@ -79,7 +79,7 @@ namespace SolraBex.Services
 
         private static bool IsRetryable(HttpStatusCode statusCode)
         {
-            return (int)statusCode >= 500 || statusCode == (HttpStatusCode)429 || statusCode == HttpStatusCode.RequestTimeout;
+            return (int)statusCode >= 500 || statusCode == HttpStatusCode.TooManyRequests || statusCode == HttpStatusCode.RequestTimeout;
         }
     }
 }
