@@ -304,7 +304,7 @@ namespace SolraBex.Services.CDS
             // start token and overwrites response with the latest attempt.
             Func<Task<HttpResponseMessage>> requestPage = async () =>
             {
-                // Step 2. Modify our request, using parameters.
+                // Modify our request, using parameters.
                 httpRequestMessage = ModifyListRequest(httpRequestMessage, standardListRequest);
 
                 response = await PerformStandardOperation<CDSStandardListResponse>(authenticatedHttpClient,
