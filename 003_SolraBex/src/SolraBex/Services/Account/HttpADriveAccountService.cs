@@ -185,8 +185,7 @@ namespace SolraBex.Services.Account
 
 			// The body is read once here, so callers can log or parse it after the response is
 			// returned.
-			var response = new StringResponse(responseMessage);
-			return response;
+			return new StringResponse(responseMessage);
 		}
 
 		/// <summary>

@@ -35,9 +35,7 @@ namespace SolraBex.Services.CDS
 				ServiceMetric.SetMetricName(httpRequest, ServiceCallName.GetSplash);
 
 				var client = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-				CDSResponse<CDSCampaignResponse> response = await PerformStandardOperation<CDSCampaignResponse>(client, httpRequest, cancellationTokenNullable: _cancellationTokenGlobal, passedInCancellationTokenNullable: cancellationTokenNullable);
-
-				return response;
+				return await PerformStandardOperation<CDSCampaignResponse>(client, httpRequest, cancellationTokenNullable: _cancellationTokenGlobal, passedInCancellationTokenNullable: cancellationTokenNullable);
 			}
 			else
 			{
@@ -51,8 +49,7 @@ namespace SolraBex.Services.CDS
 			var returnValue = await GetAccountInfo(cancellationToken);
 			// The HTTP status comes from the code stored on the CDS response, so a failed endpoint
 			// lookup maps through the same path.
-			var response = MapToOfficialMessage (returnValue.OriginalResponseStatusCode);
-			return response;
+			return MapToOfficialMessage (returnValue.OriginalResponseStatusCode);
 		}
 
 		public virtual async Task<CDSResponse<CDSGetAvailableBenefitsResponse>> GetAvailableBenfits(CancellationToken? cancellationTokenNullable = null)
@@ -119,9 +116,7 @@ namespace SolraBex.Services.CDS
 				var client = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 				// The global token and the caller's or timeout token all apply to this request, so
 				// any one cancels it.
-				var response = await PerformStandardOperation<System.Collections.Generic.List<CDSGetChangesResponse>>(client, httpRequest, cancellationTokenNullable: _cancellationTokenGlobal, passedInCancellationTokenNullable: cancellationToken);
-
-				return response;
+				return await PerformStandardOperation<System.Collections.Generic.List<CDSGetChangesResponse>>(client, httpRequest, cancellationTokenNullable: _cancellationTokenGlobal, passedInCancellationTokenNullable: cancellationToken);
 			}
 			else
 			{

@@ -143,8 +143,7 @@ namespace SolraBex.Services.CDS {
         }
 
         private static HttpResponseMessage MapToOfficialMessage(HttpStatusCode statusCode) {
-            var httpResponseMessage = new HttpResponseMessage(statusCode);
-            return httpResponseMessage;
+            return new HttpResponseMessage(statusCode);
         }
 
         /// <summary>

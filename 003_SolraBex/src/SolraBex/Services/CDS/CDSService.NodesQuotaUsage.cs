@@ -262,9 +262,8 @@ namespace SolraBex.Services.CDS
           SolraBex.Diagnostics.Metrics.ServiceMetric.SetMetricName(httpRequestMessage, SolraBex.Diagnostics.Metrics.ServiceCallName.GetRootNode);
 
           HttpClient                            httpClient                          = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-          CDSResponse<CDSGetRootNodeResponse>   response                            = await PerformStandardOperation<CDSGetRootNodeResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable: cancellationTokenNullable);
 
-          returnValue                                                               = response;
+          returnValue                                                               = await PerformStandardOperation<CDSGetRootNodeResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable: cancellationTokenNullable);
           // The retry handler decides whether to try again from this mapped value, which comes
           // from the raw HTTP status code. returnValue always holds the latest attempt's response,
           // so the caller sees the last outcome.

@@ -216,9 +216,7 @@ namespace SolraBex.Services.CDS
       var endpointResponse = await EndpointResponse();
       // The endpoint lookup is done here, and the overload that takes its result decides what
       // happens when that lookup fails.
-      var returnValue = await SetupAccount(endpointResponse, termsOfUseIn, cancellationTokenNullable);
-
-      return returnValue;
+      return await SetupAccount(endpointResponse, termsOfUseIn, cancellationTokenNullable);
     }
   }
 }

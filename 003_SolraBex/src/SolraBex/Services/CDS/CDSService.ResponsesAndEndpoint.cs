@@ -71,10 +71,8 @@ namespace SolraBex.Services.CDS
                 // there because it was assigned before the throw.
                 httpResponseMessage.EnsureSuccessStatusCode();
 
-                var response = new CDSResponse<HttpResponseMessage>(RequestStatus.Success, httpResponseMessage,
+                return new CDSResponse<HttpResponseMessage>(RequestStatus.Success, httpResponseMessage,
                     httpResponseMessage.StatusCode);
-
-                return response;
             }
             catch (FormatException fe)
             {
@@ -225,8 +223,7 @@ namespace SolraBex.Services.CDS
             {
                 // Cancellation is checked once before reading starts, not during the read itself.
                 cancellationTokenNullable?.ThrowIfCancellationRequested();
-                var stream = await httpResponseMessage.Content.ReadAsStreamAsync();
-                return stream;
+                return await httpResponseMessage.Content.ReadAsStreamAsync();
             }
 
             _log.Event(LogEvents.ResponseError, RuntimeUtility.MethodName("GetResponseStream"),

@@ -100,9 +100,8 @@ namespace SolraBex.Services.CDS
 				httpRequestMessage.SetMetricName(ServiceCallName.Trash);
 
 				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-				var trashResponse = await PerformStandardOperation<CDSTrashResponse>(
+				return await PerformStandardOperation<CDSTrashResponse>(
 					httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-				return trashResponse;
 			}
 
 			return new CDSResponse<CDSTrashResponse>(endpointResponse.Status);
@@ -141,9 +140,8 @@ namespace SolraBex.Services.CDS
 				httpRequestMessage.SetMetricName(ServiceCallName.UpdateNode);
 
 				var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-				var nodeResponse = await PerformStandardOperation<CDSUpdateNodeResponse>(
+				return await PerformStandardOperation<CDSUpdateNodeResponse>(
 					httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-				return nodeResponse;
 			}
 
 			return new CDSResponse<CDSUpdateNodeResponse>(endpointResponse.Status);
