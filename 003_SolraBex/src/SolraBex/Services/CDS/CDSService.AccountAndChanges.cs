@@ -30,8 +30,8 @@ namespace SolraBex.Services.CDS
 				var httpMethod = HttpMethod.Get;
 				var request = new CDSGetCampaignRequestParameters();
 				var appId = CDSAuthentication.AppId;
-				var archLocale = LocaleConfiguration.Language.Name;
-				var httpRequest = BuildRequest(baseUri, relativeUri, httpMethod, request, appId, null, archLocale);
+				var language = LocaleConfiguration.Language.Name;
+				var httpRequest = BuildRequest(baseUri, relativeUri, httpMethod, request, appId, null, language);
 				ServiceMetric.SetMetricName(httpRequest, ServiceCallName.GetSplash);
 
 				var client = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
