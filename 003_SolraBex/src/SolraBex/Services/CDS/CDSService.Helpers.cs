@@ -143,8 +143,7 @@ namespace SolraBex.Services.CDS {
         }
 
         private static HttpResponseMessage MapToOfficialMessage(HttpStatusCode statusCode) {
-            var httpResponseMessage = new HttpResponseMessage(statusCode);
-            return httpResponseMessage;
+            return new HttpResponseMessage(statusCode);
         }
 
         /// <summary>
@@ -187,7 +186,7 @@ namespace SolraBex.Services.CDS {
             if (metadata != null) {
                 var metadataJson = JsonUtil.GetJsonString(metadata);
                 var metadataContent = new StringContent(metadataJson);
-                multipartContent.Add(metadataContent, ContentDispostionMetadata);
+                multipartContent.Add(metadataContent, ContentDispositionMetadata);
             }
             if (fileContent != null) {
                 fileContent.Headers.ContentType = new MediaTypeHeaderValue(ApplicationOctetStream);
@@ -195,7 +194,7 @@ namespace SolraBex.Services.CDS {
                     Name = "contentFile",
                     FileName = MD5.GetMD5String(uploadItem.FileItem.MD5)
                 };
-                multipartContent.Add(fileContent, ContentDispostionFileData, uploadItem.Name);
+                multipartContent.Add(fileContent, ContentDispositionFileData, uploadItem.Name);
             }
             return multipartContent;
         }
