@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using PIO = System.IO;
 
-namespace AnyName
+namespace SolraBex.DataObjects
 {
     /// <summary>
     /// Immutable snapshot of a file's metadata; the timestamps are expected in UTC, as the field
