@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using PIO = System.IO;
 
 namespace SolraBex.DataObjects
 {
