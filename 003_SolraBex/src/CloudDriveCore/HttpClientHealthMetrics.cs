@@ -1,7 +1,0 @@
-namespace CloudDriveCore
-{
-    public enum HttpClientHealthMetrics
-    {
-        Retries
-    }
-}
