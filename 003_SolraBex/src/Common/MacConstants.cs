@@ -7,7 +7,7 @@ namespace Common
     {
         public const string PhotoLibrary_NSUrl_Resource_TypeIdentifierKey = "com.apple.iphoto.library";
         public const string ApertureLibrary_NSUrl_Resource_TypeIdentifierKey = "com.apple.aperture.library";
-        public const string MigrartediPhotoLibrary_NSUrl_Resource_TypeIdentifierKey = "com.apple.iphoto.library.migrated";
+        public const string MigratediPhotoLibrary_NSUrl_Resource_TypeIdentifierKey = "com.apple.iphoto.library.migrated";
         public const string PhotosAppLibrary_NSUrl_Resource_TypeIdentifierKey = "com.apple.photos.library";
 
         public const string Hidden_Ignore_File_DS_Store = ".DS_Store";

@@ -77,7 +77,7 @@ namespace SolraBex.ViewModels.Transfer
                     resources.Values.Length <= 0 ||
                     (resources.Values[0].ToString() != MacConstants.PhotoLibrary_NSUrl_Resource_TypeIdentifierKey &&
                      resources.Values[0].ToString() != MacConstants.ApertureLibrary_NSUrl_Resource_TypeIdentifierKey &&
-                     resources.Values[0].ToString() != MacConstants.MigrartediPhotoLibrary_NSUrl_Resource_TypeIdentifierKey &&
+                     resources.Values[0].ToString() != MacConstants.MigratediPhotoLibrary_NSUrl_Resource_TypeIdentifierKey &&
                      resources.Values[0].ToString() != MacConstants.PhotosAppLibrary_NSUrl_Resource_TypeIdentifierKey))
                 {
                     return false;
