@@ -81,7 +81,7 @@ namespace SolraBex.Diagnostics.Metrics
                         break;
 
                     // Both 429 and 503 are counted as throttling.
-                    case (HttpStatusCode)429: // TooManyRequests or ServiceUnavailable
+                    case HttpStatusCode.TooManyRequests: // TooManyRequests or ServiceUnavailable
                     case HttpStatusCode.ServiceUnavailable:
                         measurements[ServiceMetricsCounters.Throttled] = 1;
                         break;
