@@ -250,7 +250,6 @@ namespace System.Net.Http
 
         internal virtual HttpWebRequest CreateWebRequest(HttpRequestMessage request)
         {
-            bool keepAlive = true;
             var webRequest = WebRequest.CreateHttp(request.RequestUri);
 
             // With both switches off HttpWebRequest does not copy the whole body into memory
@@ -268,10 +267,10 @@ namespace System.Net.Http
             webRequest.ProtocolVersion = request.Version;
             // ConnectionClose is nullable: null or false keeps the connection alive, only an
             // explicit true closes it.
-            webRequest.KeepAlive = request.Headers.ConnectionClose != keepAlive;
+            webRequest.KeepAlive = request.Headers.ConnectionClose != true;
             // Expect: 100-continue is used only when ExpectContinue is explicitly true; null turns
             // it off. The setting lives on the ServicePoint, not on this request.
-            webRequest.ServicePoint.Expect100Continue = request.Headers.ExpectContinue == keepAlive;
+            webRequest.ServicePoint.Expect100Continue = request.Headers.ExpectContinue == true;
 
             if (allowAutoRedirect)
             {
@@ -354,7 +353,6 @@ namespace System.Net.Http
         {
             sentRequest = true;
             var webRequest = CreateWebRequest(request);
-            HttpWebResponse webResponse = null;
 
             // Cancelling the token aborts the web request, which makes whichever await is pending
             // fail.
