@@ -169,7 +169,7 @@ namespace SolraBex.Diagnostics.Metrics
                 string line1 = string.Format("MFBS/1.0 1{0}Content-Type: Text/Plain{0}Content-Encoding: UTF8{0}Content-Length: {1}{0}{0}{0}",
                     '\n', heart.Length + logData.Length);
 
-                byte[] line1Data = Encoding.UTF8.GetBytes("" + line1);
+                byte[] line1Data = Encoding.UTF8.GetBytes(line1);
 
                 // Build data to upload
                 byte[] data = new byte[line1Data.Length + heartData.Length];
