@@ -55,8 +55,7 @@ namespace CloudDriveCore {
 		public MacModule() {}
 
 		static private Func<IComponentContext, HttpClient> GetHttpClient = (c) => {
-			var httpClient = new HttpClient(new AmazonAuthLoggingHttpClientHandler());
-			return httpClient;
+			return new HttpClient(new AmazonAuthLoggingHttpClientHandler());
 		};
 
 		protected override void Load(ContainerBuilder builder)
