@@ -20,7 +20,7 @@ namespace CloudDriveCore {
 	public class MapContainer {
 		static private MapContainer _instance = null;
 
-		static private object _object = new object ();
+		static private object _instanceLock = new object ();
 
 		private MapContainer() {
 			var builder = new ContainerBuilder ();
@@ -36,7 +36,7 @@ namespace CloudDriveCore {
 		static public MapContainer Instance { 
 			get {
 				// The lock ensures concurrent first callers build only one container.
-				lock (_object) {
+				lock (_instanceLock) {
 					if (_instance == null) {
 						_instance = new MapContainer ();
 					}
