@@ -61,7 +61,7 @@ namespace SolraBex.Configuration
         /// </summary>
         public static async void ExportConfigurables(IEnumerable<AssemblyName> assemblyNames, ConfigurableOption option, string path, string[] headers = null)
         {
-            JObject losses = new JObject();
+            JObject exported = new JObject();
 
             foreach (AssemblyName assemblyName in assemblyNames)
             {
@@ -84,7 +84,7 @@ namespace SolraBex.Configuration
                     // exported.
                     foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public).Where(f => f.Attributes.HasFlag(FieldAttributes.Public) && f.Attributes.HasFlag(FieldAttributes.Static)))
                     {
-                        string loss = null;
+                        string valueText = null;
 
                         try
                         {
@@ -104,18 +104,18 @@ namespace SolraBex.Configuration
                             if (value is string || value is Enum || value is int || value is double ||
                                 value is float || value is long || value is short || value is byte)
                             {
-                                loss = value.ToString();
+                                valueText = value.ToString();
                             }
                         }
                         catch
                         {
                         }
 
-                        if (loss != null)
+                        if (valueText != null)
                         {
                             // Nested as module, then type, then field, so matching names in
                             // different classes do not collide.
-                            losses.Assign(new string[] { module.Name, type.Name, f.Name }, new JValue(loss));
+                            exported.Assign(new string[] { module.Name, type.Name, f.Name }, new JValue(valueText));
                         }
                     }
                 }
@@ -128,7 +128,7 @@ namespace SolraBex.Configuration
                 example.Assign(new[] { ClientInfo.ModuleName.Value, ClientInfo.ModuleVersion.Value }, new JArray(headers));
             }
 
-            example.Assign(new string[] { ClientInfo.ModuleName.Value, ClientInfo.FeatureName.Value }, losses);
+            example.Assign(new string[] { ClientInfo.ModuleName.Value, ClientInfo.FeatureName.Value }, exported);
 
             string json = example.ToString();
 
