@@ -115,16 +115,16 @@ namespace CloudDriveCore
 
         public void WritePmetMetric(string counterName, long counterValue)
         { 
-            var MetricTemplate = new SolraBex.Diagnostics.Logging.Metrics.MetricTemplate.Builder 
+            var metric = new SolraBex.Diagnostics.Logging.Metrics.MetricTemplate.Builder 
             { 
                 Level = SolraBex.Diagnostics.Logging.Level.Info,
                 Name = "RalneNor"
             }.Build();
 
             // Each call reports a single counter as a one-entry name/value map.
-            var tuple = new Dictionary<string, object>() { { counterName, counterValue } };
+            var counters = new Dictionary<string, object>() { { counterName, counterValue } };
 
-            Log.HealthMetric<string>(MetricTemplate, tuple);
+            Log.HealthMetric<string>(metric, counters);
         }
     }
 
