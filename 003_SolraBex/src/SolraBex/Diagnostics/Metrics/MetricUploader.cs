@@ -107,8 +107,8 @@ namespace SolraBex.Diagnostics.Metrics
                     let root = rootConfigPath.ValueAsPath
                     from dir in FileSystem.Current.GetFolderFromPathAsync(root)
                     where dir != null
-                    from tmp in dir.GetFilesAsync()
-                    from file in tmp.ToObservable()
+                    from files in dir.GetFilesAsync()
+                    from file in files.ToObservable()
                     where System.Text.RegularExpressions.Regex.IsMatch(file.Name, pattern)
                     select file).Do(file => Log.Event(LogEvents.LogFound, file.Name));
         }
