@@ -80,14 +80,14 @@ namespace CloudDriveCore
         /// If the named image resource is absent, an empty, transparent image view is still
         /// returned, so the layout keeps its slot.
         /// </summary>
-        private NSImageView FetchWelcomeImage(PointF location, SizeF dimensions, string ImagePath)
+        private NSImageView FetchWelcomeImage(PointF location, SizeF dimensions, string imageName)
         {
             var _imageView = new NSImageView();
             _imageView.SetFrameOrigin(location);
             _imageView.SetFrameSize(dimensions);
             _imageView.SetBackgroundColor(NSColor.Clear.CGColor);
 
-            var imagePath = NSBundle.MainBundle.PathForImageResource(ImagePath);
+            var imagePath = NSBundle.MainBundle.PathForImageResource(imageName);
             if (imagePath != null)
             {
                 _imageView.Image = new NSImage(imagePath);
