@@ -257,13 +257,13 @@ namespace CloudDriveCore
             _backButtonContainerView.SetFrameSize(AuthPortalWindowConstants.BackPanelSize);
             _backButtonContainerView.SetBackgroundColor(AuthPortalWindowConstants.BackPanelBackgroundColor.CGColor);
 
-            var bottomBorderView = new MonoMac.CoreAnimation.CALayer();
-            bottomBorderView.BorderColor = AuthPortalWindowConstants.BackPanelBorderColor.CGColor;
-            bottomBorderView.BorderWidth = 1;
-            bottomBorderView.Frame = new RectangleF(0, _backButtonContainerView.Frame.Height - 1, _backButtonContainerView.Frame.Width, 1);
+            var topBorderLayer = new MonoMac.CoreAnimation.CALayer();
+            topBorderLayer.BorderColor = AuthPortalWindowConstants.BackPanelBorderColor.CGColor;
+            topBorderLayer.BorderWidth = 1;
+            topBorderLayer.Frame = new RectangleF(0, _backButtonContainerView.Frame.Height - 1, _backButtonContainerView.Frame.Width, 1);
             // A one-point line along the panel's top edge, at Height - 1 in the default
             // flipped-off view coordinates.
-            _backButtonContainerView.Layer.AddSublayer(bottomBorderView);
+            _backButtonContainerView.Layer.AddSublayer(topBorderLayer);
 
             // The image must be built before the button and added first, so the text link draws
             // over the image area if they overlap.
