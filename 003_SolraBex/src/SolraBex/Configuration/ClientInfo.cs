@@ -61,7 +61,7 @@ namespace SolraBex.Configuration
 
         public static Configurable<string> SerialNumber;
 
-        private static Lazy<string> GetLazySerialNumber;
+        private static Lazy<string> LazySerialNumber;
 
         public static readonly Configurable<string> Version =
             new Configurable<string>(() => Version,
@@ -75,9 +75,9 @@ namespace SolraBex.Configuration
         /// </summary>
         static ClientInfo()
         {
-            GetLazySerialNumber = new Lazy<string>(GetSerialNumber, LazyThreadSafetyMode.ExecutionAndPublication);
-            SerialNumber = new Configurable<string>(() => SerialNumber, GetLazySerialNumber);
-            InstallId = GetLazySerialNumber;
+            LazySerialNumber = new Lazy<string>(GetSerialNumber, LazyThreadSafetyMode.ExecutionAndPublication);
+            SerialNumber = new Configurable<string>(() => SerialNumber, LazySerialNumber);
+            InstallId = LazySerialNumber;
         }
 
         /// <summary>
