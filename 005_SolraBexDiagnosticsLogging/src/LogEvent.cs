@@ -180,7 +180,7 @@ namespace SolraBex.Diagnostics.Logging
 
             // Join uses the current culture for the timestamp, unlike the invariant culture used
             // for the message; a thread id of 7 prints as "[07]".
-            string message = string.Join(
+            return string.Join(
                 " ",
                 this.Level.ToString().ToUpperInvariant(),
                 "[" + string.Format("{0:D2}", this.ThreadId) + "]",
@@ -189,8 +189,6 @@ namespace SolraBex.Diagnostics.Logging
                 this.Name,
                 formattedString,
                 exceptionStr);
-
-            return message;
         }
     }
 }
